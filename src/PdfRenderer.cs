@@ -46,14 +46,14 @@ public static class PdfRenderer
         {
             if (Cache.TryGetValue(key, out var task) && !(task.IsCompleted && task.Result == null)) return task;
             if (task == null) Order.Enqueue(key);
-            task = Cache[key] = Task.Run(() => Render(path, page));
+            task = Cache[key] = Task.Run(() => RenderPage(path, page));
             while (Cache.Count > CachePages) Cache.Remove(Order.Dequeue());
             return task;
         }
     }
 
     // Pixel BGRA della pagina (0 = prima) adattata a 1920x1080, su fondo bianco; null se il file non si legge.
-    internal static PdfPagePixels? Render(string path, int page)
+    public static PdfPagePixels? RenderPage(string path, int page)
     {
         try
         {
@@ -72,4 +72,4 @@ public static class PdfRenderer
     }
 }
 
-internal sealed record PdfPagePixels(int Width, int Height, byte[] Bgra);
+public sealed record PdfPagePixels(int Width, int Height, byte[] Bgra);
