@@ -13,6 +13,37 @@ namespace SeldaNex
     // TIMER / CRONOMETRO - modello, controller e suono (niente WPF UI qui)
     // ===================================================================
 
+    /// <summary>Modello dell'orologio di Studio (digitale o analogico).</summary>
+    public sealed class StudioClockDoc : IStudioDoc
+    {
+        public string Kind { get; set; } = "Clock";
+        public string Name { get; set; } = "Orologio";
+        public string Style { get; set; } = "Digitale";  // "Digitale" o "Analogico"
+        public double Size { get; set; } = 90;
+        public string Font { get; set; } = "Segoe UI";
+        public bool Bold { get; set; } = true;
+        public string TextColor { get; set; } = "#FFFFFF";
+        public bool Format24 { get; set; } = true;
+        public bool ShowSeconds { get; set; } = true;
+        public bool ShowDate { get; set; }
+        public string BackMode { get; set; } = "Rettangolo"; // "Nessuno" / "Rettangolo" / "Arrotondato"
+        public string BackColor { get; set; } = "#000000";
+        public double BackOpacity { get; set; } = 0.6;
+        public double Padding { get; set; } = 20;
+        public string BorderColor { get; set; } = "#FFFFFF";
+        public double BorderThickness { get; set; } = 0;
+        public string FaceColor { get; set; } = "#101820";
+        public string HandColor { get; set; } = "#FFFFFF";
+        public bool ShowSecondHand { get; set; } = true;
+        public string SecondHandColor { get; set; } = "#FF3B30";
+        public bool ShowNumbers { get; set; } = true;
+        public double X { get; set; } = 0.9;
+        public double Y { get; set; } = 0.08;
+        public string AnimIn { get; set; } = "Dissolvenza";
+        public string AnimOut { get; set; } = "Dissolvenza";
+        public int AnimMs { get; set; } = 500;
+    }
+
     /// <summary>Modello dell'elemento Timer/Cronometro. Property API-friendly.</summary>
     public sealed class StudioTimerDoc : IStudioDoc
     {

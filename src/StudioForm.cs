@@ -57,10 +57,10 @@ public sealed class StudioForm
         });
     }
 
-    public TextBox AddText(string label, string value, Action<string> set, bool multiline = false)
+    public TextBox AddText(string label, string value, Action<string> set, bool multi = false)
     {
         var tb = new TextBox { Text = value ?? "", MinHeight = 26, Padding = new Thickness(4, 3, 4, 3) };
-        if (multiline)
+        if (multi)
         {
             tb.AcceptsReturn = true;
             tb.TextWrapping = TextWrapping.Wrap;
