@@ -15,8 +15,6 @@ public sealed class MediaItem : INotifyPropertyChanged
     private string _durationText = "--:--";
     private object? _thumb;
     private string _pdfInfoPath = "";
-    // PDFium (Docnet) non è thread-safe: ogni accesso passa da qui.
-    internal static readonly object DocnetLock = new();
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -77,7 +75,7 @@ public sealed class MediaItem : INotifyPropertyChanged
         _pdfInfoPath = FilePath;
         try
         {
-            lock (DocnetLock)
+            lock (PdfRenderer.DocnetLock)
             {
                 using var doc = DocLib.Instance.GetDocReader(FilePath, new PageDimensions(1, 1));
                 PdfPageCount = doc.GetPageCount();
