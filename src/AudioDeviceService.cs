@@ -51,3 +51,17 @@ public static class AudioDeviceService
         }
     }
 }
+
+public sealed class AudioDeviceInfo
+{
+    public Guid Id { get; init; }
+
+    public string Name { get; init; } = "";
+
+    public bool IsDefault { get; init; }
+
+    public override string ToString()
+    {
+        return Name;
+    }
+}
