@@ -206,7 +206,7 @@ namespace SeldaNex
             await RefreshRssAsync(true);
         }
 
-        private async Task RefreshRssAsync(bool showMessage)
+        private async Task RefreshRssAsync(bool showMessage = false)
         {
             string source = (_activeRssSourceUrl ?? "").Trim();
             if (string.IsNullOrWhiteSpace(source))

@@ -55,7 +55,6 @@ namespace SeldaNex
         private readonly List<CmTile> _cmTiles = new();
         // Quando la slide corrente è apparsa.
         private DateTime _pptSlideShownAt = DateTime.UtcNow;
-        private readonly List<(StudioTimerController Tc, TextBlock Display, Button StartStop)> _timerRows = new();
         // Quando la pagina PDF corrente è apparsa (regia PDF).
         private DateTime _pdfPageShownAt = DateTime.UtcNow;
         private readonly DateTime _sessionStartedUtc = DateTime.UtcNow;
@@ -261,6 +260,7 @@ namespace SeldaNex
             // The hotkey is unregistered with the same handle and id used at registration.
             try { if (_hotkeySource != null) { UnregisterHotKey(_hotkeySource.Handle, HOTKEY_ID_EMERGENCY_EXIT); _hotkeySource.RemoveHook(WndProcHotkey); } } catch { }
             _displayWatchTimer.Stop();
+            _stream.Stop();
             _audioVu.Dispose();
             _previewAudio.Dispose();
         }
