@@ -35,4 +35,11 @@ public sealed class AppSettings
     public int PreviewScreenIndex { get; set; } = -1;
     public double LivePreloadSeconds { get; set; } = 10;
     public int LiveBufferMs { get; set; }
+    // Streaming (pannello in Impostazioni); le chiavi stream restano in chiaro in questo file.
+    public List<StreamDestination> StreamDestinations { get; set; } = [];
+    public int StreamDestinationIndex { get; set; }
+    public string FfmpegPath { get; set; } = "";
+    public int StreamFps { get; set; } = 30;
+    public int StreamKbps { get; set; } = 4500;
+    public string StreamAudioDevice { get; set; } = "";
 }
