@@ -72,38 +72,36 @@ public partial class MainWindow
         var item = PlaylistView.SelectedItem as MediaItem;
         _previewItem = item;
         _previewAudio.Stop();
+        StopPreviewLive();
         if (item?.Type == MediaType.Video && File.Exists(item.FilePath))
         {
-            StopPreviewLive();
-            var markIn = Math.Max(0, item.MarkInSeconds);
             PreviewVideo.Source = new Uri(item.FilePath);
             PreviewVideo.Visibility = Visibility.Visible;
             PreviewVideo.Pause();
-            PreviewVideo.Position = TimeSpan.FromSeconds(markIn);
-            PreviewSeekSlider.Value = markIn;
-            PreviewTimeText.Text = FormatTimeSpan(TimeSpan.FromSeconds(markIn)) + " / --:--";
+            PreviewSeekSlider.Value = Math.Max(0, item.MarkInSeconds);
+            PreviewTimeText.Text = FormatTimeSpan(TimeSpan.FromSeconds(PreviewSeekSlider.Value)) + " / --:--";
             PreviewText.Text = item.Name;
             return;
         }
-        PreviewVideo.Stop();
-        PreviewVideo.Source = null;
+        if (PreviewVideo.Source != null) { PreviewVideo.Stop(); PreviewVideo.Source = null; }
         PreviewVideo.Visibility = Visibility.Collapsed;
         PreviewTimeText.Text = "00:00 / 00:00";
-        StopPreviewLive();
-        if (item == null) { PreviewText.Text = "Seleziona un contenuto"; return; }
-        PreviewText.Text = item.Name;
-        if (item.Type is MediaType.LiveSource or MediaType.WebPage)
+        PreviewText.Text = item?.Name ?? "Seleziona un contenuto";
+        if (item?.Type is MediaType.LiveSource or MediaType.WebPage)
         {
+            PreviewText.Text = "";
             _previewLive = new LivePreviewBox();
             ((Grid)PreviewBox.Child).Children.Insert(1, _previewLive);
             _previewLive.Offer(item);
         }
     }
 
+    /// <summary>Once the video is open: the seek bar's length and the cue at mark-in.</summary>
     private void PreviewVideo_MediaOpened(object sender, RoutedEventArgs e)
     {
         if (!PreviewVideo.NaturalDuration.HasTimeSpan) return;
         PreviewSeekSlider.Maximum = PreviewVideo.NaturalDuration.TimeSpan.TotalSeconds;
+        PreviewVideo.Position = TimeSpan.FromSeconds(Math.Max(0, _previewItem?.MarkInSeconds ?? 0));
         PreviewTimeText.Text = FormatTimeSpan(PreviewVideo.Position) + " / " + FormatTimeSpan(PreviewVideo.NaturalDuration.TimeSpan);
     }
 

@@ -18,8 +18,7 @@ public partial class MainWindow
         _streamDestCombo = new ComboBox();
         _streamAudioCombo = new ComboBox();
         _streamStatusText = new TextBlock { Text = "STREAMING FERMO", Foreground = System.Windows.Media.Brushes.Gold, TextWrapping = TextWrapping.Wrap };
-        StreamingPanel.Children.Add(new TextBlock { Text = "Destinazione streaming", Style = (Style)FindResource("H"),
-            ToolTip = "Trasmetti l'uscita PROGRAM in diretta (YouTube, Facebook, Twitch o server RTMP)" });
+        StreamingPanel.Children.Add(new TextBlock { Text = "Destinazione streaming", Style = (Style)FindResource("H") });
         StreamingPanel.Children.Add(StreamRow("Destinazione", _streamDestCombo));
         var form = new StudioForm(SaveAppSettings);
         form.AddButtons(("NUOVA", () => EditStreamDestination(null)),
@@ -34,13 +33,17 @@ public partial class MainWindow
         form.AddNumber("Fotogrammi/s", 10, 60, s.StreamFps, v => s.StreamFps = (int)Math.Clamp(v, 10, 60));
         form.AddNumber("Qualità", 500, 20000, s.StreamKbps, v => s.StreamKbps = (int)Math.Clamp(v, 500, 20000));
         form.Panel.Children.Add(StreamRow("Audio (scheda)", _streamAudioCombo));
-        var path = form.AddText("Percorso di ffmpeg.exe (vuoto = cerca accanto al programma o nel PATH)", s.FfmpegPath, v => s.FfmpegPath = v.Trim());
+        var path = form.AddText("FFmpeg", s.FfmpegPath, v => s.FfmpegPath = v.Trim());
+        path.ToolTip = "Percorso di ffmpeg.exe (vuoto = cerca accanto al programma o nel PATH)";
         form.AddButtons(("SFOGLIA…", () =>
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "ffmpeg.exe|ffmpeg.exe|*.exe|*.exe" };
             if (dlg.ShowDialog() == true) { path.Text = dlg.FileName; LoadStreamAudioDevices(); }
         }));
         form.AddButtons(("▶ AVVIA STREAMING", StartStreaming), ("■ FERMA", _stream.Stop), ("INSTALLA FFMPEG", async () => { await InstallFfmpegAsync(); }));
+        var bar = (WrapPanel)form.Panel.Children[^1];
+        ((Button)bar.Children[0]).ToolTip = "Trasmetti l'uscita PROGRAM in diretta (YouTube, Facebook, Twitch o server RTMP)";
+        ((Button)bar.Children[2]).ToolTip = "Scarica e installa FFmpeg automaticamente";
         form.Panel.Margin = new Thickness(0);
         StreamingPanel.Children.Add(form.Panel);
         StreamingPanel.Children.Add(_streamStatusText);
