@@ -83,7 +83,7 @@ public static class LiveSourcePlayer
         return new Uri(page.Contains("://") ? page : "https://" + page);
     }
 
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
 
     // "Webcam da pagina web": scarica la pagina e ne cerca il flusso (.m3u8, oppure il player
     // ipcamlive.com con address/streamid); "ipcamlive:ALIAS" apre direttamente quel player.

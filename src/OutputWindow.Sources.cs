@@ -1,0 +1,171 @@
+using System.Windows.Media.Imaging;
+
+namespace SeldaNex;
+
+// Sorgenti del programma oltre ai file: sorgenti live (LiveSourcePlayer), pagine web (WebCloneHost),
+// finestre di altri programmi (WindowCaptureHost) e le pagine PDF successive. Tutte arrivano come
+// fotogrammi, cosi' le transizioni e la grafica restano sopra.
+public partial class OutputWindow
+{
+    private LiveSourcePlayer.Session? _live, _stagedLive;
+    private MediaItem? _stagedLiveItem, _stagedWebItem;
+    private WebCloneHost? _web, _stagedWeb;
+    private WindowCaptureHost? _window;
+    private bool _webError;
+
+    public event Action<string>? LiveSourceMessage;
+    public event Action<BitmapSource>? WebFrame;
+    public event Action<string>? WebStatus;
+    public bool WebActive => _web != null;
+    public bool WindowActive => _window != null;
+
+    partial void OnVolumeChanged() { if (_live != null) _live.Volume = Volume; }
+
+    public bool ShowLiveSource(MediaItem item, out string error)
+    {
+        error = "";
+        var live = ReferenceEquals(item, _stagedLiveItem) ? _stagedLive : null;
+        if (live != null) _stagedLive = null;
+        DiscardStaged(null);
+        try
+        {
+            if (live == null)
+            {
+                string url = item.FilePath;
+                // "Webcam da pagina web": il flusso trovato nella pagina; se non c'e' la regia passa alla pagina web.
+                if (LiveSourcePlayer.IsWeb(item))
+                    url = Task.Run(() => LiveSourcePlayer.FindWebStreamAsync(item.FilePath)).GetAwaiter().GetResult() ?? "";
+                if (url == "") { error = "nessun flusso video trovato nella pagina"; return false; }
+                live = new LiveSourcePlayer.Session(item, url, noAudio: false);
+            }
+        }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            return false;
+        }
+        var onAir = live;
+        TakeProgram(() => { onAir.Dispose(); if (_live == onAir) _live = null; });
+        _live = onAir;
+        onAir.Volume = Volume;
+        onAir.Picture += ShowFrame;
+        onAir.Playing += () => LiveSourceMessage?.Invoke("SORGENTE LIVE: " + item.Name + " in onda");
+        onAir.Failed += e => LiveSourceMessage?.Invoke("SORGENTE LIVE: " + item.Name + " — " + e + " (nuovo tentativo tra 3 s)");
+        if (onAir.Current != null) ShowFrame(onAir.Current);
+        LiveSourceMessage?.Invoke(onAir.Current != null ? "SORGENTE LIVE: " + item.Name + " in onda" : "Connessione a " + item.Name + "…");
+        return true;
+    }
+
+    // Collega in anticipo (senza audio) la prossima sorgente di rete; ShowLiveSource la prende gia' pronta.
+    public void StageLiveSource(MediaItem next)
+    {
+        if (ReferenceEquals(next, _stagedLiveItem)) return;
+        DiscardStaged(null);
+        HookStagedRelease();
+        _stagedLiveItem = next;
+        _ = StageLiveAsync(next);
+    }
+
+    private async Task StageLiveAsync(MediaItem next)
+    {
+        try
+        {
+            string? url = LiveSourcePlayer.IsWeb(next) ? await LiveSourcePlayer.FindWebStreamAsync(next.FilePath) : next.FilePath;
+            if (url != null && ReferenceEquals(next, _stagedLiveItem)) _stagedLive = new LiveSourcePlayer.Session(next, url, noAudio: false) { Volume = 0 };
+        }
+        catch (Exception ex) { RegiaLogger.Warn($"Pre-roll live \"{next.Name}\": {ex.Message}"); }
+    }
+
+    // Toglie quanto preparato per una voce diversa da quella che va in onda (pagine web comprese).
+    public void DiscardStagedLive(MediaItem current) => DiscardStaged(current);
+
+    private void DiscardStaged(MediaItem? keep)
+    {
+        if (!ReferenceEquals(keep, _stagedLiveItem)) { _stagedLive?.Dispose(); _stagedLive = null; _stagedLiveItem = null; }
+        if (!ReferenceEquals(keep, _stagedWebItem)) { _stagedWeb?.Dispose(); _stagedWeb = null; _stagedWebItem = null; }
+    }
+
+    private void HookStagedRelease()
+    {
+        Closed -= ReleaseStaged;
+        Closed += ReleaseStaged;
+    }
+
+    private void ReleaseStaged(object? sender, EventArgs e) => DiscardStaged(null);
+
+    public bool ShowWebPage(MediaItem item, out string error)
+    {
+        error = "";
+        Uri uri;
+        try { uri = LiveSourcePlayer.PageUri(item.FilePath); }
+        catch (Exception ex) { error = ex.Message; return false; }
+        var host = ReferenceEquals(item, _stagedWebItem) ? _stagedWeb : null;
+        if (host != null) _stagedWeb = null;
+        DiscardStaged(null);
+        bool open = host == null;
+        host ??= new WebCloneHost();
+        TakeProgram(() => { host.Dispose(); if (_web == host) _web = null; });
+        _web = host;
+        _webError = false;
+        host.Frame += bmp =>
+        {
+            if (_web != host) return;
+            if (_webError) { _webError = false; WebStatus?.Invoke(""); }
+            ShowFrame(bmp);
+            WebFrame?.Invoke(bmp);
+        };
+        host.Error += m => { if (_web == host) { _webError = true; WebStatus?.Invoke(m); } };
+        host.SetMuted(false);
+        if (open) _ = OpenWebAsync(host, uri, item);
+        return true;
+    }
+
+    // Carica in anticipo la prossima pagina, muta, nel suo browser nascosto.
+    public void StageWebPage(MediaItem next)
+    {
+        if (ReferenceEquals(next, _stagedWebItem)) return;
+        Uri uri;
+        try { uri = LiveSourcePlayer.PageUri(next.FilePath); }
+        catch (Exception ex) { RegiaLogger.Warn($"Pre-roll pagina web \"{next.Name}\": {ex.Message}"); return; }
+        DiscardStaged(null);
+        HookStagedRelease();
+        _stagedWebItem = next;
+        _stagedWeb = new WebCloneHost { StartMuted = true };
+        _ = OpenWebAsync(_stagedWeb, uri, next);
+    }
+
+    private async Task OpenWebAsync(WebCloneHost host, Uri uri, MediaItem item)
+    {
+        try { await host.OpenAsync(uri, item.WebRefreshSeconds, item.WebVideoOnly); }
+        catch (Exception ex)
+        {
+            RegiaLogger.Error($"Pagina web \"{item.Name}\": {ex.Message}");
+            if (_web == host) { _webError = true; WebStatus?.Invoke(ex.Message); }
+        }
+    }
+
+    public void WebClick(double nx, double ny) => _web?.Click(nx, ny);
+    public void WebWheel(double nx, double ny, double deltaY) => _web?.Wheel(nx, ny, deltaY);
+    public void WebBack() => _web?.Back();
+    public void WebReload() => _web?.Reload();
+    public void WebZoom(double delta) => _web?.Zoom(delta);
+
+    public bool ShowWindowCapture(MediaItem item, out string error)
+    {
+        error = "";
+        var capture = WindowCaptureHost.Open(item.FilePath);
+        if (capture == null) { error = $"nessuna finestra aperta con \"{item.FilePath}\" nel titolo"; return false; }
+        TakeProgram(() => { capture.Dispose(); if (_window == capture) _window = null; });
+        _window = capture;
+        capture.Frame += bmp => { ShowFrame(bmp); WebFrame?.Invoke(bmp); };
+        return true;
+    }
+
+    // Pagina successiva del PDF in onda (0 = la prima), dalla cache di PdfRenderer.
+    public async Task ShowPdfPageAsync(string path, int page)
+    {
+        int n = _take;
+        var b = await PdfRenderer.GetPageAsync(path, page);
+        if (n == _take && b != null) ShowFrame(b);
+    }
+}
