@@ -11,6 +11,7 @@ public partial class OutputWindow
     private MediaItem? _stagedLiveItem, _stagedWebItem;
     private WebCloneHost? _web, _stagedWeb;
     private WindowCaptureHost? _window;
+    private BitmapSource? _stagedWebFrame;
     private bool _webError;
 
     public event Action<string>? LiveSourceMessage;
@@ -82,7 +83,7 @@ public partial class OutputWindow
     private void DiscardStaged(MediaItem? keep)
     {
         if (!ReferenceEquals(keep, _stagedLiveItem)) { _stagedLive?.Dispose(); _stagedLive = null; _stagedLiveItem = null; }
-        if (!ReferenceEquals(keep, _stagedWebItem)) { _stagedWeb?.Dispose(); _stagedWeb = null; _stagedWebItem = null; }
+        if (!ReferenceEquals(keep, _stagedWebItem)) { _stagedWeb?.Dispose(); _stagedWeb = null; _stagedWebItem = null; _stagedWebFrame = null; }
     }
 
     private void HookStagedRelease()
@@ -100,6 +101,8 @@ public partial class OutputWindow
         try { uri = LiveSourcePlayer.PageUri(item.FilePath); }
         catch (Exception ex) { error = ex.Message; return false; }
         var host = ReferenceEquals(item, _stagedWebItem) ? _stagedWeb : null;
+        // Una pagina gia' caricata manda fotogrammi solo quando cambia: si parte dall'ultimo ricevuto.
+        var first = host != null ? _stagedWebFrame : null;
         if (host != null) _stagedWeb = null;
         DiscardStaged(null);
         bool open = host == null;
@@ -116,6 +119,11 @@ public partial class OutputWindow
         };
         host.Error += m => { if (_web == host) { _webError = true; WebStatus?.Invoke(m); } };
         host.SetMuted(false);
+        if (first != null)
+        {
+            ShowFrame(first);
+            Dispatcher.BeginInvoke(() => { if (_web == host) WebFrame?.Invoke(first); });
+        }
         if (open) _ = OpenWebAsync(host, uri, item);
         return true;
     }
@@ -130,8 +138,9 @@ public partial class OutputWindow
         DiscardStaged(null);
         HookStagedRelease();
         _stagedWebItem = next;
-        _stagedWeb = new WebCloneHost { StartMuted = true };
-        _ = OpenWebAsync(_stagedWeb, uri, next);
+        var staged = _stagedWeb = new WebCloneHost { StartMuted = true };
+        staged.Frame += bmp => { if (_stagedWeb == staged) _stagedWebFrame = bmp; };
+        _ = OpenWebAsync(staged, uri, next);
     }
 
     private async Task OpenWebAsync(WebCloneHost host, Uri uri, MediaItem item)
