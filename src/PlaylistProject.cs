@@ -14,7 +14,7 @@ public sealed class PlaylistProject
     public bool PlaylistLoop { get; set; }
     public bool OnAirClockVisible { get; set; }
     public string OnAirClockColor { get; set; } = "#FFFFFF";
-    public double OnAirClockSize { get; set; } = 42;
+    public double OnAirClockSize { get; set; } = 48;
     public bool OnAirClock24Hour { get; set; } = true;
     public double OnAirClockX { get; set; } = 0.50;
     public double OnAirClockY { get; set; } = 0.08;
