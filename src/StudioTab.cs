@@ -30,6 +30,65 @@ internal sealed class StudioTab<T> where T : class, IStudioDoc, new()
 
     // ------------- costruzione -------------
 
+    public StudioTab(string kind, Func<T, Action, Action, StudioForm> buildForm, Func<OutputWindow?> getOutput, Action<string> status)
+    {
+        _kind = kind;
+        _buildForm = buildForm;
+        _getOutput = getOutput;
+        _status = status;
+        _lib = new ListBox { Background = new SolidColorBrush(Color.FromRgb(32, 35, 40)), Foreground = Brushes.White, Margin = new Thickness(0, 4, 0, 0) };
+        _lib.SelectionChanged += Lib_SelectionChanged;
+        _formHost = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 8, 8, 8) };
+        _stage = new Grid { Width = StudioVisual.CW, Height = StudioVisual.CH, Background = Brushes.Black, ClipToBounds = true };
+        _debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _debounce.Tick += Debounce_Tick;
+
+        // In alto l'anteprima 1920x1080 scalata con i comandi d'onda; sotto libreria e form.
+        var air = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
+        air.Children.Add(MakeButton("ANTEPRIMA", Preview_Click));
+        air.Children.Add(MakeButton("IN ONDA", OnAir_Click, accent: true));
+        air.Children.Add(MakeButton("TOGLI", Off_Click));
+        air.Children.Add(MakeButton("PROVA USCITA", Out_Click));
+        if (kind == "Timer")
+        {
+            air.Children.Add(MakeButton("▶ AVVIA / ❚❚ PAUSA", Start_Click));
+            air.Children.Add(MakeButton("↺ Azzera", Reset_Click));
+        }
+        var top = new DockPanel { Margin = new Thickness(8) };
+        DockPanel.SetDock(air, Dock.Right);
+        top.Children.Add(air);
+        top.Children.Add(new Viewbox { Child = _stage, Height = 260 });
+
+        var files = new WrapPanel();
+        files.Children.Add(MakeButton("NUOVO", New_Click));
+        files.Children.Add(MakeButton("APRI", Open_Click));
+        files.Children.Add(MakeButton("SALVA", Save_Click));
+        files.Children.Add(MakeButton("SALVA CON NOME", SaveAs_Click));
+        files.Children.Add(MakeButton("ELIMINA", Delete_Click));
+        var left = new DockPanel { Margin = new Thickness(8) };
+        DockPanel.SetDock(files, Dock.Top);
+        left.Children.Add(files);
+        left.Children.Add(_lib);
+
+        Root = new Grid { Background = new SolidColorBrush(Color.FromRgb(23, 26, 32)) };
+        Root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        Root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(250) });
+        Root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        Grid.SetColumnSpan(top, 2);
+        Grid.SetRow(left, 1);
+        Grid.SetRow(_formHost, 1);
+        Grid.SetColumn(_formHost, 1);
+        Root.Children.Add(top);
+        Root.Children.Add(left);
+        Root.Children.Add(_formHost);
+
+        Doc.Name = DefaultName();
+        RebuildForm();
+        Refresh();
+        RefreshLibrary();
+    }
+
     private static Button MakeButton(string text, RoutedEventHandler click, bool accent = false)
     {
         var b = new Button { Content = text, Margin = new Thickness(0, 0, 6, 4), Padding = new Thickness(10, 5, 10, 5) };
