@@ -52,7 +52,7 @@ internal sealed class StudioTab<T> where T : class, IStudioDoc, new()
         if (kind == "Timer")
         {
             air.Children.Add(MakeButton("▶ AVVIA / ❚❚ PAUSA", Start_Click));
-            air.Children.Add(MakeButton("↺ Azzera", Reset_Click));
+            air.Children.Add(MakeButton("↺ AZZERA", Reset_Click));
         }
         var top = new DockPanel { Margin = new Thickness(8) };
         DockPanel.SetDock(air, Dock.Right);
