@@ -27,11 +27,10 @@ public static class WordReader
         using (var stream = (zip.GetEntry("word/document.xml") ?? throw new InvalidDataException("Il file non contiene un documento Word.")).Open())
             xml = XDocument.Load(stream);
         var content = new WordDocumentContent();
-        bool first = true, aligned = false;
+        bool aligned = false;
         foreach (var p in xml.Descendants(W + "p"))
         {
-            if (!first && content.Runs.Count > 0) content.Runs[^1].Text += "\n";
-            first = false;
+            if (content.Runs.Count > 0) content.Runs[^1].Text += "\n";
             string? jc = p.Element(W + "pPr")?.Element(W + "jc")?.Attribute(W + "val")?.Value;
             if (!aligned && jc != null)
             {
@@ -43,19 +42,13 @@ public static class WordReader
                 string text = string.Concat(r.Elements().Select(e => e.Name.LocalName switch { "t" => e.Value, "tab" => "\t", "br" or "cr" => "\n", _ => "" }));
                 if (text.Length == 0) continue;
                 var rPr = r.Element(W + "rPr");
-                string? color = rPr?.Element(W + "color")?.Attribute(W + "val")?.Value;
-                content.Runs.Add(new FormattedTextRun
-                {
-                    Text = text,
-                    FontFamily = rPr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value ?? "",
-                    // w:sz e' in mezzi punti; FontSize di WPF e' in 1/96 di pollice (1 pt = 96/72).
-                    FontSize = double.TryParse(rPr?.Element(W + "sz")?.Attribute(W + "val")?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out double half) ? half / 2 * 96 / 72 : 0,
-                    // Senza colore (o "auto") il testo e' bianco come il titolo manuale.
-                    Foreground = color is { Length: 6 } ? (Color)ColorConverter.ConvertFromString("#" + color) : Colors.White,
-                    Bold = IsOn(rPr?.Element(W + "b")),
-                    Italic = IsOn(rPr?.Element(W + "i")),
-                    Underline = rPr?.Element(W + "u")?.Attribute(W + "val")?.Value is { } u && u != "none"
-                });
+                var run = new FormattedTextRun { Text = text, Bold = IsOn(rPr?.Element(W + "b")), Italic = IsOn(rPr?.Element(W + "i")), Underline = rPr?.Element(W + "u")?.Attribute(W + "val")?.Value is { } u && u != "none" };
+                // Font, dimensione e colore mancanti (o "auto") restano quelli del titolo (Arial, 42, bianco).
+                if (rPr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value is { Length: > 0 } font) run.FontFamily = font;
+                // w:sz e' in mezzi punti; FontSize di WPF e' in 1/96 di pollice (1 pt = 96/72).
+                if (double.TryParse(rPr?.Element(W + "sz")?.Attribute(W + "val")?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out double half)) run.FontSize = half / 2 * 96 / 72;
+                if (rPr?.Element(W + "color")?.Attribute(W + "val")?.Value is { Length: 6 } color) run.Foreground = (Color)ColorConverter.ConvertFromString("#" + color);
+                content.Runs.Add(run);
             }
         }
         if (content.Runs.Count > 0) content.Runs[^1].Text = content.Runs[^1].Text.TrimEnd('\n');

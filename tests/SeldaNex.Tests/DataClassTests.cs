@@ -3,6 +3,7 @@ using System.Text.Json;
 
 namespace SeldaNex.Tests;
 
+[Collection("AppSettings.Current")]
 public class DataClassTests
 {
     // J1: the kinds of AddFiles_Click's filter, as AddItem types and layers them.

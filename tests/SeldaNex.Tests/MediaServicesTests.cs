@@ -1,0 +1,50 @@
+namespace SeldaNex.Tests;
+
+// Shares AppSettings.Current with DataClassTests: the collection keeps them from running at once.
+[Collection("AppSettings.Current")]
+public class MediaServicesTests
+{
+    // J6: a page goes to pixels fitted to the 1920x1080 output, opaque white where nothing is drawn.
+    [Fact]
+    public void PdfPage_renders_to_output_sized_opaque_pixels()
+    {
+        string pdf = TestPdf.Write(Path.Combine(TestFolders.NewDir(), "page.pdf"), 1, 960, 540);
+
+        var page = PdfRenderer.RenderPage(pdf, 0);
+
+        Assert.NotNull(page);
+        Assert.Equal((1920, 1080, 1920 * 1080 * 4), (page.Width, page.Height, page.Bgra.Length));
+        Assert.True(page.Bgra[0] > 250 && page.Bgra[3] == 255, "white, opaque");
+    }
+
+    [Fact]
+    public void Missing_pdf_renders_nothing_and_Prefetch_does_not_throw()
+    {
+        string missing = Path.Combine(TestFolders.NewDir(), "missing.pdf");
+
+        PdfRenderer.Prefetch(missing, 0, 3);
+
+        Assert.Null(PdfRenderer.RenderPage(missing, 0));
+    }
+
+    // J7: the live buffer is the item's, else the setting's, else the automatic one.
+    [Fact]
+    public void EffectiveCacheMs_item_then_setting_then_automatic()
+    {
+        var saved = AppSettings.Current;
+        try
+        {
+            AppSettings.Current = new AppSettings { LiveBufferMs = 2500 };
+            var item = new MediaItem { Type = MediaType.LiveSource, SourceKind = "Stream", FilePath = "rtsp://cam.example/stream1", NetworkCachingMs = 800 };
+            Assert.Equal(800, LiveSourcePlayer.EffectiveCacheMs(item, ""));
+            item.NetworkCachingMs = 0;
+            Assert.Equal(2500, LiveSourcePlayer.EffectiveCacheMs(item, ""));
+            AppSettings.Current.LiveBufferMs = 0;
+            Assert.Equal(1000, LiveSourcePlayer.EffectiveCacheMs(item, ""));
+        }
+        finally
+        {
+            AppSettings.Current = saved;
+        }
+    }
+}
