@@ -1,0 +1,54 @@
+using SeldaNex.Stubs;
+
+namespace SeldaNex.Tests;
+
+// AppSettings.Current is shared with DataClassTests: the collection keeps them from running at once.
+[Collection("AppSettings.Current")]
+public class LicenseTests
+{
+    private static int _changed;
+    static LicenseTests() => LicenseService.Changed += () => Interlocked.Increment(ref _changed);
+
+    private static void StoreKey(string key)
+    {
+        string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SeldaNex", "license.json");
+        Assert.StartsWith(TestFolders.Root, file);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        if (key.Length > 0) File.WriteAllText(file, "{\"key\":\"" + key + "\"}"); else File.Delete(file);
+        LicenseService.Load();
+    }
+
+    // J25: the stored key is checked against the server, which refuses it; a transfer is refused too.
+    [Fact]
+    public async Task Check_and_transfer_are_refused_and_leave_the_program_unlicensed()
+    {
+        using var server = new LicenseServerStandIn();
+        AppSettings.Current = new AppSettings { LicenseServerUrl = server.Url };
+        StoreKey("SNX-TEST-0001");
+        int changed = _changed;
+
+        var r = await LicenseService.CheckAsync();
+        Assert.Equal(("revoked", false, false), (r.Status, r.Ok, LicenseService.IsLicensed));
+        Assert.Equal(changed + 1, _changed);
+        var t = await LicenseService.TransferAsync(LicenseService.StoredKey);
+        Assert.Equal(("revoked", false, null), (t.Status, LicenseService.IsLicensed, LicenseService.DaysLeft));
+        Assert.Equal(2, server.Requests);
+    }
+
+    // With no stored key nothing is asked; an unreachable server gives an error result, not an exception.
+    [Fact]
+    public async Task No_key_makes_no_call_and_an_unreachable_server_gives_an_error()
+    {
+        var server = new LicenseServerStandIn();
+        AppSettings.Current = new AppSettings { LicenseServerUrl = server.Url };
+        StoreKey("");
+        Assert.False((await LicenseService.CheckAsync()).Ok);
+        Assert.Equal(0, server.Requests);
+
+        server.Dispose();
+        int changed = _changed;
+        var r = await LicenseService.ActivateAsync("SNX-TEST-0002");
+        Assert.Equal(("error", false, "", changed), (r.Status, LicenseService.IsLicensed, LicenseService.StoredKey, _changed));
+        Assert.NotEmpty(r.Message);
+    }
+}
