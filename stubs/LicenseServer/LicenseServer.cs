@@ -1,6 +1,7 @@
 // Stand-in for the licence server (the vendor's server cannot be had): an HTTP listener on
-// 127.0.0.1 that answers every request of src/LicenseService.cs with "revoked". It never answers
-// "ok", so nothing is ever licensed through it. Used by tests/SeldaNex.Tests and by Program.cs.
+// localhost (loopback) that answers every request of src/LicenseService.cs with "revoked". It
+// never answers "ok", so nothing is ever licensed through it. Used by tests/SeldaNex.Tests and by
+// Program.cs.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,7 +17,7 @@ public sealed class LicenseServerStandIn : IDisposable
     public LicenseServerStandIn(int port = 0)
     {
         if (port == 0) { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
-        Url = $"http://127.0.0.1:{port}/";
+        Url = $"http://localhost:{port}/";
         _listener.Prefixes.Add(Url);
         _listener.Start();
         _ = Task.Run(ServeAsync);
