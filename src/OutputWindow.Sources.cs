@@ -25,33 +25,36 @@ public partial class OutputWindow
     public bool ShowLiveSource(MediaItem item, out string error)
     {
         error = "";
-        var live = ReferenceEquals(item, _stagedLiveItem) ? _stagedLive : null;
-        if (live != null) _stagedLive = null;
+        var staged = ReferenceEquals(item, _stagedLiveItem) ? _stagedLive : null;
+        if (staged != null) _stagedLive = null;
         DiscardStaged(null);
+        string url = item.FilePath;
         try
         {
-            if (live == null)
-            {
-                string url = item.FilePath;
-                // "Webcam da pagina web": il flusso trovato nella pagina; se non c'e' la regia passa alla pagina web.
-                if (LiveSourcePlayer.IsWeb(item))
-                    url = Task.Run(() => LiveSourcePlayer.FindWebStreamAsync(item.FilePath)).GetAwaiter().GetResult() ?? "";
-                if (url == "") { error = "nessun flusso video trovato nella pagina"; return false; }
-                live = new LiveSourcePlayer.Session(item, url, noAudio: false);
-            }
+            // "Webcam da pagina web": il flusso trovato nella pagina; se non c'e' la regia passa alla pagina web.
+            if (staged == null && LiveSourcePlayer.IsWeb(item))
+                url = Task.Run(() => LiveSourcePlayer.FindWebStreamAsync(item.FilePath)).GetAwaiter().GetResult() ?? "";
+            if (url == "") { error = "nessun flusso video trovato nella pagina"; return false; }
+            LiveSourcePlayer.EnsureLib();
         }
         catch (Exception ex)
         {
             error = ex.Message;
             return false;
         }
-        var onAir = live;
-        TakeProgram(() => { onAir.Dispose(); if (_live == onAir) _live = null; });
+        // Prima si libera quanto e' in onda (una scheda di acquisizione serve a un solo lettore).
+        LiveSourcePlayer.Session? onAir = null;
+        TakeProgram(() => { onAir?.Dispose(); if (_live == onAir) _live = null; });
+        onAir = staged ?? new LiveSourcePlayer.Session(item, url, noAudio: false);
         _live = onAir;
         onAir.Volume = Volume;
         onAir.Picture += ShowFrame;
         onAir.Playing += () => LiveSourceMessage?.Invoke("SORGENTE LIVE: " + item.Name + " in onda");
-        onAir.Failed += e => LiveSourceMessage?.Invoke("SORGENTE LIVE: " + item.Name + " — " + e + " (nuovo tentativo tra 3 s)");
+        onAir.Failed += e =>
+        {
+            StartTransition();   // niente immagine: il nero al posto dell'istantanea della voce precedente
+            LiveSourceMessage?.Invoke("SORGENTE LIVE: " + item.Name + " — " + e + " (nuovo tentativo tra 3 s)");
+        };
         if (onAir.Current != null) ShowFrame(onAir.Current);
         LiveSourceMessage?.Invoke(onAir.Current != null ? "SORGENTE LIVE: " + item.Name + " in onda" : "Connessione a " + item.Name + "…");
         return true;
@@ -149,7 +152,7 @@ public partial class OutputWindow
         catch (Exception ex)
         {
             RegiaLogger.Error($"Pagina web \"{item.Name}\": {ex.Message}");
-            if (_web == host) { _webError = true; WebStatus?.Invoke(ex.Message); }
+            if (_web == host) { _webError = true; WebStatus?.Invoke(ex.Message); StartTransition(); }
         }
     }
 

@@ -1,5 +1,7 @@
 namespace SeldaNex.Tests;
 
+// Reads AppSettings.Current (the automatic buffer): runs apart from the tests that change it.
+[Collection("AppSettings.Current")]
 public class LiveSourceTests
 {
     // J7: what LibVLC opens for a live item: network address with user/password and the item's
