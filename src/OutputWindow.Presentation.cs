@@ -1,6 +1,4 @@
 using System.Windows.Interop;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 
 namespace SeldaNex;
 
@@ -11,9 +9,7 @@ public partial class OutputWindow
     public enum PresentationPollState { Unknown, Running, Ended }
 
     private readonly PowerPointEngine _ppt = new();
-    private DispatcherTimer? _pptCapture;
-    private WriteableBitmap? _pptFrame;
-    private DateTime _pptStartedAt;
+    private WindowCaptureHost? _pptCapture;
 
     public event Action? PresentationOnAir;
     public event Action<string>? PresentationFailed;
@@ -29,38 +25,36 @@ public partial class OutputWindow
     public bool ShowPresentation(string path, int startSlide, out string error)
     {
         if (!_ppt.EnsureApp(out error)) return false;
-        TakeProgram(ClosePresentationPlayer);
+        int take = TakeProgram(ClosePresentationPlayer);
         if (!_ppt.Start(path, startSlide, OutputHandle, out error)) return false;
         RegiaLogger.Event("PPT", $"Presentazione avviata: \"{path}\", slide {_ppt.Slide}/{_ppt.SlideCount}.");
         IsPresentationStarting = true;
-        _pptStartedAt = DateTime.UtcNow;
-        _pptFrame = null;
-        if (_pptCapture == null)
-        {
-            _pptCapture = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(40) };
-            _pptCapture.Tick += PptCapture_Tick;
-        }
-        _pptCapture.Start();
+        CapturePresentation();
+        _ = FailIfNotOnAirAsync(take);
         return true;
     }
 
-    private void PptCapture_Tick(object? sender, EventArgs e)
+    // Il primo fotogramma porta la presentazione in onda.
+    private void CapturePresentation()
     {
-        var previous = _pptFrame;
-        if (!_ppt.Capture(ref _pptFrame))
+        _pptCapture?.Dispose();
+        _pptCapture = WindowCaptureHost.Open(_ppt.Hwnd);
+        _pptCapture.Frame += frame =>
         {
-            if (IsPresentationStarting && DateTime.UtcNow - _pptStartedAt > TimeSpan.FromSeconds(15))
-            {
-                ClosePresentationPlayer();
-                PresentationFailed?.Invoke("PowerPoint non ha mostrato la presentazione (vedi Log).");
-            }
-            return;
-        }
-        if (_pptFrame != previous) ShowFrame(_pptFrame!);
-        if (!IsPresentationStarting) return;
-        IsPresentationStarting = false;
-        _ppt.KeepPresenterBehind();
-        PresentationOnAir?.Invoke();
+            ShowFrame(frame);
+            if (!IsPresentationStarting) return;
+            IsPresentationStarting = false;
+            _ppt.KeepPresenterBehind();
+            PresentationOnAir?.Invoke();
+        };
+    }
+
+    private async Task FailIfNotOnAirAsync(int take)
+    {
+        await Task.Delay(TimeSpan.FromSeconds(15));
+        if (take != _take || !IsPresentationStarting) return;
+        ClosePresentationPlayer();
+        PresentationFailed?.Invoke("PowerPoint non ha mostrato la presentazione (vedi Log).");
     }
 
     public bool PreparePresentation(string path, out string error) => _ppt.Prepare(path, out error);
@@ -77,20 +71,24 @@ public partial class OutputWindow
     public int PresentationNext()
     {
         int slide = _ppt.Next();
-        if (slide <= 0) _pptCapture?.Stop();   // la fine della proiezione non va in onda
+        if (slide <= 0) FreezePresentationFrame();   // la fine della proiezione non va in onda
         return slide;
     }
 
     public int PresentationPrevious() => _ppt.Previous();
 
-    public void FreezePresentationFrame() => _pptCapture?.Stop();
+    public void FreezePresentationFrame()
+    {
+        _pptCapture?.Dispose();
+        _pptCapture = null;
+    }
 
-    public void ResumePresentationCapture() { if (_ppt.Active) _pptCapture?.Start(); }
+    public void ResumePresentationCapture() { if (_ppt.Active && _pptCapture == null) CapturePresentation(); }
 
     // L'ultimo fotogramma resta in onda fino alla sorgente successiva.
     public void ClosePresentationPlayer()
     {
-        _pptCapture?.Stop();
+        FreezePresentationFrame();
         IsPresentationStarting = false;
         _ppt.Close();
     }
@@ -99,7 +97,6 @@ public partial class OutputWindow
     {
         ClosePresentationPlayer();
         _ppt.Shutdown();
-        RegiaLogger.Event("PPT", "PowerPoint chiuso.");
     }
 
     public IReadOnlyList<PresentationMedia> GetPresentationMedia() => IsPresentationStarting ? [] : _ppt.Media();

@@ -1,8 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace SeldaNex;
 
@@ -11,8 +8,8 @@ public sealed record PresentationMedia(int ShapeId, string Label, string Trigger
 
 /// <summary>
 /// Microsoft PowerPoint via COM tardivo: l'applicazione resta calda fra una presentazione e l'altra,
-/// la prossima si apre (e si avvia) in anticipo, la presentazione gira dietro l'uscita e se ne
-/// catturano i fotogrammi. Costanti: ppShowTypeSpeaker 1, ppSlideShowManualAdvance 1, ppShowAll 1,
+/// la prossima si apre (e si avvia) in anticipo, la presentazione gira dietro l'uscita (WindowCaptureHost ne
+/// cattura i fotogrammi). Costanti: ppShowTypeSpeaker 1, ppSlideShowManualAdvance 1, ppShowAll 1,
 /// ppSlideShowDone 5, msoMedia 16, msoPlaceholder 14, msoAnimTriggerOnPageClick 1.
 /// </summary>
 internal sealed class PowerPointEngine
@@ -21,11 +18,11 @@ internal sealed class PowerPointEngine
     private string _aheadPath = "";
     private nint _hwnd;
     private int _slide;
-    private System.Drawing.Bitmap? _gdi;
 
     public bool Running => _app != null;
     public bool Active => _show != null;
     public int Slide => _slide;
+    public nint Hwnd => _hwnd;
     public int SlideCount { get; private set; }
 
     public bool EnsureApp(out string error)
@@ -173,26 +170,6 @@ internal sealed class PowerPointEngine
         catch { return 0; }
     }
 
-    // Copia la finestra della presentazione nel fotogramma (ricreato se cambia misura).
-    public bool Capture(ref WriteableBitmap? frame)
-    {
-        if (_hwnd == 0 || !GetClientRect(_hwnd, out var r) || r.Right <= 0 || r.Bottom <= 0) return false;
-        int w = r.Right, h = r.Bottom;
-        if (_gdi == null || _gdi.Width != w || _gdi.Height != h) { _gdi?.Dispose(); _gdi = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppRgb); }
-        using (var g = System.Drawing.Graphics.FromImage(_gdi))
-        {
-            var dc = g.GetHdc();
-            bool ok = PrintWindow(_hwnd, dc, PwClientOnly | PwRenderFullContent);
-            g.ReleaseHdc(dc);
-            if (!ok) return false;
-        }
-        if (frame == null || frame.PixelWidth != w || frame.PixelHeight != h) frame = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgr32, null);
-        var data = _gdi.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
-        try { frame.WritePixels(new Int32Rect(0, 0, w, h), data.Scan0, data.Stride * h, data.Stride); }
-        finally { _gdi.UnlockBits(data); }
-        return true;
-    }
-
     public List<PresentationMedia> Media()
     {
         var list = new List<PresentationMedia>();
@@ -247,8 +224,6 @@ internal sealed class PowerPointEngine
         _show = _view = null;
         _hwnd = 0;
         _slide = SlideCount = 0;
-        _gdi?.Dispose();
-        _gdi = null;
         try { show?.Close(); } catch (Exception ex) { RegiaLogger.Exception("PowerPoint Close", ex); }
     }
 
@@ -272,7 +247,7 @@ internal sealed class PowerPointEngine
         catch (Exception ex) { RegiaLogger.Exception("PowerPoint Quit", ex); }
     }
 
-    private const uint SwpNoSize = 0x1, SwpNoMove = 0x2, SwpNoActivate = 0x10, PwClientOnly = 0x1, PwRenderFullContent = 0x2;
+    private const uint SwpNoSize = 0x1, SwpNoMove = 0x2, SwpNoActivate = 0x10;
     private static readonly nint HwndBottom = 1;
 
     [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left, Top, Right, Bottom; }
@@ -281,8 +256,6 @@ internal sealed class PowerPointEngine
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hWnd, out RECT rect);
-    [DllImport("user32.dll")] private static extern bool GetClientRect(nint hWnd, out RECT rect);
-    [DllImport("user32.dll")] private static extern bool PrintWindow(nint hWnd, nint hdc, uint flags);
     [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, nint lParam);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hWnd, out uint pid);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hWnd);

@@ -38,7 +38,13 @@ public sealed class WindowCaptureHost : IDisposable
     {
         IntPtr hwnd = Find(titleFragment);
         if (hwnd == IntPtr.Zero) return null;
-        var host = new WindowCaptureHost(titleFragment, hwnd);
+        return Open(hwnd, titleFragment);
+    }
+
+    // Una finestra nota (la proiezione di PowerPoint): chiusa, non si cerca altro.
+    public static WindowCaptureHost Open(IntPtr hwnd, string title = "")
+    {
+        var host = new WindowCaptureHost(title, hwnd);
         Task.Run(host.Loop);
         return host;
     }
@@ -67,7 +73,7 @@ public sealed class WindowCaptureHost : IDisposable
             try
             {
                 // Una finestra chiusa e riaperta (es. la riunione) si ritrova dal titolo.
-                if (!IsWindow(_hwnd)) _hwnd = Find(_title);
+                if (!IsWindow(_hwnd) && _title != "") _hwnd = Find(_title);
                 if (!_pending && _hwnd != IntPtr.Zero && !IsIconic(_hwnd) && GetWindowRect(_hwnd, out var r) && r.Right - r.Left > 1 && r.Bottom - r.Top > 1)
                 {
                     int w = r.Right - r.Left, h = r.Bottom - r.Top;
