@@ -149,9 +149,12 @@ internal sealed class PowerPointEngine
             _slide = (int)_view.CurrentShowPosition;
             return 1;
         }
-        catch (COMException ex) when (ex.HResult is unchecked((int)0x80010001) or unchecked((int)0x8001010A)) { return 0; }
+        catch (COMException ex) when (Busy(ex)) { return 0; }
         catch { return 5; }   // la finestra della presentazione non c'è più
     }
+
+    // PowerPoint occupato (RPC_E_CALL_REJECTED, RPC_E_SERVERCALL_RETRYLATER): la proiezione non è finita.
+    private static bool Busy(COMException ex) => ex.HResult is unchecked((int)0x80010001) or unchecked((int)0x8001010A);
 
     public int Next()
     {
@@ -161,6 +164,7 @@ internal sealed class PowerPointEngine
             if ((int)_view.State == 5) return 0;
             return _slide = (int)_view.CurrentShowPosition;
         }
+        catch (COMException ex) when (Busy(ex)) { return _slide; }
         catch { return 0; }
     }
 
