@@ -174,6 +174,9 @@ public partial class MainWindow
             DeckLinkAutoCheck.IsChecked = _appSettings.DeckLinkAutoStart;
         }
         finally { _loadingSettings = wasLoading; }
+        // Runs on every PopulateOutputScreens: subscribe and auto-start once.
+        if (_deckLinkUiReady) return;
+        _deckLinkUiReady = true;
 
         // StatusChanged may be raised off the UI thread, so the text is marshalled through the
         // Dispatcher.

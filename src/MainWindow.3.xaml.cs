@@ -182,13 +182,13 @@ namespace SeldaNex
 
     private void OutputSettings_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
-        if (_loadingSettings)
+        // Skipped before the window has loaded (the preview monitor needs a shown owner) and
+        // while a combo has no selection (refilled, or not yet set from the settings).
+        if (_loadingSettings || !IsLoaded || OutputScreenCombo.SelectedIndex < 0 || OutputResolutionCombo.SelectedIndex < 0)
         {
             return;
         }
 
-        // SelectedIndex is -1 while the combo is cleared and refilled, so it is floored at 0
-        // rather than stored as a negative index.
         _appSettings.OutputScreenIndex = Math.Max(0, OutputScreenCombo.SelectedIndex);
         // A resolution item with no readable content is saved as "Auto".
         _appSettings.OutputResolution = (OutputResolutionCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "Auto";

@@ -36,7 +36,7 @@ public partial class MainWindow
         _detectDone, _logoPickColorMode, _logoKeyReapplyGuard, _pptFrozen, _loadingPptUi, _loadingSettings,
         _livePrerollAttempted, _pptPrerollAttempted, _pdfPrefetchDone, _previewRssRepeat, _previewTitleVisible,
         _previewRssVisible, _previewLogoVisible, _previewOnAirClockVisible, _previewTitleDragging, _previewRssDragging,
-        _previewLogoDragging, _previewOnAirClockDragging, _suppressTitleTextChanged, _titleUsesWordFormatting;
+        _previewLogoDragging, _previewOnAirClockDragging, _suppressTitleTextChanged, _titleUsesWordFormatting, _deckLinkUiReady;
     private Action<BitmapSource>? _webFrameHandler;
     private Action<string>? _webStatusHandler;
 

@@ -65,7 +65,6 @@ namespace SeldaNex
         private readonly DeckLinkOutputService _deckLink = new();
         private List<string> _detectedCards = new();
         public MainWindow() { InitializeComponent(); RegiaLogger.Event("UI", "MainWindow inizializzata."); DataContext = this; Playlist.CollectionChanged += (_, _) => QueueThumbnails();
-        try { RefreshControlMachine(); } catch (Exception ex) { RegiaLogger.Exception("RefreshControlMachine", ex); }
             _clock.Tick += Clock_Tick; _clock.Start();
             _pptPollTimer.Tick += PptPollTimer_Tick; _pptPollTimer.Start();
             _displayWatchTimer.Tick += DisplayWatchTimer_Tick; _displayWatchTimer.Start();
@@ -90,6 +89,7 @@ namespace SeldaNex
             SourceInitialized += MainWindow_SourceInitialized; Closed += MainWindow_Closed;
             LoadAppSettings();
             if (DemoContent.InstallIfNeeded(_appSettings, PlaylistFolder())) SaveAppSettings();
+            try { RefreshControlMachine(); } catch (Exception ex) { RegiaLogger.Exception("RefreshControlMachine", ex); }
             PopulateOutputScreens();
             PopulateAudioDevices();
             PopulatePreviewAudioDevices();
