@@ -65,6 +65,7 @@ public partial class MainWindow
             else { _output.ShowItem(_programItem, true); }
             // CG items always get a fixed 10 s label.
             _programItem.DurationText = FormatTimeSpan(TimeSpan.FromSeconds(10));
+            _imageEnd = DateTime.Now.AddSeconds(10);
         }
         else if (_programItem.Type == MediaType.WindowCapture)
         {

@@ -27,7 +27,7 @@ public partial class OutputWindow : Window
     private readonly Canvas _graphics = new() { ClipToBounds = true };
     private readonly TextOverlay _title, _rss;
     private readonly Image _logo = new() { Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed };
-    private readonly TextBlock _clock = new() { Visibility = Visibility.Collapsed };
+    private readonly TextBlock _clock = new() { FontWeight = FontWeights.Bold, Visibility = Visibility.Collapsed };
     private readonly Grid _studio = new() { Width = StudioVisual.CW, Height = StudioVisual.CH };
     private readonly Dictionary<string, StudioVisual> _blocks = new();
     private readonly DispatcherTimer _motion = new() { Interval = TimeSpan.FromMilliseconds(30) };
