@@ -49,8 +49,8 @@ public static class LicenseService
         }
         catch (Exception ex) { return new LicenseResult { Message = ex.Message }; }
         var r = new LicenseResult { Status = reply?.Status ?? "error", Message = reply?.Message ?? "", TransfersLeft = reply?.TransfersLeft ?? 0 };
-        // An unreadable answer changes nothing; any real answer sets the state from it.
-        if (r.Status == "error") return r;
+        // An unreadable answer, or a refusal of a key other than the stored one, changes nothing.
+        if (r.Status == "error" || (!r.Ok && key != StoredKey)) return r;
         IsLicensed = r.Ok;
         DaysLeft = r.Ok ? reply!.DaysLeft : null;
         if (r.Ok && key != StoredKey)

@@ -257,6 +257,7 @@ namespace SeldaNex
             try { AutoSaveSession(); } catch { }                  // salva lo stato prima di uscire
             try { StopPreviewLive(); } catch { }
             try { _output?.ShutdownPowerPointWarmEngine(); } catch { }
+            try { _output?.Close(); } catch { }                  // the output has no owner: it would keep the program running
             // The hotkey is unregistered with the same handle and id used at registration.
             try { if (_hotkeySource != null) { UnregisterHotKey(_hotkeySource.Handle, HOTKEY_ID_EMERGENCY_EXIT); _hotkeySource.RemoveHook(WndProcHotkey); } } catch { }
             _displayWatchTimer.Stop();
