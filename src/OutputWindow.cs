@@ -72,6 +72,12 @@ public partial class OutputWindow : Window
         root.Children.Add(_shotHost);
         root.Children.Add(_graphics);
         root.Children.Add(new Viewbox { Child = _studio, Stretch = Stretch.Uniform });
+        // Finché il programma non ha licenza in onda compare la scritta DEMO (segue LicenseService.Changed).
+        var demo = new TextBlock { Text = "DEMO", FontSize = 140, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromArgb(90, 255, 255, 255)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
+        root.Children.Add(demo);
+        Action demoUi = () => Dispatcher.InvokeAsync(() => demo.Visibility = LicenseService.IsLicensed ? Visibility.Collapsed : Visibility.Visible);
+        demoUi();
+        LicenseService.Changed += demoUi;
         Content = root;
 
         _video.MediaOpened += Video_Opened;
@@ -85,7 +91,7 @@ public partial class OutputWindow : Window
         };
         _fade.Tick += (_, _) => ApplyFade();
         SizeChanged += (_, _) => { _title.Place(); _rss.Place(); PlaceLogo(); PlaceClock(); };
-        Closed += (_, _) => { Release(); _motion.Stop(); };
+        Closed += (_, _) => { Release(); _motion.Stop(); LicenseService.Changed -= demoUi; };
     }
 
     // =====================================================================
