@@ -54,7 +54,9 @@ public partial class MainWindow
             return;
         }
         item.ImageDuration = seconds;
-        item.DurationText = seconds > 0 ? FormatTimeSpan(TimeSpan.FromSeconds(seconds)) : item.Type == MediaType.WebPage ? "WEB" : "LIVE";
+        // Videos, audio and paged documents keep their own length label.
+        if (item.Type != MediaType.Video && item.Type != MediaType.Audio && !item.IsPagedDoc)
+            item.DurationText = seconds > 0 ? FormatTimeSpan(TimeSpan.FromSeconds(seconds)) : item.Type == MediaType.WebPage ? "WEB" : "LIVE";
     }
 
     private void PresenterButton_Click(object sender, RoutedEventArgs e)

@@ -51,7 +51,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     [JsonIgnore] public bool ThumbRequested { get; set; }
 
     [JsonIgnore] public bool IsPdf => FilePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase);
-    [JsonIgnore] public bool IsPagedPdf => IsPdf && PdfPageCount > 0;
+    [JsonIgnore] public bool IsPagedPdf => IsPdf && PdfPageCount > 1;
     [JsonIgnore] public bool IsPresentationItem => Type == MediaType.PowerPoint || !string.IsNullOrWhiteSpace(PresentationSourcePath);
     [JsonIgnore] public bool IsPagedDoc => IsPresentationItem || IsPagedPdf;
     [JsonIgnore] public bool IsHoldItem => Type is MediaType.LiveSource or MediaType.WebPage or MediaType.WindowCapture;

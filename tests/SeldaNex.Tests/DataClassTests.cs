@@ -30,6 +30,9 @@ public class DataClassTests
         pdf.EnsurePdfInfo();
         Assert.Equal(3, pdf.PdfPageCount);
         Assert.True(pdf.IsPagedPdf && pdf.IsPagedDoc);
+        var single = new MediaItem { FilePath = TestPdf.Write(Path.Combine(dir, "one.pdf"), 1), Type = MediaType.Image };
+        single.EnsurePdfInfo();
+        Assert.False(single.IsPagedPdf, "one page is a still timed like an image");
 
         string broken = Path.Combine(dir, "broken.pdf");
         File.WriteAllText(broken, "not a pdf");
