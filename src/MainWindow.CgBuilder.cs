@@ -533,7 +533,7 @@ public partial class MainWindow
     /// and tolerance+softness its alpha ramps linearly back to the original. For example, with
     /// tolerance 0.1 and softness 0.2, a distance of 0.2 keeps half the alpha.
     /// </summary>
-    private static BitmapSource MakeColorTransparent(
+    internal static BitmapSource MakeColorTransparent(
         BitmapSource source,
         Color keyColor,
         double tolerancePercent,

@@ -493,7 +493,7 @@ namespace SeldaNex
         private double GetManualSize() { TryGetTitleSize(out double size); return size; }
 
 
-        private void RenderRuns(TextBlock target, IEnumerable<FormattedTextRun> runs)
+        internal static void RenderRuns(TextBlock target, IEnumerable<FormattedTextRun> runs)
         {
             target.Inlines.Clear();
             foreach (var item in runs)

@@ -334,7 +334,7 @@ public partial class OutputWindow : Window
         try
         {
             BitmapSource src = LoadBitmap(path);
-            if (keyMode == "Key colore") src = KeyOut(src, StudioRenderer.ParseColor(keyColorHex, Colors.Black), tolerancePct, softnessPct);
+            if (keyMode == "Key colore") src = MainWindow.MakeColorTransparent(src, StudioRenderer.ParseColor(keyColorHex, Colors.Black), tolerancePct, softnessPct);
             _logo.Source = src;
             _logo.Visibility = Visibility.Visible;
             PlaceLogo();
@@ -411,25 +411,6 @@ public partial class OutputWindow : Window
         PlaceAt(_clock, _clockX, _clockY, _clock.DesiredSize.Width, _clock.DesiredSize.Height);
     }
 
-    /// <summary>La stessa chiave colore di MainWindow.MakeColorTransparent (distanza RGB, tolleranza e morbidezza in %).</summary>
-    private static BitmapSource KeyOut(BitmapSource source, Color key, double tolerancePct, double softnessPct)
-    {
-        var bmp = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
-        int stride = bmp.PixelWidth * 4;
-        var px = new byte[stride * bmp.PixelHeight];
-        bmp.CopyPixels(px, stride, 0);
-        double tol = Math.Clamp(tolerancePct / 100.0, 0, 1), soft = Math.Clamp(softnessPct / 100.0, 0, 1);
-        double end = Math.Min(1, tol + Math.Max(0.0001, soft)), max = Math.Sqrt(255.0 * 255.0 * 3.0);
-        for (int i = 0; i < px.Length; i += 4)
-        {
-            int db = px[i] - key.B, dg = px[i + 1] - key.G, dr = px[i + 2] - key.R;
-            double d = Math.Sqrt(dr * dr + dg * dg + db * db) / max;
-            if (d <= tol) px[i + 3] = 0;
-            else if (soft > 0 && d < end) px[i + 3] = (byte)Math.Round(px[i + 3] * Math.Clamp((d - tol) / Math.Max(0.0001, end - tol), 0, 1));
-        }
-        return BitmapSource.Create(bmp.PixelWidth, bmp.PixelHeight, bmp.DpiX, bmp.DpiY, PixelFormats.Bgra32, null, px, stride);
-    }
-
     /// <summary>
     /// Titolo o RSS: Fisso, Crawl (da destra a sinistra) o Scroll (dal basso in alto), velocità x 0,55 px
     /// ogni 30 ms partendo 10 px fuori schermo; con la ripetizione riparte, altrimenti sparisce a fine
@@ -469,7 +450,7 @@ public partial class OutputWindow : Window
                 Box.Visibility = Visibility.Collapsed;
                 return;
             }
-            RenderRuns(runs);
+            MainWindow.RenderRuns(_text, runs);
             _text.TextAlignment = align;
             _text.Effect = shadowOn
                 ? new DropShadowEffect { Color = Colors.Black, BlurRadius = shadowSize, ShadowDepth = shadowDepth, Direction = 315, Opacity = shadowOpacity / 100.0, RenderingBias = RenderingBias.Quality }
@@ -510,30 +491,6 @@ public partial class OutputWindow : Window
                 else { Box.Visibility = Visibility.Collapsed; _completed(); return; }
             }
             Place();
-        }
-
-        private void RenderRuns(List<FormattedTextRun> runs)
-        {
-            _text.Inlines.Clear();
-            foreach (var item in runs)
-            {
-                var parts = item.Text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-                for (int i = 0; i < parts.Length; i++)
-                {
-                    if (i > 0) _text.Inlines.Add(new LineBreak());
-                    if (parts[i].Length == 0) continue;
-                    var run = new Run(parts[i])
-                    {
-                        FontFamily = new FontFamily(string.IsNullOrWhiteSpace(item.FontFamily) ? "Arial" : item.FontFamily),
-                        FontSize = item.FontSize > 0 ? item.FontSize : 42,
-                        FontWeight = item.Bold ? FontWeights.Bold : FontWeights.Normal,
-                        FontStyle = item.Italic ? FontStyles.Italic : FontStyles.Normal,
-                        Foreground = new SolidColorBrush(item.Foreground),
-                    };
-                    if (item.Underline) run.TextDecorations = TextDecorations.Underline;
-                    _text.Inlines.Add(run);
-                }
-            }
         }
     }
 
