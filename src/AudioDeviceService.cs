@@ -59,9 +59,4 @@ public sealed class AudioDeviceInfo
     public string Name { get; init; } = "";
 
     public bool IsDefault { get; init; }
-
-    public override string ToString()
-    {
-        return Name;
-    }
 }

@@ -33,8 +33,7 @@ public static class LicenseService
         catch (Exception ex) { RegiaLogger.Warn("Licenza: stato non leggibile: " + ex.Message); }
     }
 
-    /// <summary>Without a stored key there is nothing to check: no call, an unfilled (error) result.</summary>
-    public static Task<LicenseResult> CheckAsync() => StoredKey.Length == 0 ? Task.FromResult(new LicenseResult()) : CallAsync("check", StoredKey);
+    public static Task<LicenseResult> CheckAsync() => CallAsync("check", StoredKey);
     public static Task<LicenseResult> ActivateAsync(string key) => CallAsync("activate", key);
     public static Task<LicenseResult> TransferAsync(string key) => CallAsync("transfer", key);
 

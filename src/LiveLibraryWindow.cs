@@ -94,7 +94,7 @@ namespace SeldaNex
         /// Builds a library button. Accent buttons mark the main actions (new source, add to
         /// playlist) with a green background.
         /// </summary>
-        private static Button MakeButton(string text, RoutedEventHandler click, bool accent = false)
+        internal static Button MakeButton(string text, RoutedEventHandler click, bool accent = false)
         {
             var b = new Button { Content = text, Margin = new Thickness(0, 0, 0, 5), Padding = new Thickness(8, 5, 8, 5) };
             if (accent)
@@ -144,7 +144,7 @@ namespace SeldaNex
         /// empty falls back to "fonte", so a file name is never just the extension. Example: " a/b
         /// " becomes "a_b" on Windows.
         /// </summary>
-        private static string Sanitize(string name)
+        internal static string Sanitize(string name)
         {
             foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
             name = name.Trim();
@@ -226,7 +226,7 @@ namespace SeldaNex
             _status.Text = $"Aggiunta alla playlist: {entry.Item.Name}";
         }
 
-        private static MediaItem Clone(MediaItem item)
+        internal static MediaItem Clone(MediaItem item)
             => JsonSerializer.Deserialize<MediaItem>(JsonSerializer.Serialize(item, StudioStore.Json), StudioStore.Json) ?? new MediaItem();
 
         /// <summary>

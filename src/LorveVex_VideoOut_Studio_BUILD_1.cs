@@ -16,7 +16,6 @@ namespace SeldaNex
     /// <summary>Modello dell'orologio di Studio (digitale o analogico).</summary>
     public sealed class StudioClockDoc : IStudioDoc
     {
-        public string Kind { get; set; } = "Clock";
         public string Name { get; set; } = "Orologio";
         public string Style { get; set; } = "Digitale";  // "Digitale" o "Analogico"
         public double Size { get; set; } = 90;

@@ -13,14 +13,14 @@ public partial class MainWindow
     /// <summary>Runs on every PopulateOutputScreens: the panel is built and subscribed once.</summary>
     private void InitStreamingUi()
     {
-        if (_streamDestCombo != null || StreamingPanel == null) return;
+        if (_streamDestCombo != null) return;
         var s = _appSettings;
         _streamDestCombo = new ComboBox();
         _streamAudioCombo = new ComboBox();
         _streamStatusText = new TextBlock { Text = "STREAMING FERMO", Foreground = System.Windows.Media.Brushes.Gold, TextWrapping = TextWrapping.Wrap };
         StreamingPanel.Children.Add(new TextBlock { Text = "Destinazione streaming", Style = (Style)FindResource("H") });
-        StreamingPanel.Children.Add(StreamRow("Destinazione", _streamDestCombo));
         var form = new StudioForm(SaveAppSettings);
+        form.Row("Destinazione", _streamDestCombo);
         form.AddButtons(("NUOVA", () => EditStreamDestination(null)),
             ("MODIFICA", () => { if (SelectedStreamDestination() is { } d) EditStreamDestination(d); }),
             ("ELIMINA", () =>
@@ -32,7 +32,7 @@ public partial class MainWindow
             }));
         form.AddNumber("Fotogrammi/s", 10, 60, s.StreamFps, v => s.StreamFps = (int)Math.Clamp(v, 10, 60));
         form.AddNumber("Qualità", 500, 20000, s.StreamKbps, v => s.StreamKbps = (int)Math.Clamp(v, 500, 20000));
-        form.Panel.Children.Add(StreamRow("Audio (scheda)", _streamAudioCombo));
+        form.Row("Audio (scheda)", _streamAudioCombo);
         var path = form.AddText("FFmpeg", s.FfmpegPath, v => s.FfmpegPath = v.Trim());
         path.ToolTip = "Percorso di ffmpeg.exe (vuoto = cerca accanto al programma o nel PATH)";
         form.AddButtons(("SFOGLIA…", () =>
@@ -55,14 +55,6 @@ public partial class MainWindow
         _stream.StatusChanged += m => Dispatcher.BeginInvoke(() => _streamStatusText.Text = m);
         FillStreamDestinations();
         LoadStreamAudioDevices();
-    }
-
-    private DockPanel StreamRow(string label, UIElement control)
-    {
-        var row = new DockPanel();
-        row.Children.Add(new TextBlock { Text = label, Style = (Style)FindResource("L") });
-        row.Children.Add(control);
-        return row;
     }
 
     private void FillStreamDestinations()

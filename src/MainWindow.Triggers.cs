@@ -43,20 +43,21 @@ public partial class MainWindow
     private void ApplyImageDuration_Click(object sender, RoutedEventArgs e)
     {
         if (PlaylistView.SelectedItem is not MediaItem item) { StatusBarText.Text = "Seleziona un soggetto nella timeline."; return; }
-        if (!double.TryParse(ImageDurationInput.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) || seconds < 0)
-        {
-            MessageBox.Show("Durata non valida.");
-            return;
-        }
+        if (SetImageDuration(item, ImageDurationInput.Text) is { } error) MessageBox.Show(error);
+    }
+
+    /// <summary>APPLICA DURATA, here and in the playlist editor: null, or why the value is refused.</summary>
+    internal static string? SetImageDuration(MediaItem item, string text)
+    {
+        if (!double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) || seconds < 0)
+            return "Durata non valida.";
         if (seconds == 0 && !item.IsHoldItem)
-        {
-            MessageBox.Show("La durata deve essere maggiore di zero (solo le sorgenti live possono avere 0 = fino a NEXT).");
-            return;
-        }
+            return "La durata deve essere maggiore di zero (solo le sorgenti live possono avere 0 = fino a NEXT).";
         item.ImageDuration = seconds;
         // Videos, audio and paged documents keep their own length label.
         if (item.Type != MediaType.Video && item.Type != MediaType.Audio && !item.IsPagedDoc)
             item.DurationText = seconds > 0 ? FormatTimeSpan(TimeSpan.FromSeconds(seconds)) : item.Type == MediaType.WebPage ? "WEB" : "LIVE";
+        return null;
     }
 
     private void PresenterButton_Click(object sender, RoutedEventArgs e)

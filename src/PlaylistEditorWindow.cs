@@ -31,12 +31,7 @@ public sealed class PlaylistEditorWindow : Window
         Background = new SolidColorBrush(Color.FromRgb(23, 26, 32));
         Foreground = Brushes.White;
 
-        var dark = new SolidColorBrush(Color.FromRgb(30, 34, 42));
-        _grid = new DataGrid
-        {
-            ItemsSource = playlist, AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single,
-            HeadersVisibility = DataGridHeadersVisibility.Column, Background = dark, RowBackground = dark, Foreground = Brushes.White, Margin = new Thickness(8)
-        };
+        _grid = MakeGrid(playlist);
         _grid.Columns.Add(new DataGridTextColumn { Header = "Nome", Binding = new Binding(nameof(MediaItem.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Durata", Binding = new Binding(nameof(MediaItem.DurationText)), Width = 90 });
         _grid.SelectionChanged += (_, _) => LoadSelected();
@@ -96,6 +91,13 @@ public sealed class PlaylistEditorWindow : Window
         Playlist_Changed(null, EventArgs.Empty);
         LoadSelected();
     }
+
+    /// <summary>The dark read-only grid of this editor and of RssEditorWindow.</summary>
+    internal static DataGrid MakeGrid(System.Collections.IEnumerable items) => new()
+    {
+        ItemsSource = items, AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, HeadersVisibility = DataGridHeadersVisibility.Column,
+        Background = new SolidColorBrush(Color.FromRgb(30, 34, 42)), RowBackground = new SolidColorBrush(Color.FromRgb(30, 34, 42)), Foreground = Brushes.White, Margin = new Thickness(8)
+    };
 
     private void Playlist_Changed(object? sender, EventArgs e) => _count.Text = $"{_playlist.Count} elementi";
 
@@ -157,14 +159,7 @@ public sealed class PlaylistEditorWindow : Window
 
     private void ApplyDuration()
     {
-        if (Need() is not { } it) return;
-        if (!double.TryParse(_duration.Text.Replace(',', '.'), NumberStyles.Float, Inv, out double s) || s < 0) { _status.Text = "Durata non valida."; return; }
-        if (s == 0 && !it.IsHoldItem) { _status.Text = "La durata deve essere maggiore di zero (solo le sorgenti live possono avere 0 = fino a NEXT)."; return; }
-        it.ImageDuration = s;
-        // Videos and audio keep the length of their file.
-        if (it.Type != MediaType.Video && it.Type != MediaType.Audio && !it.IsPagedDoc)
-            it.DurationText = s > 0 ? TimeSpan.FromSeconds(s).ToString(@"mm\:ss", Inv) : it.Type == MediaType.WebPage ? "WEB" : "LIVE";
-        _grid.Items.Refresh();
+        if (Need() is { } it) _status.Text = MainWindow.SetImageDuration(it, _duration.Text) ?? "";
     }
 
     /// <summary>Secondi per slide/pagina (0 = manuale) su tutte le righe dello stesso file, come fa la regia.</summary>
@@ -181,6 +176,5 @@ public sealed class PlaylistEditorWindow : Window
         var source = target.PresentationSourcePath;
         foreach (var it in _playlist.Where(x => x == target || (x.IsPresentationItem && !string.IsNullOrEmpty(source) && x.PresentationSourcePath == source) || (target.IsPdf && x.IsPdf && x.FilePath == target.FilePath)))
             it.PptAutoSeconds = seconds;
-        _grid.Items.Refresh();
     }
 }

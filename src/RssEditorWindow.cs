@@ -7,14 +7,7 @@ using Microsoft.Win32;
 
 namespace SeldaNex;
 
-/// <summary>Lista URL RSS salvata in un unico file .scrss (JSON).</summary>
-public static class RssSourceList
-{
-    public static void Save(string path, IEnumerable<RssSourceItem> sources) => StudioStore.Save(path, sources.ToList());
-    public static List<RssSourceItem> Load(string path) => StudioStore.Load<List<RssSourceItem>>(path) ?? new();
-}
-
-/// <summary>Editor RSS (non modale): la libreria degli URL, modificata sul posto nella stessa lista della regia.</summary>
+/// <summary>Editor RSS (non modale): la libreria degli URL, modificata sul posto nella stessa lista della regia; la lista si salva in un file .scrss (JSON).</summary>
 public sealed class RssEditorWindow : Window
 {
     public event EventHandler<RssSourceItem>? SourceActivated;
@@ -35,12 +28,7 @@ public sealed class RssEditorWindow : Window
         Background = new SolidColorBrush(Color.FromRgb(23, 26, 32));
         Foreground = Brushes.White;
 
-        var dark = new SolidColorBrush(Color.FromRgb(30, 34, 42));
-        _grid = new DataGrid
-        {
-            ItemsSource = sources, AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single,
-            HeadersVisibility = DataGridHeadersVisibility.Column, Background = dark, RowBackground = dark, Foreground = Brushes.White, Margin = new Thickness(8)
-        };
+        _grid = PlaylistEditorWindow.MakeGrid(sources);
         _grid.Columns.Add(new DataGridTextColumn { Header = "Nome", Binding = new Binding(nameof(RssSourceItem.Name)), Width = 200 });
         _grid.Columns.Add(new DataGridTextColumn { Header = "Indirizzo URL", Binding = new Binding(nameof(RssSourceItem.Url)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         _grid.SelectionChanged += (_, _) =>
@@ -135,7 +123,7 @@ public sealed class RssEditorWindow : Window
         if (d.ShowDialog(this) != true) return;
         try
         {
-            RssSourceList.Save(d.FileName, _sources);
+            StudioStore.Save(d.FileName, _sources.ToList());
             _status.Text = "Lista URL salvata: " + Path.GetFileName(d.FileName);
         }
         catch (Exception ex) { MessageBox.Show(this, "Errore: " + ex.Message); }
@@ -147,7 +135,7 @@ public sealed class RssEditorWindow : Window
         if (d.ShowDialog(this) != true) return;
         try
         {
-            var list = RssSourceList.Load(d.FileName);
+            var list = StudioStore.Load<List<RssSourceItem>>(d.FileName) ?? new();
             _sources.Clear();
             foreach (var s in list) _sources.Add(s);
             Changed();

@@ -31,7 +31,7 @@ public sealed class StudioForm
         if (!Suspend) _changed();
     }
 
-    private Grid Row(string label, UIElement control)
+    internal Grid Row(string label, UIElement control)
     {
         var g = new Grid { Margin = new Thickness(0, 3, 0, 3) };
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -25,13 +24,13 @@ public sealed class WebLibraryWindow : Window
         Foreground = Brushes.White;
 
         var buttons = new StackPanel { Margin = new Thickness(0, 8, 8, 8), Width = 170 };
-        buttons.Children.Add(MakeButton("＋ PAGINA WEB", () => New(new WebPageDialog(null) { Owner = this }), accent: true));
-        buttons.Children.Add(MakeButton("＋ FINESTRA", () => New(new WindowSourceDialog(null) { Owner = this }), accent: true));
-        buttons.Children.Add(MakeButton("MODIFICA", Edit));
-        buttons.Children.Add(MakeButton("DUPLICA", Duplicate));
-        buttons.Children.Add(MakeButton("ELIMINA", Delete));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("＋ PAGINA WEB", (_, _) => New(new WebPageDialog(null) { Owner = this }), accent: true));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("＋ FINESTRA", (_, _) => New(new WindowSourceDialog(null) { Owner = this }), accent: true));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("MODIFICA", (_, _) => Edit()));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("DUPLICA", (_, _) => Duplicate()));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("ELIMINA", (_, _) => Delete()));
         buttons.Children.Add(new Separator { Margin = new Thickness(0, 8, 0, 8) });
-        buttons.Children.Add(MakeButton("▶ AGGIUNGI IN PLAYLIST", AddToPlaylist, accent: true));
+        buttons.Children.Add(LiveLibraryWindow.MakeButton("▶ AGGIUNGI IN PLAYLIST", (_, _) => AddToPlaylist(), accent: true));
         var header = new TextBlock
         {
             Text = "Pagine internet e finestre di altri programmi (Zoom, Teams…): salvale una volta con nome e durata, poi aggiungile alla playlist con un doppio clic.",
@@ -49,14 +48,6 @@ public sealed class WebLibraryWindow : Window
         Content = root;
         _list.MouseDoubleClick += (_, _) => AddToPlaylist();
         Refresh();
-    }
-
-    private static Button MakeButton(string text, Action click, bool accent = false)
-    {
-        var b = new Button { Content = text, Margin = new Thickness(0, 0, 0, 5), Padding = new Thickness(8, 5, 8, 5) };
-        if (accent) { b.Background = new SolidColorBrush(Color.FromRgb(39, 174, 96)); b.Foreground = Brushes.White; }
-        b.Click += (_, _) => click();
-        return b;
     }
 
     private void Refresh()
@@ -83,9 +74,7 @@ public sealed class WebLibraryWindow : Window
     // Una voce per file, dal nome; se rinominata si elimina il file precedente.
     private void Save(MediaItem item, string? oldPath)
     {
-        string name = item.Name;
-        foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
-        string path = Path.Combine(Folder, (name.Trim() == "" ? "pagina" : name.Trim()) + Ext);
+        string path = Path.Combine(Folder, LiveLibraryWindow.Sanitize(item.Name) + Ext);
         StudioStore.Save(path, item);
         if (!string.IsNullOrEmpty(oldPath) && !string.Equals(oldPath, path, StringComparison.OrdinalIgnoreCase))
             try { File.Delete(oldPath); } catch { }
@@ -109,7 +98,7 @@ public sealed class WebLibraryWindow : Window
     private void Duplicate()
     {
         if (Selected is not { } entry) { _status.Text = "Seleziona una pagina."; return; }
-        var copy = Clone(entry.Item);
+        var copy = LiveLibraryWindow.Clone(entry.Item);
         copy.DisplayName = entry.Item.Name + " copia";
         Save(copy, null);
     }
@@ -125,10 +114,7 @@ public sealed class WebLibraryWindow : Window
     private void AddToPlaylist()
     {
         if (Selected is not { } entry) { _status.Text = "Seleziona una pagina da aggiungere."; return; }
-        _addToPlaylist(Clone(entry.Item));
+        _addToPlaylist(LiveLibraryWindow.Clone(entry.Item));
         _status.Text = "Aggiunta alla playlist: " + entry.Item.Name;
     }
-
-    private static MediaItem Clone(MediaItem item)
-        => JsonSerializer.Deserialize<MediaItem>(JsonSerializer.Serialize(item, StudioStore.Json), StudioStore.Json) ?? new MediaItem();
 }

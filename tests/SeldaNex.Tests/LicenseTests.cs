@@ -35,17 +35,14 @@ public class LicenseTests
         Assert.Equal(2, server.Requests);
     }
 
-    // With no stored key nothing is asked; an unreachable server gives an error result, not an exception.
+    // An unreachable server gives an error result, not an exception, and changes nothing.
     [Fact]
-    public async Task No_key_makes_no_call_and_an_unreachable_server_gives_an_error()
+    public async Task An_unreachable_server_gives_an_error_and_changes_nothing()
     {
         var server = new LicenseServerStandIn();
         AppSettings.Current = new AppSettings { LicenseServerUrl = server.Url };
-        StoreKey("");
-        Assert.False((await LicenseService.CheckAsync()).Ok);
-        Assert.Equal(0, server.Requests);
-
         server.Dispose();
+        StoreKey("");
         int changed = _changed;
         var r = await LicenseService.ActivateAsync("SNX-TEST-0002");
         Assert.Equal(("error", false, "", changed), (r.Status, LicenseService.IsLicensed, LicenseService.StoredKey, _changed));
