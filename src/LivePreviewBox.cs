@@ -24,7 +24,6 @@ public sealed class LivePreviewBox : Border
         grid.Children.Add(_show);
         Child = grid;
         _show.Click += (_, _) => { if (_offered != null) Start(_offered); };
-        Unloaded += (_, _) => Release();
     }
 
     // Mostra la voce pronta, con il pulsante per avviarla.

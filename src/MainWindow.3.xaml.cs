@@ -306,7 +306,7 @@ namespace SeldaNex
             };
         }
 
-        private static System.Windows.TextAlignment AlignmentFromString(string? value)
+        internal static System.Windows.TextAlignment AlignmentFromString(string? value)
         {
             return value switch
             {

@@ -63,9 +63,9 @@ public partial class OutputWindow
 
     public PresentationPollState PollPresentation(out int slide)
     {
-        var state = IsPresentationStarting ? 0 : _ppt.Poll();
+        var state = IsPresentationStarting ? PresentationPollState.Unknown : _ppt.Poll();
         slide = _ppt.Slide;
-        return state == 0 ? PresentationPollState.Unknown : state == 5 ? PresentationPollState.Ended : PresentationPollState.Running;
+        return state;
     }
 
     public int PresentationNext()

@@ -65,7 +65,6 @@ public partial class OutputWindow
     {
         if (ReferenceEquals(next, _stagedLiveItem)) return;
         DiscardStaged(null);
-        HookStagedRelease();
         _stagedLiveItem = next;
         _ = StageLiveAsync(next);
     }
@@ -88,14 +87,6 @@ public partial class OutputWindow
         if (!ReferenceEquals(keep, _stagedLiveItem)) { _stagedLive?.Dispose(); _stagedLive = null; _stagedLiveItem = null; }
         if (!ReferenceEquals(keep, _stagedWebItem)) { _stagedWeb?.Dispose(); _stagedWeb = null; _stagedWebItem = null; _stagedWebFrame = null; }
     }
-
-    private void HookStagedRelease()
-    {
-        Closed -= ReleaseStaged;
-        Closed += ReleaseStaged;
-    }
-
-    private void ReleaseStaged(object? sender, EventArgs e) => DiscardStaged(null);
 
     public bool ShowWebPage(MediaItem item, out string error)
     {
@@ -139,7 +130,6 @@ public partial class OutputWindow
         try { uri = LiveSourcePlayer.PageUri(next.FilePath); }
         catch (Exception ex) { RegiaLogger.Warn($"Pre-roll pagina web \"{next.Name}\": {ex.Message}"); return; }
         DiscardStaged(null);
-        HookStagedRelease();
         _stagedWebItem = next;
         var staged = _stagedWeb = new WebCloneHost { StartMuted = true };
         staged.Frame += bmp => { if (_stagedWeb == staged) _stagedWebFrame = bmp; };
@@ -173,11 +163,12 @@ public partial class OutputWindow
         return true;
     }
 
-    // Pagina successiva del PDF in onda (0 = la prima), dalla cache di PdfRenderer.
+    // Una pagina del PDF in onda (0 = la prima), dalla cache di PdfRenderer; se non si legge, la transizione va sul nero.
     public async Task ShowPdfPageAsync(string path, int page)
     {
         int n = _take;
         var b = await PdfRenderer.GetPageAsync(path, page);
-        if (n == _take && b != null) ShowFrame(b);
+        if (n != _take) return;
+        if (b != null) ShowFrame(b); else StartTransition();
     }
 }

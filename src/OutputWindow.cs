@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -91,7 +90,7 @@ public partial class OutputWindow : Window
         };
         _fade.Tick += (_, _) => ApplyFade();
         SizeChanged += (_, _) => { _title.Place(); _rss.Place(); PlaceLogo(); PlaceClock(); };
-        Closed += (_, _) => { Release(); _motion.Stop(); LicenseService.Changed -= demoUi; };
+        Closed += (_, _) => { Release(); DiscardStaged(null); _motion.Stop(); LicenseService.Changed -= demoUi; };
     }
 
     // =====================================================================
@@ -113,7 +112,7 @@ public partial class OutputWindow : Window
 
     public void ShowItem(MediaItem item, bool autoPlay)
     {
-        int take = TakeProgram(null);
+        TakeProgram(null);
         try
         {
             if (item.Type is MediaType.Video or MediaType.Audio
@@ -123,8 +122,8 @@ public partial class OutputWindow : Window
                 _video.Source = new Uri(item.FilePath, UriKind.Absolute);
                 if (autoPlay) _video.Play();
             }
-            else if (item.Type == MediaType.Image && item.IsPdf) _ = ShowPdfFirstPageAsync(item.FilePath, take);
-            else if (item.Type == MediaType.Image) ShowFrame(LoadBitmap(item.FilePath));
+            else if (item.Type == MediaType.Image && item.IsPdf) _ = ShowPdfPageAsync(item.FilePath, 0);
+            else if (item.Type == MediaType.Image) ShowFrame(StudioRenderer.LoadImage(item.FilePath) ?? throw new InvalidDataException("immagine non leggibile"));
             else StartTransition();
         }
         catch (Exception ex)
@@ -132,14 +131,6 @@ public partial class OutputWindow : Window
             RegiaLogger.Error("Errore riproduzione: " + item.FilePath + " — " + ex.Message);
             StartTransition();
         }
-    }
-
-    private async Task ShowPdfFirstPageAsync(string path, int take)
-    {
-        var page = await PdfRenderer.GetPageAsync(path, 0);
-        if (take != _take) return;
-        if (page != null) ShowFrame(page);
-        else StartTransition();
     }
 
     public void ShowBlack() => StopMedia();
@@ -238,17 +229,6 @@ public partial class OutputWindow : Window
         StartTransition();
     }
 
-    private static BitmapImage LoadBitmap(string path)
-    {
-        var b = new BitmapImage();
-        b.BeginInit();
-        b.CacheOption = BitmapCacheOption.OnLoad;
-        b.UriSource = new Uri(path, UriKind.Absolute);
-        b.EndInit();
-        b.Freeze();
-        return b;
-    }
-
     // =====================================================================
     // Transizioni: l'istantanea dell'immagine uscente si fonde nella nuova
     // =====================================================================
@@ -333,7 +313,7 @@ public partial class OutputWindow : Window
         if (!visible || string.IsNullOrWhiteSpace(path)) { _logo.Source = null; return; }
         try
         {
-            BitmapSource src = LoadBitmap(path);
+            BitmapSource src = StudioRenderer.LoadImage(path) ?? throw new InvalidDataException(path);
             if (keyMode == "Key colore") src = MainWindow.MakeColorTransparent(src, StudioRenderer.ParseColor(keyColorHex, Colors.Black), tolerancePct, softnessPct);
             _logo.Source = src;
             _logo.Visibility = Visibility.Visible;
@@ -378,7 +358,7 @@ public partial class OutputWindow : Window
         bool word = t.UsesWordFormatting && t.Runs.Count > 0;
         var runs = word ? t.Runs.Select(r => r.ToRun()).ToList()
             : [new FormattedTextRun { Text = t.Text, FontFamily = t.Font, FontSize = Math.Clamp(t.Size, 10, 200), Foreground = StudioRenderer.ParseColor(t.TextColor, Colors.White), Bold = t.Bold, Underline = t.Underline }];
-        var align = word && Enum.TryParse<TextAlignment>(t.Alignment, out var a) ? a : TextAlignment.Center;
+        var align = word ? MainWindow.AlignmentFromString(t.Alignment) : TextAlignment.Center;
         SetTitle(runs, true, t.Mode, t.BorderStyle, t.BorderColor, Math.Clamp(t.Speed, 1, 40), t.X, t.Y, t.Repeat == "Ripetizione",
             t.ShadowEnabled, t.ShadowSize, t.ShadowDepth, t.ShadowOpacity, align);
         var l = doc.Logo;

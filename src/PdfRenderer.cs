@@ -39,7 +39,7 @@ public static class PdfRenderer
     }
 
     // Una pagina gia' chiesta riusa il suo rendering; una fallita si riprova alla richiesta successiva.
-    internal static Task<PdfPagePixels?> Pixels(string path, int page)
+    private static Task<PdfPagePixels?> Pixels(string path, int page)
     {
         var key = (path, page);
         lock (Cache)

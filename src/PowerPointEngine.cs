@@ -100,7 +100,7 @@ internal sealed class PowerPointEngine
         settings.RangeType = 1;
         dynamic window = settings.Run();
         // La presentazione va sul monitor di uscita, sotto l'uscita (che la copre): la regia resta libera.
-        GetWindowRect(output, out var r);
+        WindowCaptureHost.GetWindowRect(output, out var r);
         SetWindowPos((nint)(int)window.HWND, HwndBottom, r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top, SwpNoActivate);
         KeepPresenterBehind((nint)(int)window.HWND);
         SetForegroundWindow(front);
@@ -129,28 +129,27 @@ internal sealed class PowerPointEngine
     {
         GetWindowThreadProcessId(slideShow, out var pid);
         nint found = 0;
-        EnumWindows((h, _) =>
+        WindowCaptureHost.EnumWindows((h, _) =>
         {
             var cls = new StringBuilder(64);
             GetWindowThreadProcessId(h, out var p);
-            if (p == pid && IsWindowVisible(h) && GetClassName(h, cls, cls.Capacity) > 0 && cls.ToString() == "PodiumParent") { found = h; return false; }
+            if (p == pid && WindowCaptureHost.IsWindowVisible(h) && GetClassName(h, cls, cls.Capacity) > 0 && cls.ToString() == "PodiumParent") { found = h; return false; }
             return true;
         }, 0);
         return found;
     }
 
-    /// <summary>Stato di PowerPoint: 0 sconosciuto (occupato), 5 finita, altrimenti in corso.</summary>
-    public int Poll()
+    public OutputWindow.PresentationPollState Poll()
     {
-        if (_view == null) return 0;
+        if (_view == null) return OutputWindow.PresentationPollState.Unknown;
         try
         {
-            if ((int)_view.State == 5) return 5;
+            if ((int)_view.State == 5) return OutputWindow.PresentationPollState.Ended;
             _slide = (int)_view.CurrentShowPosition;
-            return 1;
+            return OutputWindow.PresentationPollState.Running;
         }
-        catch (COMException ex) when (Busy(ex)) { return 0; }
-        catch { return 5; }   // la finestra della presentazione non c'è più
+        catch (COMException ex) when (Busy(ex)) { return OutputWindow.PresentationPollState.Unknown; }
+        catch { return OutputWindow.PresentationPollState.Ended; }   // la finestra della presentazione non c'è più
     }
 
     // PowerPoint occupato (RPC_E_CALL_REJECTED, RPC_E_SERVERCALL_RETRYLATER): la proiezione non è finita.
@@ -254,14 +253,9 @@ internal sealed class PowerPointEngine
     private const uint SwpNoSize = 0x1, SwpNoMove = 0x2, SwpNoActivate = 0x10;
     private static readonly nint HwndBottom = 1;
 
-    [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left, Top, Right, Bottom; }
-    private delegate bool EnumWindowsProc(nint hWnd, nint lParam);
     [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hWnd);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hWnd, out RECT rect);
-    [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, nint lParam);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hWnd, out uint pid);
-    [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hWnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetClassName(nint hWnd, StringBuilder name, int max);
 }

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Windows;
-using System.Windows.Media;
 using System.Xml.Linq;
 
 namespace SeldaNex;
@@ -47,7 +46,7 @@ public static class WordReader
                 if (rPr?.Element(W + "rFonts")?.Attribute(W + "ascii")?.Value is { Length: > 0 } font) run.FontFamily = font;
                 // w:sz e' in mezzi punti; FontSize di WPF e' in 1/96 di pollice (1 pt = 96/72).
                 if (double.TryParse(rPr?.Element(W + "sz")?.Attribute(W + "val")?.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out double half)) run.FontSize = half / 2 * 96 / 72;
-                if (rPr?.Element(W + "color")?.Attribute(W + "val")?.Value is { Length: 6 } color) run.Foreground = (Color)ColorConverter.ConvertFromString("#" + color);
+                if (rPr?.Element(W + "color")?.Attribute(W + "val")?.Value is { Length: 6 } color) run.Foreground = StudioRenderer.ParseColor("#" + color, run.Foreground);
                 content.Runs.Add(run);
             }
         }

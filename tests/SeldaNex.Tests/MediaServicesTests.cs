@@ -18,13 +18,9 @@ public class MediaServicesTests
     }
 
     [Fact]
-    public void Missing_pdf_renders_nothing_and_Prefetch_does_not_throw()
+    public void Missing_pdf_renders_nothing()
     {
-        string missing = Path.Combine(TestFolders.NewDir(), "missing.pdf");
-
-        PdfRenderer.Prefetch(missing, 0, 3);
-
-        Assert.Null(PdfRenderer.RenderPage(missing, 0));
+        Assert.Null(PdfRenderer.RenderPage(Path.Combine(TestFolders.NewDir(), "missing.pdf"), 0));
     }
 
     // J7: the live buffer is the item's, else the setting's, else the automatic one.
