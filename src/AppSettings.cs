@@ -42,6 +42,4 @@ public sealed class AppSettings
     public int StreamFps { get; set; } = 30;
     public int StreamKbps { get; set; } = 4500;
     public string StreamAudioDevice { get; set; } = "";
-    // Indirizzo del server licenze ("" = quello del programma); le prove lo puntano a questo PC.
-    public string LicenseServerUrl { get; set; } = "";
 }

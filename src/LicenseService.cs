@@ -13,7 +13,8 @@ namespace SeldaNex;
 /// </summary>
 public static class LicenseService
 {
-    private const string DefaultServerUrl = CompanyInfo.Website + "/licenza/api";
+    // Only the tests (InternalsVisibleTo) point it at the licence-server stand-in.
+    internal static string ServerUrl { get; set; } = CompanyInfo.Website + "/licenza/api";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -42,8 +43,7 @@ public static class LicenseService
         Reply? reply;
         try
         {
-            string url = AppSettings.Current?.LicenseServerUrl is { Length: > 0 } u ? u : DefaultServerUrl;
-            using var resp = await Http.PostAsJsonAsync(url, new { action, key, machine = MachineCode }, Json);
+            using var resp = await Http.PostAsJsonAsync(ServerUrl, new { action, key, machine = MachineCode }, Json);
             reply = await resp.Content.ReadFromJsonAsync<Reply>(Json);
         }
         catch (Exception ex) { return new LicenseResult { Message = ex.Message }; }

@@ -425,7 +425,7 @@ namespace SeldaNex
             t["CONTROL MACHINE — titoli, CG, RSS, orologio"] = ("CONTROL MACHINE — titles, CG, RSS, clock", "CONTROL MACHINE — títulos, CG, RSS, reloj");
             t["COPIA"] = ("COPY", "COPIAR");
             t["Cerca le schede Blackmagic installate in Windows e le seleziona"] = ("Looks for Blackmagic cards installed in Windows and selects them", "Busca las tarjetas Blackmagic instaladas en Windows y las selecciona");
-            t["Clic = agisce sulla finestra · doppio clic o tasto destro = ingrandisci"] = ("Click = acts on the window · double-click or right-click = enlarge", "Clic = actúa sobre la ventana · doble clic o clic derecho = ampliar");
+            t["Clic = agisce sulla pagina web · doppio clic o tasto destro = ingrandisci"] = ("Click = acts on the web page · double-click or right-click = enlarge", "Clic = actúa sobre la página web · doble clic o clic derecho = ampliar");
             t["Clic e rotella sul riquadro agiscono sulla pagina in onda. Titoli, loghi e CG compaiono sopra la pagina come sugli altri soggetti."] = ("Click and wheel on the box act on the on-air page. Titles, logos and CG appear over the page like on any other item.", "El clic y la rueda sobre el recuadro actúan en la página en el aire. Títulos, logos y CG aparecen encima como en los demás elementos.");
             t["Come avanzano slide e pagine PDF. Vale per tutte le righe dello stesso file."] = ("How slides and PDF pages advance. Applies to all rows of the same file.", "Cómo avanzan las diapositivas y páginas PDF. Vale para todas las filas del mismo archivo.");
             t["Controlli grafici dell'RSS — modifica LIVE nel PREVIEW"] = ("RSS graphic controls — LIVE editing in PREVIEW", "Controles gráficos del RSS — edición EN VIVO en PREVIEW");
@@ -463,6 +463,7 @@ namespace SeldaNex
             t["IMPORTA WORD (.DOCX)"] = ("IMPORT WORD (.DOCX)", "IMPORTAR WORD (.DOCX)");
             t["IMPOSTA AUDIO"] = ("SET AUDIO", "AJUSTAR AUDIO");
             t["IMPOSTA PLAYLIST DEFAULT"] = ("SET DEFAULT PLAYLIST", "FIJAR LISTA PREDETERMINADA");
+            t["IMPOSTAZIONI"] = ("SETTINGS", "AJUSTES");
             t["IMPOSTAZIONI — uscite, ingressi, progetto"] = ("SETTINGS — outputs, inputs, project", "AJUSTES — salidas, entradas, proyecto");
             t["INCOLLA"] = ("PASTE", "PEGAR");
             t["INGRESSI VIDEO"] = ("VIDEO INPUTS", "ENTRADAS DE VÍDEO");

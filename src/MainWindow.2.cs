@@ -56,6 +56,12 @@ public partial class MainWindow
             StatusBarText.Text = "Seleziona un soggetto nella playlist.";
             return;
         }
+        EditItemBlocks(item);
+    }
+
+    /// <summary>TITOLI / LOGHI DEL SOGGETTO, here and in the playlist editor.</summary>
+    internal void EditItemBlocks(MediaItem item)
+    {
         var dialog = new BlockPickerDialog($"Titoli / loghi del soggetto: {item.Name}", item.StudioRefs)
         {
             Owner = this,
@@ -63,8 +69,7 @@ public partial class MainWindow
         if (dialog.ShowDialog() != true) return;
         item.StudioRefs = dialog.Selected;
         StatusBarText.Text = $"{item.Name}: {item.StudioRefs.Count} blocchi collegati.";
-        PlaylistView.Items.Refresh();
-        if (item == _programItem) ApplyAutoBlocks();
+        RefreshAutoBlocksFor(item);
     }
 
     internal void PlaylistBlocks_Click(object sender, RoutedEventArgs e)
@@ -297,19 +302,24 @@ public partial class MainWindow
         // thread, so it reposts itself to the Dispatcher.
         if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(new Action(UpdateLicenseUi)); return; }
         if (LicenseButton == null) return;
+        (LicenseButton.Content, LicenseButton.Background) = LicenseState();
+    }
+
+    /// <summary>The licence state as the LICENZA button and the LICENZA window show it.</summary>
+    internal static (string, System.Windows.Media.SolidColorBrush) LicenseState()
+    {
         bool lic = LicenseService.IsLicensed;
         var days = lic ? LicenseService.DaysLeft : null;
         // Warning state applies within 14 days of expiry; a negative DaysLeft shows as expired and
         // keeps the warning colour.
         var warn = lic && days.HasValue && days.Value <= 14;
-        LicenseButton.Content = !lic ? "DEMO — ATTIVA LICENZA"
+        return (!lic ? "DEMO — ATTIVA LICENZA"
             : days.HasValue && days.Value < 0 ? "⚠ ABBONAMENTO SCADUTO — RINNOVA"
             : warn ? "⚠ ABBONAMENTO: scade tra " + days + " gg"
-            : "✔ LICENZA ATTIVA";
-        LicenseButton.Background = new System.Windows.Media.SolidColorBrush(
+            : "✔ LICENZA ATTIVA", new System.Windows.Media.SolidColorBrush(
             !lic ? System.Windows.Media.Color.FromRgb(217, 122, 18)
             : warn ? System.Windows.Media.Color.FromRgb(199, 138, 16)
-            : System.Windows.Media.Color.FromRgb(31, 143, 90));
+            : System.Windows.Media.Color.FromRgb(31, 143, 90)));
     }
 
     private async Task RunLicenseCheckAsync()
@@ -326,10 +336,9 @@ public partial class MainWindow
             _licensePrompting = true;
             try
             {
-                var msg = "La licenza risulta attiva su un altro PC.\n\nVuoi usarla su QUESTO PC? L'altro PC tornerà in versione DEMO.\n\nCambi ancora disponibili questo mese: " + r.TransfersLeft;
                 // The question is asked only while transfers remain; with none left only the
                 // status bar is updated.
-                if (r.TransfersLeft > 0 && MessageBox.Show(this, msg, "Cambio PC", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                if (AskTransfer(this, r.TransfersLeft))
                 {
                     var tr = await LicenseService.TransferAsync(LicenseService.StoredKey);
                     StatusBarText.Text = tr.Ok ? "Licenza spostata su questo PC." : "Cambio PC non riuscito: " + tr.Message;
@@ -343,6 +352,13 @@ public partial class MainWindow
             StatusBarText.Text = "Abbonamento scaduto: rinnova dal pulsante LICENZA. " + r.Message;
         else if (r.Status == "revoked")
             StatusBarText.Text = "Licenza disattivata: contatta RENBEDOR SRL.";
+    }
+
+    /// <summary>Bound to another PC: while transfers remain, asks whether to move the licence to this PC.</summary>
+    internal static bool AskTransfer(Window owner, int transfersLeft)
+    {
+        var msg = "La licenza risulta attiva su un altro PC.\n\nVuoi usarla su QUESTO PC? L'altro PC tornerà in versione DEMO.\n\nCambi ancora disponibili questo mese: " + transfersLeft;
+        return transfersLeft > 0 && MessageBox.Show(owner, msg, "Cambio PC", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     }
 
     private void License_Click(object sender, RoutedEventArgs e)

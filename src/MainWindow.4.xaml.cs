@@ -166,6 +166,12 @@ public partial class MainWindow : Window
             // 0, which means "no automatic advance".
             if (!double.TryParse(PptAutoSecondsInput.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || seconds < 1) seconds = 10;
         }
+        ApplyPptAuto(target, seconds);
+    }
+
+    /// <summary>Seconds per slide/page (0 = manual) for the target's document, from here and from the playlist editor.</summary>
+    internal void ApplyPptAuto(MediaItem target, double seconds)
+    {
         var source = target.PresentationSourcePath;
         // The mode applies to every row of the same presentation, matched by source path, and to
         // every row of the same PDF file. Pages split into several rows therefore share one
@@ -180,6 +186,7 @@ public partial class MainWindow : Window
             _imageEnd = DateTime.Now.AddSeconds(_programItem.PptAutoSeconds * (_programItem.PdfPageCount - _pdfPage));
         else if (_programItem != null && _programItem.IsPagedPdf)
             _imageEnd = DateTime.MaxValue;
+        if (_programItem?.IsPagedPdf == true) _output?.SetStillEnd(_imageEnd, _programItem.PptAutoSeconds > 0 ? _programItem.FadeOutSeconds : 0);
         PlaylistView.Items.Refresh();
         if (PptModeText != null)
             PptModeText.Text = _programItem?.IsPagedDoc == true
@@ -199,6 +206,7 @@ public partial class MainWindow : Window
         // Same remaining-time formula as in PptAuto_Changed. It must be recomputed on every jump,
         // or a manual page change would leave the old deadline in place.
         if (current.PptAutoSeconds > 0) _imageEnd = DateTime.Now.AddSeconds(current.PptAutoSeconds * (current.PdfPageCount - page));
+        if (current.PptAutoSeconds > 0) _output.SetStillEnd(_imageEnd, current.FadeOutSeconds);
         _output.ShowPdfPageAsync(current.FilePath, page);
         // Precarica nella cache la pagina successiva.
         if (page + 1 < current.PdfPageCount) PdfRenderer.Prefetch(current.FilePath, page + 1);

@@ -521,7 +521,7 @@ public partial class MainWindow
         return (0.299 * c.R + 0.587 * c.G + 0.114 * c.B) < 140;
     }
 
-    private static string ColorToHex(Color c)
+    internal static string ColorToHex(Color c)
     {
         // Alpha is dropped, so the result is always #RRGGBB.
         return $"#{c.R:X2}{c.G:X2}{c.B:X2}";

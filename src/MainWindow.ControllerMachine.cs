@@ -49,7 +49,7 @@ public partial class MainWindow
         _ => StudioStore.Load<StudioCgDoc>(file)
     };
 
-    private static string KindLabel(string kind) => kind switch
+    internal static string KindLabel(string kind) => kind switch
     {
         "Clock" => "OROLOGIO",
         "Timer" => "TIMER",

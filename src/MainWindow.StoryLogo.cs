@@ -25,6 +25,8 @@ public partial class MainWindow
     private void StartProgram(int index)
     {
         if (index < 0 || index >= Playlist.Count) return;
+        // PANNELLO RELATORE starts hidden for each deck that goes on air.
+        if (Playlist[index].PresentationSourcePath != _programItem?.PresentationSourcePath) { _presenterShown = false; PresenterButton.Content = "▲ PANNELLO RELATORE"; }
         _programIndex = index;
         _programItem = Playlist[index];
         _sessionOnAir = true;

@@ -551,7 +551,7 @@ namespace SeldaNex
             try
             {
                 string json = File.ReadAllText(path);
-                PlaylistProject project = JsonSerializer.Deserialize<PlaylistProject>(json);
+                PlaylistProject project = json.TrimStart().StartsWith('[') ? null : JsonSerializer.Deserialize<PlaylistProject>(json);
                 if (project?.Playlist == null)
                 {
                     // When the file lacks a project wrapper (or its Playlist is null), it is

@@ -254,7 +254,7 @@ namespace SeldaNex
                 var naturalDuration = PreviewVideo.NaturalDuration;
                 if (naturalDuration.HasTimeSpan && PreviewVideo.Visibility == Visibility.Visible)
                 {
-                    PreviewSeekSlider.Value = Math.Min(PreviewSeekSlider.Maximum, PreviewVideo.Position.TotalSeconds);
+                    if (!PreviewSeekSlider.IsMouseCaptureWithin) PreviewSeekSlider.Value = Math.Min(PreviewSeekSlider.Maximum, PreviewVideo.Position.TotalSeconds);
                     PreviewTimeText.Text = FormatTimeSpan(PreviewVideo.Position) + " / " + FormatTimeSpan(PreviewVideo.NaturalDuration.TimeSpan);
                 }
             }
@@ -273,7 +273,7 @@ namespace SeldaNex
                 // example, a mark-out of 90 s at position 60 s leaves 00:30. Reaching the mark-out
                 // advances right away, without waiting for the end of the media.
                 remaining = (_programItem.HasMarkOut ? TimeSpan.FromSeconds(_programItem.MarkOutSeconds) : _output.NaturalDuration) - _output.CurrentPosition;
-                if (_programItem.HasMarkOut && _output.CurrentPosition.TotalSeconds >= _programItem.MarkOutSeconds) AdvanceProgram();
+                if (_programItem.HasMarkOut && _output.CurrentPosition.TotalSeconds >= _programItem.MarkOutSeconds) { AdvanceProgram(); return; }
             }
             else if (_programItem.Type == MediaType.Image || _programItem.Type == MediaType.CG || (_programItem.IsHoldItem && _imageEnd != DateTime.MaxValue))
             {

@@ -65,6 +65,8 @@ namespace SeldaNex
         private readonly DeckLinkOutputService _deckLink = new();
         private List<string> _detectedCards = new();
         public MainWindow() { InitializeComponent(); RegiaLogger.Event("UI", "MainWindow inizializzata."); DataContext = this; Playlist.CollectionChanged += (_, _) => QueueThumbnails();
+            // _programIndex follows the row on air when rows are moved, cut, pasted or dropped, so NEXT takes the row after it.
+            Playlist.CollectionChanged += (_, _) => { if (_programItem != null && Playlist.IndexOf(_programItem) is var i and >= 0) _programIndex = i; };
             _clock.Tick += Clock_Tick; _clock.Start();
             _pptPollTimer.Tick += PptPollTimer_Tick; _pptPollTimer.Start();
             _displayWatchTimer.Tick += DisplayWatchTimer_Tick; _displayWatchTimer.Start();
@@ -329,6 +331,23 @@ namespace SeldaNex
             // drag-reorder. Clicking outside a row leaves the drag item null.
             _playlistDragItem = row?.Item as MediaItem;
             _playlistDragStart = e.GetPosition(PlaylistView);
+        }
+        private void PlaylistView_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            if (_playlistDragItem == null || e.LeftButton != System.Windows.Input.MouseButtonState.Pressed) return;
+            var moved = e.GetPosition(PlaylistView) - _playlistDragStart;
+            if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+            var item = _playlistDragItem;
+            _playlistDragItem = null;
+            DragDrop.DoDragDrop(PlaylistView, item, DragDropEffects.Move);
+        }
+        /// <summary>A row dropped on another row takes its place; files go on to Window_Drop.</summary>
+        private void PlaylistView_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetData(typeof(MediaItem)) is not MediaItem item || FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject)?.Item is not MediaItem target) return;
+            e.Handled = true;
+            Playlist.Move(Playlist.IndexOf(item), Playlist.IndexOf(target));
+            PlaylistView.SelectedItem = item;
         }
         
     }

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Docnet.Core;
-using Docnet.Core.Models;
 
 namespace SeldaNex;
 
@@ -73,19 +71,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     {
         if (!IsPdf || _pdfInfoPath == FilePath) return;
         _pdfInfoPath = FilePath;
-        try
-        {
-            lock (PdfRenderer.DocnetLock)
-            {
-                using var doc = DocLib.Instance.GetDocReader(FilePath, new PageDimensions(1, 1));
-                PdfPageCount = doc.GetPageCount();
-            }
-        }
-        catch (Exception ex)
-        {
-            PdfPageCount = 0;
-            RegiaLogger.Warn($"PDF non leggibile \"{FilePath}\": {ex.Message}");
-        }
+        PdfPageCount = PdfRenderer.PageCount(FilePath);
     }
 
     private void Changed([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

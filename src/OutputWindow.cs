@@ -18,11 +18,8 @@ public partial class OutputWindow : Window
     private readonly Grid _program = new() { Background = Brushes.Black };
     private readonly VlcVideoElement _video = new() { Stretch = Stretch.Uniform };
     private readonly Image _still = new() { Stretch = Stretch.Uniform };
-    private readonly TranslateTransform _programMove = new();
-    private readonly Border _shotHost = new() { Background = Brushes.Black, Visibility = Visibility.Collapsed, RenderTransformOrigin = new Point(0.5, 0.5) };
+    private readonly Border _shotHost = new() { Background = Brushes.Black, Visibility = Visibility.Collapsed };
     private readonly Image _shot = new() { Stretch = Stretch.Fill };
-    private readonly ScaleTransform _shotZoom = new();
-    private readonly TranslateTransform _shotMove = new();
     private readonly Canvas _graphics = new() { ClipToBounds = true };
     private readonly TextOverlay _title, _rss;
     private readonly Image _logo = new() { Stretch = Stretch.Uniform, Visibility = Visibility.Collapsed };
@@ -38,7 +35,6 @@ public partial class OutputWindow : Window
     private double _volume = 1, _seekAt = -1, _markIn, _markOut;
     private double _fadeIn, _fadeOut, _stillSeconds;
     private DateTime _stillFrom;
-    private string _transType = "";
     private double _transSeconds;
     private bool _transRunning;
     private int _transGen;
@@ -55,11 +51,9 @@ public partial class OutputWindow : Window
         Title = "SeldaNex — PROGRAM";
         Background = Brushes.Black;
         ShowActivated = false;
-        _program.RenderTransform = _programMove;
         _program.Children.Add(_video);
         _program.Children.Add(_still);
         _shotHost.Child = _shot;
-        _shotHost.RenderTransform = new TransformGroup { Children = { _shotZoom, _shotMove } };
         _title = new TextOverlay(this, (x, y) => TitlePositionChanged?.Invoke(x, y), () => TitleMotionCompleted?.Invoke());
         _rss = new TextOverlay(this, (x, y) => RssPositionChanged?.Invoke(x, y), () => RssMotionCompleted?.Invoke());
         _graphics.Children.Add(_title.Box);
@@ -81,7 +75,7 @@ public partial class OutputWindow : Window
 
         _video.MediaOpened += Video_Opened;
         _video.MediaEnded += (_, _) => MediaFinished?.Invoke(this, EventArgs.Empty);
-        _video.MediaFailed += (_, _) => StartTransition();
+        _video.MediaFailed += (_, _) => { StopMedia(); MediaFinished?.Invoke(this, EventArgs.Empty); };
         _motion.Tick += (_, _) =>
         {
             _title.Step();
@@ -158,6 +152,13 @@ public partial class OutputWindow : Window
         _stillFrom = DateTime.Now;
         _stillSeconds = seconds;
         StartFade(fadeIn, fadeOut);
+    }
+
+    /// <summary>La regia sposta la fine dell'immagine in onda (pagine PDF): la dissolvenza d'uscita la segue.</summary>
+    public void SetStillEnd(DateTime end, double fadeOut)
+    {
+        _stillSeconds = (end - _stillFrom).TotalSeconds;
+        StartFade(_fadeIn, fadeOut);
     }
 
     public void SeekWhenReady(double seconds) => _seekAt = seconds;
@@ -243,7 +244,6 @@ public partial class OutputWindow : Window
         shot.Render(_program);
         shot.Freeze();
         _shot.Source = shot;
-        _transType = type;
         _transSeconds = seconds;
     }
 
@@ -252,38 +252,19 @@ public partial class OutputWindow : Window
         _transGen++;
         _transRunning = false;
         _shotHost.BeginAnimation(OpacityProperty, null);
-        _shotZoom.BeginAnimation(ScaleTransform.ScaleXProperty, null);
-        _shotZoom.BeginAnimation(ScaleTransform.ScaleYProperty, null);
-        _shotMove.BeginAnimation(TranslateTransform.XProperty, null);
-        _programMove.BeginAnimation(TranslateTransform.XProperty, null);
         _shotHost.Visibility = Visibility.Collapsed;
         _shot.Source = null;
     }
 
-    /// <summary>Parte quando la nuova immagine c'è (TransitionNames.All; ogni altro nome dissolve).</summary>
+    /// <summary>Parte quando la nuova immagine c'è: l'istantanea si dissolve (TransitionNames.All).</summary>
     private void StartTransition()
     {
         if (_shotHost.Visibility != Visibility.Visible || _transRunning) return;
         _transRunning = true;
         int gen = _transGen;
-        var dur = new Duration(TimeSpan.FromSeconds(_transSeconds));
-        DoubleAnimation A(double from, double to) => new(from, to, dur) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
-        bool slide = _transType is "Scorri da sinistra" or "Scorri da destra";
-        double w = _program.ActualWidth * (_transType == "Scorri da sinistra" ? 1 : -1);
-        var main = slide ? A(0, w) : A(1, 0);
-        main.Completed += (_, _) => { if (gen == _transGen) CancelTransition(); };
-        if (slide)
-        {
-            _programMove.BeginAnimation(TranslateTransform.XProperty, A(-w, 0));
-            _shotMove.BeginAnimation(TranslateTransform.XProperty, main);
-            return;
-        }
-        if (_transType == "Zoom")
-        {
-            _shotZoom.BeginAnimation(ScaleTransform.ScaleXProperty, A(1, 1.6));
-            _shotZoom.BeginAnimation(ScaleTransform.ScaleYProperty, A(1, 1.6));
-        }
-        _shotHost.BeginAnimation(OpacityProperty, main);
+        var fade = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromSeconds(_transSeconds))) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
+        fade.Completed += (_, _) => { if (gen == _transGen) CancelTransition(); };
+        _shotHost.BeginAnimation(OpacityProperty, fade);
     }
 
     // =====================================================================

@@ -11,7 +11,7 @@ namespace SeldaNex;
 public static class PdfRenderer
 {
     // DocLib.Instance non e' thread-safe: ogni accesso a Docnet passa da questo lock.
-    internal static readonly object DocnetLock = new();
+    private static readonly object DocnetLock = new();
     private const int CachePages = 10;
     private static readonly Dictionary<(string, int), Task<PdfPagePixels?>> Cache = new();
     private static readonly Queue<(string, int)> Order = new();
@@ -33,9 +33,29 @@ public static class PdfRenderer
         }
     }
 
-    public static void Prefetch(string path, int firstPage, int count = 1)
+    // Rende in anticipo al piu' count pagine da firstPage, non oltre l'ultima del documento.
+    public static Task Prefetch(string path, int firstPage, int count = 1) => Task.Run(() =>
     {
-        for (int i = 0; i < count; i++) _ = Pixels(path, firstPage + i);
+        int last = Math.Min(firstPage + count, PageCount(path));
+        return Task.WhenAll(Enumerable.Range(firstPage, Math.Max(0, last - firstPage)).Select(i => Pixels(path, i)));
+    });
+
+    // Le pagine del documento; 0 se il file non si legge.
+    public static int PageCount(string path)
+    {
+        try
+        {
+            lock (DocnetLock)
+            {
+                using var doc = DocLib.Instance.GetDocReader(path, new PageDimensions(1, 1));
+                return doc.GetPageCount();
+            }
+        }
+        catch (Exception ex)
+        {
+            RegiaLogger.Warn($"PDF non leggibile \"{path}\": {ex.Message}");
+            return 0;
+        }
     }
 
     // Una pagina gia' chiesta riusa il suo rendering; una fallita si riprova alla richiesta successiva.

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
 
@@ -41,7 +42,7 @@ public sealed class PlaylistEditorWindow : Window
             ("✎ EDITOR LIVE", () => Main.OpenLiveLibrary_Click(this, new RoutedEventArgs())),
             ("＋ WEB / FINESTRA", () => Main.AddWebPage_Click(this, new RoutedEventArgs())));
         form.AddButtons(("↑ SU", () => Move(-1)), ("↓ GIÙ", () => Move(1)), ("TAGLIA", Cut), ("INCOLLA", Paste), ("RIMUOVI SELEZIONATO", Remove));
-        form.AddButtons(("TITOLI / LOGHI DEL SOGGETTO", ItemBlocks), ("TITOLI / LOGHI PLAYLIST", () => Main.PlaylistBlocks_Click(this, new RoutedEventArgs())));
+        form.AddButtons(("TITOLI / LOGHI DEL SOGGETTO", () => { if (Need() is { } it) Main.EditItemBlocks(it); }), ("TITOLI / LOGHI PLAYLIST", () => Main.PlaylistBlocks_Click(this, new RoutedEventArgs())));
         _loop = new CheckBox { Content = "LOOP", Foreground = Brushes.White, Margin = new Thickness(0, 4, 0, 4) };
         _loop.Click += (_, _) => Main.SetPlaylistLoop(_loop.IsChecked == true);
         form.Panel.Children.Add(_loop);
@@ -96,7 +97,8 @@ public sealed class PlaylistEditorWindow : Window
     internal static DataGrid MakeGrid(System.Collections.IEnumerable items) => new()
     {
         ItemsSource = items, AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single, HeadersVisibility = DataGridHeadersVisibility.Column,
-        Background = new SolidColorBrush(Color.FromRgb(30, 34, 42)), RowBackground = new SolidColorBrush(Color.FromRgb(30, 34, 42)), Foreground = Brushes.White, Margin = new Thickness(8)
+        Background = new SolidColorBrush(Color.FromRgb(30, 34, 42)), RowBackground = new SolidColorBrush(Color.FromRgb(30, 34, 42)), Foreground = Brushes.White, Margin = new Thickness(8),
+        ColumnHeaderStyle = new Style(typeof(DataGridColumnHeader)) { Setters = { new Setter(BackgroundProperty, new SolidColorBrush(Color.FromRgb(16, 19, 24))), new Setter(ForegroundProperty, new SolidColorBrush(Color.FromRgb(191, 199, 213))) } }
     };
 
     private void Playlist_Changed(object? sender, EventArgs e) => _count.Text = $"{_playlist.Count} elementi";
@@ -148,21 +150,12 @@ public sealed class PlaylistEditorWindow : Window
         if (Need() is { } it) _playlist.Remove(it);
     }
 
-    private void ItemBlocks()
-    {
-        if (Need() is not { } it) return;
-        var dialog = new BlockPickerDialog($"Titoli / loghi del soggetto: {it.Name}", it.StudioRefs) { Owner = this };
-        if (dialog.ShowDialog() != true) return;
-        it.StudioRefs = dialog.Selected;
-        Main.RefreshAutoBlocksFor(it);
-    }
-
     private void ApplyDuration()
     {
         if (Need() is { } it) _status.Text = MainWindow.SetImageDuration(it, _duration.Text) ?? "";
     }
 
-    /// <summary>Secondi per slide/pagina (0 = manuale) su tutte le righe dello stesso file, come fa la regia.</summary>
+    /// <summary>Secondi per slide/pagina (0 = manuale) su tutte le righe dello stesso file, dalla regia.</summary>
     private void ApplySlideSeconds()
     {
         if (Need() is not { } target) return;
@@ -173,8 +166,6 @@ public sealed class PlaylistEditorWindow : Window
             _status.Text = "Inserisci i secondi per slide (almeno 1).";
             return;
         }
-        var source = target.PresentationSourcePath;
-        foreach (var it in _playlist.Where(x => x == target || (x.IsPresentationItem && !string.IsNullOrEmpty(source) && x.PresentationSourcePath == source) || (target.IsPdf && x.IsPdf && x.FilePath == target.FilePath)))
-            it.PptAutoSeconds = seconds;
+        Main.ApplyPptAuto(target, seconds);
     }
 }

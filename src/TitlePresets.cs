@@ -28,15 +28,13 @@ public sealed class TextRunPreset
     public static TextRunPreset FromRun(FormattedTextRun r) => new()
     {
         Text = r.Text, FontFamily = r.FontFamily, FontSize = r.FontSize, Bold = r.Bold, Italic = r.Italic, Underline = r.Underline,
-        Foreground = $"#{r.Foreground.R:X2}{r.Foreground.G:X2}{r.Foreground.B:X2}"
+        Foreground = MainWindow.ColorToHex(r.Foreground)
     };
 
-    public FormattedTextRun ToRun()
+    public FormattedTextRun ToRun() => new()
     {
-        Color c = Colors.White;
-        try { c = (Color)ColorConverter.ConvertFromString(Foreground); } catch { }
-        return new FormattedTextRun { Text = Text, FontFamily = FontFamily, FontSize = FontSize, Foreground = c, Bold = Bold, Italic = Italic, Underline = Underline };
-    }
+        Text = Text, FontFamily = FontFamily, FontSize = FontSize, Foreground = StudioRenderer.ParseColor(Foreground, Colors.White), Bold = Bold, Italic = Italic, Underline = Underline
+    };
 }
 
 public sealed class TitlePreset
@@ -53,9 +51,9 @@ public sealed class TitlePreset
     public bool Bold { get; set; }
     public bool Underline { get; set; }
     public bool ShadowEnabled { get; set; }
-    public double ShadowSize { get; set; }
-    public double ShadowDepth { get; set; }
-    public double ShadowOpacity { get; set; }
+    public double ShadowSize { get; set; } = 8;
+    public double ShadowDepth { get; set; } = 3;
+    public double ShadowOpacity { get; set; } = 70;
     public bool UsesWordFormatting { get; set; }
     public int PositionHIndex { get; set; } = 1;
     public int PositionVIndex { get; set; } = 2;
@@ -70,10 +68,10 @@ public sealed class LogoPreset
     public string Path { get; set; } = "";
     public bool Visible { get; set; }
     public string KeyMode { get; set; } = "Nessuna";
-    public string KeyColor { get; set; } = "#000000";
-    public double Tolerance { get; set; }
-    public double Softness { get; set; }
-    public double Size { get; set; } = 160;
+    public string KeyColor { get; set; } = "#00FF00";
+    public double Tolerance { get; set; } = 20;
+    public double Softness { get; set; } = 10;
+    public double Size { get; set; } = 180;
     public int PositionHIndex { get; set; } = 2;
     public int PositionVIndex { get; set; }
     public double X { get; set; } = 0.88;
@@ -106,5 +104,5 @@ public sealed class CgListItem
 // Le transizioni tra due soggetti, eseguite da OutputWindow.PrepareTransition ("" = taglio).
 public static class TransitionNames
 {
-    public static readonly string[] All = { "Taglio (nessuna)", "Dissolvenza", "Scorri da sinistra", "Scorri da destra", "Zoom" };
+    public static readonly string[] All = { "Taglio (nessuna)", "Dissolvenza" };
 }

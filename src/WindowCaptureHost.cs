@@ -49,21 +49,7 @@ public sealed class WindowCaptureHost : IDisposable
         return host;
     }
 
-    private static IntPtr Find(string fragment)
-    {
-        IntPtr found = IntPtr.Zero;
-        EnumWindows((hWnd, _) =>
-        {
-            int length = GetWindowTextLength(hWnd);
-            if (length == 0 || !IsWindowVisible(hWnd)) return true;
-            var sb = new StringBuilder(length + 1);
-            GetWindowText(hWnd, sb, sb.Capacity);
-            if (!sb.ToString().Contains(fragment.Trim(), StringComparison.OrdinalIgnoreCase)) return true;
-            found = hWnd;
-            return false;
-        }, IntPtr.Zero);
-        return found;
-    }
+    private static IntPtr Find(string fragment) => Windows().FirstOrDefault(w => w.Title.Contains(fragment.Trim(), StringComparison.OrdinalIgnoreCase)).Hwnd;
 
     private async Task Loop()
     {
@@ -108,18 +94,20 @@ public sealed class WindowCaptureHost : IDisposable
     public void Dispose() => _stopped = true;
 
     // Titoli delle finestre principali visibili e con un titolo.
-    public static List<string> ListWindows()
+    public static List<string> ListWindows() => Windows().Select(w => w.Title).ToList();
+
+    private static List<(IntPtr Hwnd, string Title)> Windows()
     {
-        var titles = new List<string>();
+        var windows = new List<(IntPtr, string)>();
         EnumWindows((hWnd, _) =>
         {
             int length = GetWindowTextLength(hWnd);
             if (length == 0 || !IsWindowVisible(hWnd)) return true;
             var sb = new StringBuilder(length + 1);
             GetWindowText(hWnd, sb, sb.Capacity);
-            if (!string.IsNullOrWhiteSpace(sb.ToString())) titles.Add(sb.ToString());
+            if (!string.IsNullOrWhiteSpace(sb.ToString())) windows.Add((hWnd, sb.ToString()));
             return true;
         }, IntPtr.Zero);
-        return titles;
+        return windows;
     }
 }

@@ -2,8 +2,6 @@ using SeldaNex.Stubs;
 
 namespace SeldaNex.Tests;
 
-// AppSettings.Current is shared with DataClassTests: the collection keeps them from running at once.
-[Collection("AppSettings.Current")]
 public class LicenseTests
 {
     private static int _changed;
@@ -23,7 +21,7 @@ public class LicenseTests
     public async Task Check_and_transfer_are_refused_and_leave_the_program_unlicensed()
     {
         using var server = new LicenseServerStandIn();
-        AppSettings.Current = new AppSettings { LicenseServerUrl = server.Url };
+        LicenseService.ServerUrl = server.Url;
         StoreKey("SNX-TEST-0001");
         int changed = _changed;
 
@@ -40,7 +38,7 @@ public class LicenseTests
     public async Task An_unreachable_server_gives_an_error_and_changes_nothing()
     {
         var server = new LicenseServerStandIn();
-        AppSettings.Current = new AppSettings { LicenseServerUrl = server.Url };
+        LicenseService.ServerUrl = server.Url;
         server.Dispose();
         StoreKey("");
         int changed = _changed;

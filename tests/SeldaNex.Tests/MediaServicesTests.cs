@@ -23,6 +23,17 @@ public class MediaServicesTests
         Assert.Null(PdfRenderer.RenderPage(Path.Combine(TestFolders.NewDir(), "missing.pdf"), 0));
     }
 
+    // J6: the next PDF's first pages are rendered ahead, none past its last page (no false errors in the log).
+    [Fact]
+    public async Task Prefetch_stops_at_the_last_page()
+    {
+        string pdf = TestPdf.Write(Path.Combine(TestFolders.NewDir(), "short.pdf"), 2);
+
+        await PdfRenderer.Prefetch(pdf, 0, 3);
+
+        Assert.DoesNotContain(pdf, File.ReadAllText(RegiaLogger.FilePath));
+    }
+
     // J7: the live buffer is the item's, else the setting's, else the automatic one.
     [Fact]
     public void EffectiveCacheMs_item_then_setting_then_automatic()
