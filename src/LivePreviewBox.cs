@@ -37,7 +37,6 @@ public sealed class LivePreviewBox : Border
     public void Start(MediaItem item)
     {
         Release();
-        _offered = item;
         _show.Visibility = Visibility.Collapsed;
         try
         {

@@ -160,21 +160,20 @@ public static class LiveSourcePlayer
                 Volume = _volume;
                 Playing?.Invoke();
             });
-            player.EncounteredError += (_, _) => _ui.BeginInvoke(() => Dropped(player));
-            player.EndReached += (_, _) => _ui.BeginInvoke(() => Dropped(player));
+            player.EncounteredError += (_, _) => _ui.BeginInvoke(() => Dropped(player, string.IsNullOrWhiteSpace(LastVlcError) ? "segnale assente" : LastVlcError));
+            player.EndReached += (_, _) => _ui.BeginInvoke(() => Dropped(player, "segnale assente"));
             _player = player; _current = media; _frames = frames;
             RegiaLogger.Event("LIVE", $"Connessione a \"{_item.Name}\" ({(IsCapture(_item) ? "scheda " + _item.CaptureVideoDevice : _item.FilePath)}, tentativo {_index + 1}/{_media.Count}).");
             player.Play();
         }
 
-        private void Dropped(MediaPlayer player)
+        private void Dropped(MediaPlayer player, string error)
         {
             if (player != _player || _disposed) return;
             bool next = !_playing && _index + 1 < _media.Count;
             if (!_playing && !next) _index = 0;
             if (next) _index++;
             _playing = false;
-            string error = string.IsNullOrWhiteSpace(LastVlcError) ? "segnale assente" : LastVlcError;
             RegiaLogger.Warn($"LIVE \"{_item.Name}\": {error}; nuovo tentativo {(next ? "con l'indirizzo successivo" : "tra 3 s")}.");
             if (next) { Open(); return; }
             Release();

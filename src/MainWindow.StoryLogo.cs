@@ -285,13 +285,13 @@ public partial class MainWindow
     }
 
     // Punto del clone in coordinate normalizzate 0..1 (immagine con Stretch=Uniform).
-    private bool TryWebPoint(MouseEventArgs e, out double nx, out double ny)
+    internal static bool TryWebPoint(Image image, MouseEventArgs e, out double nx, out double ny)
     {
         nx = ny = 0;
-        if (WebCloneImage.Source is not BitmapSource frame || WebCloneImage.ActualWidth < 1 || WebCloneImage.ActualHeight < 1) return false;
-        var pos = e.GetPosition(WebCloneImage);
-        double boxW = WebCloneImage.ActualWidth;
-        double boxH = WebCloneImage.ActualHeight;
+        if (image.Source is not BitmapSource frame || image.ActualWidth < 1 || image.ActualHeight < 1) return false;
+        var pos = e.GetPosition(image);
+        double boxW = image.ActualWidth;
+        double boxH = image.ActualHeight;
         double aspect = (double)frame.PixelWidth / frame.PixelHeight;
         double drawW, drawH;
         // The box is wider than the frame, so height limits the drawing and the bars are left and
@@ -335,12 +335,12 @@ public partial class MainWindow
     {
         // A double-click opens the zoom window and sends no click to the page.
         if (e.ClickCount >= 2) { OpenCloneZoom(); return; }
-        if (TryWebPoint(e, out var x, out var y)) _output?.WebClick(x, y);
+        if (TryWebPoint(WebCloneImage, e, out var x, out var y)) _output?.WebClick(x, y);
     }
 
     private void WebClone_MouseWheel(object sender, MouseWheelEventArgs e)
     {
-        if (TryWebPoint(e, out var x, out var y))
+        if (TryWebPoint(WebCloneImage, e, out var x, out var y))
         {
             // The wheel sign is flipped relative to WPF's Delta, matching WebUp (-400) and WebDown
             // (+400).

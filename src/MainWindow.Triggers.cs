@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -49,8 +48,7 @@ public partial class MainWindow
     /// <summary>APPLICA DURATA, here and in the playlist editor: null, or why the value is refused.</summary>
     internal static string? SetImageDuration(MediaItem item, string text)
     {
-        if (!double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) || seconds < 0)
-            return "Durata non valida.";
+        if (!TryParseSeconds(text, out double seconds)) return "Durata non valida.";
         if (seconds == 0 && !item.IsHoldItem)
             return "La durata deve essere maggiore di zero (solo le sorgenti live possono avere 0 = fino a NEXT).";
         item.ImageDuration = seconds;

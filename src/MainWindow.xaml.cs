@@ -65,8 +65,9 @@ namespace SeldaNex
         private readonly DeckLinkOutputService _deckLink = new();
         private List<string> _detectedCards = new();
         public MainWindow() { InitializeComponent(); RegiaLogger.Event("UI", "MainWindow inizializzata."); DataContext = this; Playlist.CollectionChanged += (_, _) => QueueThumbnails();
-            // _programIndex follows the row on air when rows are moved, cut, pasted or dropped, so NEXT takes the row after it.
-            Playlist.CollectionChanged += (_, _) => { if (_programItem != null && Playlist.IndexOf(_programItem) is var i and >= 0) _programIndex = i; };
+            // _programIndex follows the row on air when rows are moved, cut, pasted or dropped, so NEXT takes the row after it;
+            // when it is removed, NEXT takes the row that took its place.
+            Playlist.CollectionChanged += (_, e) => { if (_programItem == null) return; int i = Playlist.IndexOf(_programItem); if (i >= 0) _programIndex = i; else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove) _programIndex = e.OldStartingIndex - 1; };
             _clock.Tick += Clock_Tick; _clock.Start();
             _pptPollTimer.Tick += PptPollTimer_Tick; _pptPollTimer.Start();
             _displayWatchTimer.Tick += DisplayWatchTimer_Tick; _displayWatchTimer.Start();
@@ -345,7 +346,6 @@ namespace SeldaNex
         private void PlaylistView_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetData(typeof(MediaItem)) is not MediaItem item || FindVisualParent<DataGridRow>(e.OriginalSource as DependencyObject)?.Item is not MediaItem target) return;
-            e.Handled = true;
             Playlist.Move(Playlist.IndexOf(item), Playlist.IndexOf(target));
             PlaylistView.SelectedItem = item;
         }

@@ -20,8 +20,6 @@ public partial class OutputWindow
     public bool WebActive => _web != null;
     public bool WindowActive => _window != null;
 
-    partial void OnVolumeChanged() { if (_live != null) _live.Volume = Volume; }
-
     public bool ShowLiveSource(MediaItem item, out string error)
     {
         error = "";

@@ -84,7 +84,7 @@ public partial class OutputWindow : Window
         };
         _fade.Tick += (_, _) => ApplyFade();
         SizeChanged += (_, _) => { _title.Place(); _rss.Place(); PlaceLogo(); PlaceClock(); };
-        Closed += (_, _) => { Release(); DiscardStaged(null); _motion.Stop(); LicenseService.Changed -= demoUi; };
+        Closed += (_, _) => { Release(); DiscardStaged(null); _ppt.Shutdown(); _motion.Stop(); LicenseService.Changed -= demoUi; };
     }
 
     // =====================================================================
@@ -94,11 +94,8 @@ public partial class OutputWindow : Window
     public double Volume
     {
         get => _volume;
-        set { _volume = Math.Clamp(value, 0, 1); ApplyFade(); OnVolumeChanged(); }
+        set { _volume = Math.Clamp(value, 0, 1); ApplyFade(); if (_live != null) _live.Volume = _volume; }
     }
-
-    /// <summary>Le sorgenti dei file parziali con audio proprio seguono qui il fader del programma.</summary>
-    partial void OnVolumeChanged();
 
     public TimeSpan CurrentPosition => _videoOn ? _video.Position : TimeSpan.Zero;
 

@@ -67,23 +67,7 @@ public sealed class PlaylistEditorWindow : Window
 
         _count = new TextBlock { Margin = new Thickness(8, 8, 8, 0), Foreground = new SolidColorBrush(Color.FromRgb(191, 199, 213)) };
         _status = new TextBlock { Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8), TextWrapping = TextWrapping.Wrap };
-        var close = new Button { Content = "CHIUDI", Width = 90, Margin = new Thickness(8), Padding = new Thickness(0, 5, 0, 5), IsCancel = true };
-        close.Click += (_, _) => Close();
-        var bottom = new DockPanel();
-        DockPanel.SetDock(close, Dock.Right);
-        bottom.Children.Add(close);
-        bottom.Children.Add(_status);
-
-        var root = new DockPanel();
-        DockPanel.SetDock(_count, Dock.Top);
-        DockPanel.SetDock(bottom, Dock.Bottom);
-        var side = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = form.Panel };
-        DockPanel.SetDock(side, Dock.Right);
-        root.Children.Add(_count);
-        root.Children.Add(bottom);
-        root.Children.Add(side);
-        root.Children.Add(_grid);
-        Content = root;
+        Content = Layout(this, _count, _status, new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = form.Panel }, _grid);
 
         // The main window may change the list (load, drop, library) or the loop while this stays open.
         playlist.CollectionChanged += Playlist_Changed;
@@ -91,6 +75,19 @@ public sealed class PlaylistEditorWindow : Window
         Activated += (_, _) => _loop.IsChecked = Main.GetPlaylistLoop();
         Playlist_Changed(null, EventArgs.Empty);
         LoadSelected();
+    }
+
+    /// <summary>This editor's and RssEditorWindow's layout: a text on top, the status and CHIUDI below, the form on the right, the grid in the middle.</summary>
+    internal static DockPanel Layout(Window window, UIElement top, TextBlock status, UIElement side, UIElement grid)
+    {
+        var close = new Button { Content = "CHIUDI", Width = 90, Margin = new Thickness(8), Padding = new Thickness(0, 5, 0, 5), IsCancel = true };
+        close.Click += (_, _) => window.Close();
+        var bottom = new DockPanel { Children = { close, status } };
+        DockPanel.SetDock(close, Dock.Right);
+        DockPanel.SetDock(top, Dock.Top);
+        DockPanel.SetDock(bottom, Dock.Bottom);
+        DockPanel.SetDock(side, Dock.Right);
+        return new DockPanel { Children = { top, bottom, side, grid } };
     }
 
     /// <summary>The dark read-only grid of this editor and of RssEditorWindow.</summary>

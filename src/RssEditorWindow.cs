@@ -55,22 +55,7 @@ public sealed class RssEditorWindow : Window
             Foreground = new SolidColorBrush(Color.FromRgb(191, 199, 213)), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 8, 8, 0)
         };
         _status = new TextBlock { Text = $"{sources.Count} sorgenti", Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8) };
-        var close = new Button { Content = "CHIUDI", Width = 90, Margin = new Thickness(8), Padding = new Thickness(0, 5, 0, 5), IsCancel = true };
-        close.Click += (_, _) => Close();
-        var bottom = new DockPanel();
-        DockPanel.SetDock(close, Dock.Right);
-        bottom.Children.Add(close);
-        bottom.Children.Add(_status);
-
-        var root = new DockPanel();
-        DockPanel.SetDock(header, Dock.Top);
-        DockPanel.SetDock(bottom, Dock.Bottom);
-        DockPanel.SetDock(form.Panel, Dock.Right);
-        root.Children.Add(header);
-        root.Children.Add(bottom);
-        root.Children.Add(form.Panel);
-        root.Children.Add(_grid);
-        Content = root;
+        Content = PlaylistEditorWindow.Layout(this, header, _status, form.Panel, _grid);
     }
 
     private RssSourceItem? Selected => _grid.SelectedItem as RssSourceItem;
@@ -87,7 +72,7 @@ public sealed class RssEditorWindow : Window
     {
         string url = _url.Text.Trim();
         if (url == "") { _url.Focus(); return; }
-        var s = new RssSourceItem { Name = string.IsNullOrWhiteSpace(_name.Text) ? url : _name.Text.Trim(), Url = url, Enabled = true };
+        var s = new RssSourceItem { Name = string.IsNullOrWhiteSpace(_name.Text) ? url : _name.Text.Trim(), Url = url };
         _sources.Add(s);
         Changed();
         _grid.SelectedItem = s;

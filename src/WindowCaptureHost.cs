@@ -16,7 +16,6 @@ public sealed class WindowCaptureHost : IDisposable
     [DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr hWnd);
     [DllImport("user32.dll")] private static extern int GetWindowTextLength(IntPtr hWnd);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
-    [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr hWnd);
     [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr hWnd);
     [DllImport("user32.dll")] internal static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
     [DllImport("user32.dll")] private static extern bool PrintWindow(IntPtr hWnd, IntPtr hdc, uint flags);
@@ -25,7 +24,7 @@ public sealed class WindowCaptureHost : IDisposable
 
     private readonly Dispatcher _ui = Dispatcher.CurrentDispatcher;
     private readonly string _title;
-    private IntPtr _hwnd;
+    private readonly IntPtr _hwnd;
     private volatile bool _stopped, _pending;
     private WriteableBitmap? _bmp;
     // Nuova bitmap (primo fotogramma o finestra ridimensionata), sul thread della UI; poi e' aggiornata sul posto.
@@ -58,8 +57,6 @@ public sealed class WindowCaptureHost : IDisposable
         {
             try
             {
-                // Una finestra chiusa e riaperta (es. la riunione) si ritrova dal titolo.
-                if (!IsWindow(_hwnd) && _title != "") _hwnd = Find(_title);
                 if (!_pending && _hwnd != IntPtr.Zero && !IsIconic(_hwnd) && GetWindowRect(_hwnd, out var r) && r.Right - r.Left > 1 && r.Bottom - r.Top > 1)
                 {
                     int w = r.Right - r.Left, h = r.Bottom - r.Top;

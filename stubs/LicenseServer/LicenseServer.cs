@@ -9,14 +9,10 @@ namespace SeldaNex.Stubs;
 public sealed class LicenseServerStandIn : IDisposable
 {
     private readonly TestHttp _http;
-    public int Requests;
     public string Url => _http.Url;
 
-    public LicenseServerStandIn() => _http = TestHttp.Serve(_ =>
-    {
-        Interlocked.Increment(ref Requests);
-        return "{\"status\":\"revoked\",\"message\":\"Server sostitutivo: nessuna licenza viene concessa.\",\"transfersLeft\":0}";
-    });
+    public LicenseServerStandIn() =>
+        _http = TestHttp.Serve(_ => "{\"status\":\"revoked\",\"message\":\"Server sostitutivo: nessuna licenza viene concessa.\",\"transfersLeft\":0}");
 
     public void Dispose() => _http.Dispose();
 }

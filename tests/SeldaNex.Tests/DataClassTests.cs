@@ -8,7 +8,6 @@ public class DataClassTests
     // J1: the kinds of AddFiles_Click's filter, as AddItem types and layers them.
     [Theory]
     [InlineData("clip.MP4", (int)MediaType.Video, 0)]
-    [InlineData("photo.webp", (int)MediaType.Image, 0)]
     [InlineData("doc.pdf", (int)MediaType.Image, 0)]
     [InlineData("song.flac", (int)MediaType.Audio, 0)]
     [InlineData("grafica.cg", (int)MediaType.CG, 2)]

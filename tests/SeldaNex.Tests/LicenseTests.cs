@@ -16,9 +16,10 @@ public class LicenseTests
         LicenseService.Load();
     }
 
-    // J25: the stored key is checked against the server, which refuses it; a transfer is refused too.
+    // J25: the stored key is checked against the server, which refuses it; a refused activation of
+    // another key keeps the stored key and its state.
     [Fact]
-    public async Task Check_and_transfer_are_refused_and_leave_the_program_unlicensed()
+    public async Task Check_and_activation_are_refused_and_leave_the_program_unlicensed()
     {
         using var server = new LicenseServerStandIn();
         LicenseService.ServerUrl = server.Url;
@@ -28,9 +29,8 @@ public class LicenseTests
         var r = await LicenseService.CheckAsync();
         Assert.Equal(("revoked", false, false), (r.Status, r.Ok, LicenseService.IsLicensed));
         Assert.Equal(changed + 1, _changed);
-        var t = await LicenseService.TransferAsync(LicenseService.StoredKey);
-        Assert.Equal(("revoked", false, null), (t.Status, LicenseService.IsLicensed, LicenseService.DaysLeft));
-        Assert.Equal(2, server.Requests);
+        var a = await LicenseService.ActivateAsync("SNX-OTHER-0002");
+        Assert.Equal(("revoked", "SNX-TEST-0001", changed + 1), (a.Status, LicenseService.StoredKey, _changed));
     }
 
     // An unreachable server gives an error result, not an exception, and changes nothing.

@@ -34,17 +34,15 @@ public class MediaServicesTests
         Assert.DoesNotContain(pdf, File.ReadAllText(RegiaLogger.FilePath));
     }
 
-    // J7: the live buffer is the item's, else the setting's, else the automatic one.
+    // J7: without the item's own buffer (MediaFor's test), the setting's, else the automatic one.
     [Fact]
-    public void EffectiveCacheMs_item_then_setting_then_automatic()
+    public void EffectiveCacheMs_setting_then_automatic()
     {
         var saved = AppSettings.Current;
         try
         {
             AppSettings.Current = new AppSettings { LiveBufferMs = 2500 };
-            var item = new MediaItem { Type = MediaType.LiveSource, SourceKind = "Stream", FilePath = "rtsp://cam.example/stream1", NetworkCachingMs = 800 };
-            Assert.Equal(800, LiveSourcePlayer.EffectiveCacheMs(item, ""));
-            item.NetworkCachingMs = 0;
+            var item = new MediaItem { Type = MediaType.LiveSource, SourceKind = "Stream", FilePath = "rtsp://cam.example/stream1" };
             Assert.Equal(2500, LiveSourcePlayer.EffectiveCacheMs(item, ""));
             AppSettings.Current.LiveBufferMs = 0;
             Assert.Equal(1000, LiveSourcePlayer.EffectiveCacheMs(item, ""));

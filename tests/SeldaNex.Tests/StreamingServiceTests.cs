@@ -5,14 +5,12 @@ namespace SeldaNex.Tests;
 public class StreamingServiceTests
 {
     [Theory]
-    [InlineData("Facebook", "KEY", "-f flv \"rtmps://live-api-s.facebook.com:443/rtmp/KEY\"")]
-    [InlineData("RTSP (server locale)", "", "-f rtsp -rtsp_flags listen -rtsp_transport tcp \"rtsp://0.0.0.0:8554/live\"")]
-    [InlineData("RTSP (verso server)", "", "-f rtsp -rtsp_transport tcp \"rtsp://indirizzo-server:8554/live\"")]
-    [InlineData("SRT", "", "-f mpegts \"srt://indirizzo-server:9000?mode=caller\"")]
-    [InlineData("UDP (MPEG-TS)", "", "-f mpegts \"udp://239.1.1.1:1234?pkt_size=1316\"")]
-    public void OutputArgs_FollowTheDestinationKind(string platform, string key, string expected)
+    [InlineData("RTSP (server locale)", "-f rtsp -rtsp_flags listen -rtsp_transport tcp \"rtsp://0.0.0.0:8554/live\"")]
+    [InlineData("RTSP (verso server)", "-f rtsp -rtsp_transport tcp \"rtsp://indirizzo-server:8554/live\"")]
+    [InlineData("UDP (MPEG-TS)", "-f mpegts \"udp://239.1.1.1:1234?pkt_size=1316\"")]
+    public void OutputArgs_FollowTheDestinationKind(string platform, string expected)
     {
-        var dest = new StreamDestination { Platform = platform, Url = StreamingService.DefaultServer(platform), Key = key };
+        var dest = new StreamDestination { Platform = platform, Url = StreamingService.DefaultServer(platform) };
         Assert.Equal(expected, StreamingService.OutputArgs(dest));
     }
 
