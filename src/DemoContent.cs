@@ -28,7 +28,9 @@ namespace SeldaNex
                 foreach (var f in Directory.GetFiles(bundle))
                 {
                     string dest = Path.Combine(MediaDir, Path.GetFileName(f));
-                    if (File.Exists(dest) && new FileInfo(dest).Length != new FileInfo(f).Length)
+                    // Only a shipped file newer than the installed one replaces it, so a file the
+                    // user has put in its place since is kept.
+                    if (File.Exists(dest) && File.GetLastWriteTimeUtc(f) > File.GetLastWriteTimeUtc(dest))
                         File.Copy(f, dest, true);
                 }
             }

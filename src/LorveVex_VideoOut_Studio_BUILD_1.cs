@@ -157,13 +157,11 @@ namespace SeldaNex
         public void Tick()
         {
             // Ended lets Finished fire only once per run. With a zero Total there is nothing to
-            // reach, so it never fires.
-            if (Ended || Total <= 0) return;
+            // reach, so it never fires; a stopwatch just keeps counting past Total.
+            if (Ended || Total <= 0 || !Countdown) return;
             if (Elapsed >= Total)
             {
                 Ended = true;
-                // A stopwatch run also sets Ended at Total but keeps counting; after that Tick
-                // returns early, so Finished fires at most once until Reset.
                 if (Countdown) _sw.Stop(); // un countdown non si riavvia da 0 da solo
                 // A handler that throws must not break the UI tick that called Tick.
                 try { Finished?.Invoke(); } catch { }

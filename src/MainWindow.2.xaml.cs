@@ -201,8 +201,8 @@ namespace SeldaNex
         {
             // The normalized 0..1 position maps onto the free space, not the full canvas. With a
             // canvas 1280 wide, an overlay 400 wide and _rssTitleX 0.5, maxW is 880 and X is 440.
-            double maxW = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewRssOverlay.ActualWidth);
-            double maxH = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewRssOverlay.ActualHeight);
+            double maxW = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewRssOverlay.DesiredSize.Width);
+            double maxH = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewRssOverlay.DesiredSize.Height);
             _previewRssX = _rssTitleX * maxW;
             _previewRssY = _rssTitleY * maxH;
         }
@@ -213,8 +213,8 @@ namespace SeldaNex
             PreviewRssOverlay.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             if (normal)
             {
-                double maxW = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewRssOverlay.ActualWidth);
-                double maxH = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewRssOverlay.ActualHeight);
+                double maxW = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewRssOverlay.DesiredSize.Width);
+                double maxH = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewRssOverlay.DesiredSize.Height);
                 // Clamping keeps the overlay fully inside the canvas even after a resize or text
                 // change grows it.
                 _previewRssX = Math.Max(0, Math.Min(_previewRssX, maxW));

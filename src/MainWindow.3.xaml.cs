@@ -578,7 +578,8 @@ namespace SeldaNex
             try
             {
                 string json = File.ReadAllText(path);
-                var cg = JsonSerializer.Deserialize<CgDocument>(json);
+                CgDocument? cg = null;
+                try { cg = JsonSerializer.Deserialize<CgDocument>(json); } catch (JsonException) { }
                 // A file whose Format is not "LorveVexCG" is not rejected: its whole text,
                 // trimmed, becomes the title text of a new CG named after the file.
                 if (cg != null && string.Equals(cg.Format, "LorveVexCG", StringComparison.OrdinalIgnoreCase)) return cg;

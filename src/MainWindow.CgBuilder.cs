@@ -298,8 +298,8 @@ public partial class MainWindow
 
         if (normal)
         {
-            var maxX = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewTitleOverlay.ActualWidth);
-            var maxY = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewTitleOverlay.ActualHeight);
+            var maxX = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewTitleOverlay.DesiredSize.Width);
+            var maxY = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewTitleOverlay.DesiredSize.Height);
 
             _previewTitleX = Math.Max(0, Math.Min(_previewTitleX, maxX));
             _previewTitleY = Math.Max(0, Math.Min(_previewTitleY, maxY));

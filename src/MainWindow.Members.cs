@@ -63,7 +63,7 @@ public partial class MainWindow
         return d as T;
     }
 
-    private static string FormatTimeSpan(TimeSpan t) =>
+    internal static string FormatTimeSpan(TimeSpan t) =>
         t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t:mm\\:ss}" : t.ToString("mm\\:ss");
 
     /// <summary>Cues the selected row: videos in PreviewVideo at mark-in, live and web rows in a LivePreviewBox.</summary>

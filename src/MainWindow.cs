@@ -464,8 +464,8 @@ namespace SeldaNex
                 PreviewTitleText.Foreground = new SolidColorBrush(GetButtonColor(TitleTextColorButton, Colors.White));
                 ApplyTextUnderline(PreviewTitleText, TitleUnderlineCheck.IsChecked == true);
             }
-            // With Word formatting the alignment comes from the document, and the check above
-            // ensures _wordContent is set when that flag is on.
+            // With Word formatting the alignment comes from the document; every place that raises
+            // that flag (Word import, title preset) sets _wordContent with it.
             PreviewTitleText.TextAlignment = _titleUsesWordFormatting ? _wordContent.Alignment : TextAlignment.Center;
             var border = GetButtonColor(TitleBorderColorButton, Colors.Black);
             string style = SelectedTitleBorderStyle();
@@ -557,12 +557,12 @@ namespace SeldaNex
 
         /// <summary>
         /// Converts the stored 0..1 title position to pixels within the free space. It uses
-        /// ActualWidth, so it needs a layout pass after the size changes.
+        /// DesiredSize, so the overlay must be measured after the size changes.
         /// </summary>
         private void SetPreviewTitleToNormalizedPosition()
         {
-            double maxX = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewTitleOverlay.ActualWidth);
-            double maxY = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewTitleOverlay.ActualHeight);
+            double maxX = Math.Max(0, PreviewGraphicsCanvas.ActualWidth - PreviewTitleOverlay.DesiredSize.Width);
+            double maxY = Math.Max(0, PreviewGraphicsCanvas.ActualHeight - PreviewTitleOverlay.DesiredSize.Height);
             _previewTitleX = _titleX * maxX; _previewTitleY = _titleY * maxY;
         }
     }

@@ -80,6 +80,8 @@ public sealed class PreviewAudioService : IDisposable
             return false;
         }
 
+        MediaFoundationReader? reader = null;
+        WasapiOut? output = null;
         try
         {
             using var enumerator = new MMDeviceEnumerator();
@@ -89,9 +91,9 @@ public sealed class PreviewAudioService : IDisposable
             if (device == null)
                 return false;
 
-            var reader = new MediaFoundationReader(filePath);
+            reader = new MediaFoundationReader(filePath);
 
-            var output = new WasapiOut(
+            output = new WasapiOut(
                 device,
                 AudioClientShareMode.Shared,
                 useEventSync: true,
@@ -119,6 +121,9 @@ public sealed class PreviewAudioService : IDisposable
         catch
         {
             Stop();
+            // A pair that failed before reaching the fields is released here.
+            try { output?.Dispose(); } catch { }
+            try { reader?.Dispose(); } catch { }
 
             return false;
         }

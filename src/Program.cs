@@ -62,8 +62,13 @@ public partial class App : Application
             string lang = "";
             if (System.IO.File.Exists(settingsPath))
             {
-                using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(settingsPath));
-                if (doc.RootElement.TryGetProperty("Language", out var l)) lang = l.GetString() ?? "";
+                try
+                {
+                    using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(settingsPath));
+                    if (doc.RootElement.TryGetProperty("Language", out var l)) lang = l.GetString() ?? "";
+                }
+                // A settings file that can't be read falls back to Windows' language below.
+                catch (Exception ex) { RegiaLogger.Exception("Lingua", ex); }
             }
             if (string.IsNullOrEmpty(lang))
             {
@@ -131,8 +136,8 @@ public sealed class WebPageDialog : Window
             Result.ImageDuration = Math.Max(0, duration);
             Result.WebRefreshSeconds = Math.Max(0, refresh);
             Result.WebVideoOnly = videoOnly;
-            // Durations of an hour or more wrap in mm:ss, for example 3700 s is shown as 01:40.
-            Result.DurationText = Result.ImageDuration > 0 ? TimeSpan.FromSeconds(Result.ImageDuration).ToString(@"mm\:ss", System.Globalization.CultureInfo.InvariantCulture) : "WEB";
+            // Durations of an hour or more show the hours, for example 3700 s is shown as 1:01:40.
+            Result.DurationText = Result.ImageDuration > 0 ? MainWindow.FormatTimeSpan(TimeSpan.FromSeconds(Result.ImageDuration)) : "WEB";
             DialogResult = true;
         };
         var bar = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(8) };

@@ -123,7 +123,7 @@ public sealed class LiveSourceDialog : Window
             Result.NetworkCachingMs = (int)Math.Max(0, cacheMs);
             // A duration of 0 means the item stays on air until NEXT, so it shows "LIVE". For
             // example, 95 s shows "01:35".
-            Result.DurationText = Result.ImageDuration > 0 ? TimeSpan.FromSeconds(Result.ImageDuration).ToString("mm\\:ss", CultureInfo.InvariantCulture) : "LIVE";
+            Result.DurationText = Result.ImageDuration > 0 ? MainWindow.FormatTimeSpan(TimeSpan.FromSeconds(Result.ImageDuration)) : "LIVE";
             DialogResult = true;
         };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(8) };

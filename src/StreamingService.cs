@@ -171,6 +171,7 @@ public sealed class StreamingService
             };
             var p = Process.Start(psi);
             if (p == null) { error = "FFmpeg non si è avviato."; return false; }
+            _proc?.Dispose();
             _proc = p;
             _lastLine = "";
             p.ErrorDataReceived += (_, e) =>

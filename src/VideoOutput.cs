@@ -97,7 +97,8 @@ public sealed class VlcVideoElement : Image
         {
             long ms = (long)Math.Max(0, value.TotalMilliseconds);
             var p = _player;
-            if (p == null) return;
+            // Without a player yet (the source is still opening) the seek waits as well.
+            if (p == null) { Interlocked.Exchange(ref _pendingSeekMs, ms); return; }
             try
             {
                 // Se il player non è pronto o non è in Playing/Paused, il seek resta in attesa
@@ -132,10 +133,10 @@ public sealed class VlcVideoElement : Image
         var p = _player;
         if (p == null) return;
         // The native stop runs on the thread pool under VlcLock, so the UI thread never waits on
-        // it.
+        // it. A Play that came in meanwhile on the same player is carried out after the stop.
         _ = Task.Run(() =>
         {
-            lock (VlcLock) { try { p.Stop(); } catch { } }
+            lock (VlcLock) { try { p.Stop(); if (_playReq && _player == p) p.Play(); } catch { } }
         });
     }
 

@@ -67,7 +67,7 @@ public sealed class WindowSourceDialog : Window
             Result.FilePath = title.Trim();
             Result.DisplayName = string.IsNullOrWhiteSpace(name) ? title.Trim() : name.Trim();
             Result.ImageDuration = Math.Max(0, duration);
-            Result.DurationText = Result.ImageDuration > 0 ? TimeSpan.FromSeconds(Result.ImageDuration).ToString(@"mm\:ss", CultureInfo.InvariantCulture) : "LIVE";
+            Result.DurationText = Result.ImageDuration > 0 ? MainWindow.FormatTimeSpan(TimeSpan.FromSeconds(Result.ImageDuration)) : "LIVE";
             DialogResult = true;
         };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(8) };

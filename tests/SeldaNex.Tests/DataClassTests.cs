@@ -112,13 +112,17 @@ public class DataClassTests
         Assert.Null(SessionRecovery.LoadState());
     }
 
-    // J24: the demo installs its Studio documents, library entries, playlist and settings once.
+    // J24: the demo installs its shipped media, Studio documents, library entries, playlist and
+    // settings once; a demo file the user has replaced is kept at the next start.
     [Fact]
     public void DemoContent_installs_once()
     {
         var settings = new AppSettings();
         AppSettings.Current = settings;
         string playlists = TestFolders.NewDir();
+        string shipped = Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Demo", "Media")).FullName, "Demo_Immagine_1.jpg");
+        File.WriteAllText(shipped, "shipped");
+        File.SetLastWriteTimeUtc(shipped, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
 
         Assert.True(DemoContent.InstallIfNeeded(settings, playlists));
         string playlist = Path.Combine(playlists, DemoContent.PlaylistName);
@@ -128,10 +132,15 @@ public class DataClassTests
         Assert.True(project.PlaylistLoop);
         foreach (var kind in new[] { "Title", "Clock", "Timer", "Rss", "Cg", "Live", "Web" })
             Assert.NotEmpty(Directory.GetFiles(StudioStore.Folder(kind)));
+        string media = Path.Combine(DemoContent.MediaDir, "Demo_Immagine_1.jpg");
+        Assert.Equal("shipped", File.ReadAllText(media));
 
+        File.WriteAllText(media, "the user's own picture");
         File.Delete(playlist);
         Assert.False(DemoContent.InstallIfNeeded(settings, playlists));
         Assert.False(File.Exists(playlist));
+        Assert.Equal("the user's own picture", File.ReadAllText(media));
+        Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Demo"), true);
     }
 
     // J15: a Studio clock is saved in the library, listed and loaded back.
@@ -145,5 +154,25 @@ public class DataClassTests
         Assert.Equal(path, Assert.Single(Directory.GetFiles(StudioStore.Folder("Clock"), "*" + StudioStore.Extension("Clock"))));
         var clock = StudioStore.Load<StudioClockDoc>(path)!;
         Assert.Equal(("Regia", "Analogico", true, 0.3), (clock.Name, clock.Style, clock.ShowDate, clock.X));
+    }
+
+    // J15/J16: a countdown that reaches zero ends once and fires Finished (end sound, removal); a
+    // stopwatch that passes its minutes and seconds runs on and fires nothing.
+    [Fact]
+    public void StudioTimer_countdown_finishes_once_and_a_stopwatch_runs_on()
+    {
+        var countdown = new StudioTimerController(new StudioTimerDoc { Minutes = 0, Seconds = 1 });
+        var stopwatch = new StudioTimerController(new StudioTimerDoc { Mode = "Cronometro", Minutes = 0, Seconds = 1 });
+        int finished = 0;
+        countdown.Finished += () => finished++;
+        stopwatch.Finished += () => finished += 10;
+        countdown.Start();
+        stopwatch.Start();
+        Thread.Sleep(1100);
+        countdown.Tick();
+        countdown.Tick();
+        stopwatch.Tick();
+        Assert.Equal((1, true, false, "00:00"), (finished, countdown.Ended, countdown.Running, countdown.Text(false)));
+        Assert.True(stopwatch.Running);
     }
 }
