@@ -477,9 +477,9 @@ public partial class MainWindow
         foreach (var c in PlayoutCards.All)
         {
             // A detected PnP name matches a known card when it contains the card name after both
-            // pass through mn; a card is proposed only for an empty Program or Input slot, so
+            // pass through NormalizeName; a card is proposed only for an empty Program or Input slot, so
             // existing choices are never overwritten.
-            if (!found.Any(n => mn(n).Contains(mn(c.Name)))) continue;
+            if (!found.Any(n => NormalizeName(n).Contains(NormalizeName(c.Name)))) continue;
             if (c.Output && string.IsNullOrEmpty(_appSettings.ProgramCard))
             {
                 _appSettings.ProgramCard = c.Name;

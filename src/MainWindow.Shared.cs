@@ -40,8 +40,8 @@ public partial class MainWindow : Window
     private static readonly Brush CmOffBrush = new SolidColorBrush(Color.FromRgb(38, 57, 74));
     private static readonly Brush CmOnBrush = new SolidColorBrush(Color.FromRgb(31, 168, 91));
 
-    /// <summary>記号・空白を取った小文字にする。</summary>
-    internal static string mn(string s) => new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+    /// <summary>Lower case, with symbols and spaces taken out.</summary>
+    internal static string NormalizeName(string s) => new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
     /// <summary>
     /// Text fields start empty rather than null, so they can be read before being set.
