@@ -14,7 +14,7 @@ using System.Windows.Threading;
 using InputKey = System.Windows.Input.Key;
 using Point = System.Windows.Point;
 using WinFormsScreen = System.Windows.Forms.Screen;
-using WinFormsans = System.Windows.Forms.SendKeys;
+using WinFormsSendKeys = System.Windows.Forms.SendKeys;
 using Microsoft.Win32;
 
 namespace SeldaNex
