@@ -398,12 +398,12 @@ public partial class MainWindow
             void Fill(ComboBox box, IEnumerable<string> names, string current)
             {
                 box.Items.Clear();
-                box.Items.Add("Nessuna (solo monitor / ingressi di Windows)");
+                box.Items.Add(PlayoutCards.None);
                 foreach (var n in names) box.Items.Add(n);
                 // A saved card name missing from the list, including an empty one, shows as
                 // "none".
                 box.SelectedItem = box.Items.Contains(current) ? current
-                    : "Nessuna (solo monitor / ingressi di Windows)";
+                    : PlayoutCards.None;
             }
             Fill(ProgramCardCombo, PlayoutCards.OutputNames(), _appSettings.ProgramCard);
             Fill(PreviewCardCombo, PlayoutCards.OutputNames(), _appSettings.PreviewCard);
@@ -524,7 +524,7 @@ public partial class MainWindow
         if (_loadingSettings || ProgramCardCombo == null) return;
         // The "none" entry is stored as an empty string, the same value the detection code treats
         // as unset.
-        string Get(ComboBox c) => c.SelectedItem is string s && s != "Nessuna (solo monitor / ingressi di Windows)" ? s : "";
+        string Get(ComboBox c) => c.SelectedItem is string s && s != PlayoutCards.None ? s : "";
         _appSettings.ProgramCard = Get(ProgramCardCombo);
         _appSettings.PreviewCard = Get(PreviewCardCombo);
         var prevInput = _appSettings.InputCard;
