@@ -71,7 +71,7 @@ public sealed class LiveSourceDialog : Window
         f.AddText("Indirizzo", url, v => url = v);
         f.AddText("Utente (facoltativo)", user, v => user = v);
         f.AddPassword("Password (facoltativa)", pass, v => pass = v);
-        ((Panel)f.Panel).Children.Add(new TextBlock { Text = "WEBCAM DA PAGINA WEB: incolla l'indirizzo della pagina che mostra la diretta (es. https://www.hotel-esempio.example/it/live-webcam). Il programma cerca da solo il flusso (supporta i player ipcamlive.com e le pagine con un flusso .m3u8). In alternativa scrivi ipcamlive:NOMEALIAS.\n\nSTREAM DI RETE: scrivi l'indirizzo COMPLETO con il protocollo (rtsp://, http://, …): senza protocollo il programma prova solo rtsp:// e http:// e di solito non basta. Esempi: rtsp://192.168.1.20:554/stream1 · http://server/live.m3u8 · rtmp://server/app/chiave · udp://@:5000 · srt://host:port", Foreground = new SolidColorBrush(Color.FromRgb(141, 152, 166)), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
+        f.Panel.Children.Add(new TextBlock { Text = "WEBCAM DA PAGINA WEB: incolla l'indirizzo della pagina che mostra la diretta (es. https://www.hotel-esempio.example/it/live-webcam). Il programma cerca da solo il flusso (supporta i player ipcamlive.com e le pagine con un flusso .m3u8). In alternativa scrivi ipcamlive:NOMEALIAS.\n\nSTREAM DI RETE: scrivi l'indirizzo COMPLETO con il protocollo (rtsp://, http://, …): senza protocollo il programma prova solo rtsp:// e http:// e di solito non basta. Esempi: rtsp://192.168.1.20:554/stream1 · http://server/live.m3u8 · rtmp://server/app/chiave · udp://@:5000 · srt://host:port", Foreground = new SolidColorBrush(Color.FromRgb(141, 152, 166)), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
         f.AddHeader("Scheda di acquisizione (DirectShow)");
         TextBox tbVideo = f.AddText("Dispositivo video", vdev, v => vdev = v);
         TextBox tbAudio = f.AddText("Dispositivo audio", adev, v => adev = v);
@@ -99,7 +99,7 @@ public sealed class LiveSourceDialog : Window
         f.AddHeader("Comune");
         f.AddNumber("Buffer di rete (ms, 0 = auto)", 0, 10000, cacheMs, v => cacheMs = v);
         f.AddNumber("Durata automatica (s)", 0, 3600, duration, v => duration = v);
-        ((Panel)f.Panel).Children.Add(new TextBlock { Text = "0 = resta in onda finché non premi NEXT. Se la rete cade, la sorgente prova a riagganciarsi da sola ogni 3 secondi. Utente e password sono salvati in chiaro nel file playlist.", Foreground = new SolidColorBrush(Color.FromRgb(141, 152, 166)), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
+        f.Panel.Children.Add(new TextBlock { Text = "0 = resta in onda finché non premi NEXT. Se la rete cade, la sorgente prova a riagganciarsi da sola ogni 3 secondi. Utente e password sono salvati in chiaro nel file playlist.", Foreground = new SolidColorBrush(Color.FromRgb(141, 152, 166)), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
 
         var ok = new Button { Content = "OK", Width = 90, Margin = new Thickness(4), Padding = new Thickness(0, 5, 0, 5), IsDefault = true };
         var cancel = new Button { Content = "Annulla", Width = 90, Margin = new Thickness(4), Padding = new Thickness(0, 5, 0, 5), IsCancel = true };
