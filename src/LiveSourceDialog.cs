@@ -92,9 +92,9 @@ public sealed class LiveSourceDialog : Window
             if (chosen == null) return;
             // Yes fills the video field and No fills the audio field. Cancel leaves both
             // unchanged.
-            MessageBoxResult attr = MessageBox.Show(this, $"Usare \"{chosen}\" come dispositivo VIDEO?\n\nSì = video   No = audio", "Schede di acquisizione", MessageBoxButton.YesNoCancel);
-            if (attr == MessageBoxResult.Yes) tbVideo.Text = chosen;
-            else if (attr == MessageBoxResult.No) tbAudio.Text = chosen;
+            MessageBoxResult answer = MessageBox.Show(this, $"Usare \"{chosen}\" come dispositivo VIDEO?\n\nSì = video   No = audio", "Schede di acquisizione", MessageBoxButton.YesNoCancel);
+            if (answer == MessageBoxResult.Yes) tbVideo.Text = chosen;
+            else if (answer == MessageBoxResult.No) tbAudio.Text = chosen;
         }));
         f.AddHeader("Comune");
         f.AddNumber("Buffer di rete (ms, 0 = auto)", 0, 10000, cacheMs, v => cacheMs = v);
