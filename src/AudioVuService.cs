@@ -31,7 +31,7 @@ public sealed class AudioVuService : IDisposable
     private double _displayLevel;
     private double _lastRawPeak;
 
-    private long _packetCount;
+    private long _peakEventCount;
     private DateTime _lastDataUtc;
     private bool _started;
 
@@ -107,7 +107,7 @@ public sealed class AudioVuService : IDisposable
                 $"Display timer: {(_displayTimer is null ? "NULL" : "ATTIVO 20 ms")}");
 
             sb.AppendLine(
-                $"Eventi peak ricevuti: {_packetCount:N0}");
+                $"Eventi peak ricevuti: {_peakEventCount:N0}");
 
             sb.AppendLine(
                 $"Ultimo evento: {(_lastDataUtc == DateTime.MinValue ? "MAI" : _lastDataUtc.ToLocalTime().ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture))}");
@@ -290,7 +290,7 @@ public sealed class AudioVuService : IDisposable
             // adds to the previous session's totals.
             lock (_sync)
             {
-                _packetCount = 0;
+                _peakEventCount = 0;
                 _targetLevel = 0;
                 _displayLevel = 0;
                 _lastRawPeak = 0;
@@ -358,7 +358,7 @@ public sealed class AudioVuService : IDisposable
 
             lock (_sync)
             {
-                _packetCount++;
+                _peakEventCount++;
                 _lastDataUtc =
                     DateTime.UtcNow;
 
