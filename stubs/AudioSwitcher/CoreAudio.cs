@@ -15,12 +15,12 @@ public sealed class CoreAudioController : IDisposable
     private readonly List<MMDevice> _devices = new();
 
     public IEnumerable<CoreAudioDevice> GetPlaybackDevices(DeviceState state) =>
-        Render((NAudio.CoreAudioApi.DeviceState)state);
+        RenderDevices((NAudio.CoreAudioApi.DeviceState)state);
 
     public CoreAudioDevice? GetDevice(Guid id) =>
-        Render(NAudio.CoreAudioApi.DeviceState.All).FirstOrDefault(d => d.Id == id);
+        RenderDevices(NAudio.CoreAudioApi.DeviceState.All).FirstOrDefault(d => d.Id == id);
 
-    private List<CoreAudioDevice> Render(NAudio.CoreAudioApi.DeviceState state)
+    private List<CoreAudioDevice> RenderDevices(NAudio.CoreAudioApi.DeviceState state)
     {
         string? defaultId = null;
         if (_enumerator.TryGetDefaultAudioEndpoint(DataFlow.Render, Role.Console, out var def))
