@@ -5,7 +5,7 @@ namespace SeldaNex.Tests;
 [Collection("AppSettings.Current")]
 public class DataClassTests
 {
-    // J1: the kinds of AddFiles_Click's filter, as AddItem types and layers them.
+    // The kinds of AddFiles_Click's filter, as AddItem types and layers them.
     [Theory]
     [InlineData("clip.MP4", (int)MediaType.Video, 0)]
     [InlineData("doc.pdf", (int)MediaType.Image, 0)]
@@ -19,7 +19,7 @@ public class DataClassTests
         Assert.Equal(1, MediaItem.DefaultLayer(MediaType.PowerPoint));
     }
 
-    // J6: a PDF in the playlist learns its page count; a broken one stays a single still.
+    // A PDF in the playlist learns its page count; a broken one stays a single still.
     [Fact]
     public void EnsurePdfInfo_counts_pages_and_leaves_a_broken_file_at_zero()
     {
@@ -40,7 +40,7 @@ public class DataClassTests
         Assert.False(bad.IsPagedPdf);
     }
 
-    // J11: RSS 2.0 and Atom feeds are read; a page that is no feed is an error.
+    // RSS 2.0 and Atom feeds are read; a page that is no feed is an error.
     [Fact]
     public async Task RssReader_reads_rss_and_atom_and_throws_on_a_non_feed()
     {
@@ -62,7 +62,7 @@ public class DataClassTests
         await Assert.ThrowsAnyAsync<Exception>(() => RssReader.LoadAsync(server.Url + "html"));
     }
 
-    // J22: a .vplay written as Save_Click does (System.Text.Json) loads back whole; a minimal one keeps its defaults.
+    // A .vplay written as Save_Click does (System.Text.Json) loads back whole; a minimal one keeps its defaults.
     [Fact]
     public void PlaylistProject_survives_save_and_load_and_a_minimal_one_keeps_defaults()
     {
@@ -95,7 +95,7 @@ public class DataClassTests
         Assert.Null(minimal.AudioDeviceId);
     }
 
-    // J23: the session state is written atomically and read back; a corrupt state gives null.
+    // The session state is written atomically and read back; a corrupt state gives null.
     [Fact]
     public void SessionRecovery_round_trips_state_and_project_and_rejects_a_corrupt_state()
     {
@@ -112,7 +112,7 @@ public class DataClassTests
         Assert.Null(SessionRecovery.LoadState());
     }
 
-    // J24: the demo installs its shipped media, Studio documents, library entries, playlist and
+    // The demo installs its shipped media, Studio documents, library entries, playlist and
     // settings once; a demo file the user has replaced is kept at the next start.
     [Fact]
     public void DemoContent_installs_once()
@@ -143,7 +143,7 @@ public class DataClassTests
         Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Demo"), true);
     }
 
-    // J15: a Studio clock is saved in the library, listed and loaded back.
+    // A Studio clock is saved in the library, listed and loaded back.
     [Fact]
     public void StudioStore_saves_lists_and_loads_a_clock()
     {
@@ -156,7 +156,7 @@ public class DataClassTests
         Assert.Equal(("Regia", "Analogico", true, 0.3), (clock.Name, clock.Style, clock.ShowDate, clock.X));
     }
 
-    // J15/J16: a countdown that reaches zero ends once and fires Finished (end sound, removal); a
+    // A countdown that reaches zero ends once and fires Finished (end sound, removal); a
     // stopwatch that passes its minutes and seconds runs on and fires nothing.
     [Fact]
     public void StudioTimer_countdown_finishes_once_and_a_stopwatch_runs_on()

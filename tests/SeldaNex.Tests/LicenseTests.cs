@@ -16,7 +16,7 @@ public class LicenseTests
         LicenseService.Load();
     }
 
-    // J25: the stored key is checked against the server, which refuses it; a refused activation of
+    // The stored key is checked against the server, which refuses it; a refused activation of
     // another key keeps the stored key and its state.
     [Fact]
     public async Task Check_and_activation_are_refused_and_leave_the_program_unlicensed()

@@ -4,7 +4,7 @@ namespace SeldaNex.Tests;
 [Collection("AppSettings.Current")]
 public class LiveSourceTests
 {
-    // J7: what LibVLC opens for a live item: network address with user/password and the item's
+    // What LibVLC opens for a live item: network address with user/password and the item's
     // buffer, both protocols for an address without one, a capture card through dshow://.
     [Fact]
     public void MediaFor_builds_the_address_and_options_of_each_kind()
@@ -24,7 +24,7 @@ public class LiveSourceTests
         Assert.Equal([":dshow-vdev=Intensity Pro 4K", ":dshow-adev=Intensity Audio", ":live-caching=300", ":dshow-size=1920x1080"], capture.Options);
     }
 
-    // J7 "Webcam da pagina web": the stream is found in the page (a .m3u8, or an ipcamlive player's
+    // The stream is found in the page (a .m3u8, or an ipcamlive player's
     // address and stream id); a page without one gives null.
     [Fact]
     public async Task FindWebStreamAsync_finds_the_stream_in_the_page()

@@ -4,7 +4,7 @@ namespace SeldaNex.Tests;
 [Collection("AppSettings.Current")]
 public class MediaServicesTests
 {
-    // J6: a page goes to pixels fitted to the 1920x1080 output, opaque white where nothing is drawn.
+    // A page goes to pixels fitted to the 1920x1080 output, opaque white where nothing is drawn.
     [Fact]
     public void PdfPage_renders_to_output_sized_opaque_pixels()
     {
@@ -23,7 +23,7 @@ public class MediaServicesTests
         Assert.Null(PdfRenderer.RenderPage(Path.Combine(TestFolders.NewDir(), "missing.pdf"), 0));
     }
 
-    // J6: the next PDF's first pages are rendered ahead, none past its last page (no false errors in the log).
+    // The next PDF's first pages are rendered ahead, none past its last page (no false errors in the log).
     [Fact]
     public async Task Prefetch_stops_at_the_last_page()
     {
@@ -34,7 +34,7 @@ public class MediaServicesTests
         Assert.DoesNotContain(pdf, File.ReadAllText(RegiaLogger.FilePath));
     }
 
-    // J7: without the item's own buffer (MediaFor's test), the setting's, else the automatic one.
+    // Without the item's own buffer (MediaFor's test), the setting's, else the automatic one.
     [Fact]
     public void EffectiveCacheMs_setting_then_automatic()
     {
