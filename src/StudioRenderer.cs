@@ -72,14 +72,14 @@ namespace SeldaNex
             // Every target starts invisible; only Run with entering = true brings it to
             // TargetOpacity.
             el.Opacity = 0;
-            var t2 = new StudioAnimTarget
+            var target = new StudioAnimTarget
             {
                 El = el, Sc = sc, Tr = tr, In = animIn, Out = animOut,
                 Ms = ms, Delay = delay, L = l, T = t, W = w, H = h,
                 TargetOpacity = targetOpacity,
             };
-            v.Targets.Add(t2);
-            return t2;
+            v.Targets.Add(target);
+            return target;
         }
 
         // Off-screen offset (pixels in final 1080p space) for a slide/zoom
