@@ -124,8 +124,7 @@ namespace SeldaNex
 
             DoubleAnimation Anim(double from, double to)
             {
-                var a = new DoubleAnimation(from, to, dur) { BeginTime = begin, EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
-                return a;
+                return new DoubleAnimation(from, to, dur) { BeginTime = begin, EasingFunction = ease, FillBehavior = FillBehavior.HoldEnd };
             }
 
             // Completion is hooked to the opacity animation only; all five animations share
