@@ -412,9 +412,9 @@ namespace SeldaNex
             }
             v.Children.Add(shell);
             // Full-width bars and horizontal crawls always start at the left edge; only Y is used.
-            double l = (d.BackMode == "Barra intera" || mode == "Scorrimento orizzontale") ? 0 : d.X;
-            Place(shell, l, d.Y, out double x, out double yy, out double ww, out double hh);
-            AddTarget(v, shell, d.AnimIn, d.AnimOut, d.AnimMs, 0, x, yy, ww, hh, 0, 1);
+            double nx = (d.BackMode == "Barra intera" || mode == "Scorrimento orizzontale") ? 0 : d.X;
+            Place(shell, nx, d.Y, out double l, out double t, out double w, out double h);
+            AddTarget(v, shell, d.AnimIn, d.AnimOut, d.AnimMs, 0, l, t, w, h, 0, 1);
             return v;
         }
 
