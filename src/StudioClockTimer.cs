@@ -178,18 +178,18 @@ namespace SeldaNex
             // Rounding goes toward the start value: a countdown takes the ceiling, so 4.2 s left
             // shows 00:05 and reads 00:00 only once it has really ended. The stopwatch takes the
             // floor, so 4.8 s elapsed shows 00:04. The result is kept in tenths of a second, e.g.
-            // 65.3 s becomes ms = 653.
-            long ms = (long)Math.Round((Countdown ? (tenths ? Math.Ceiling(sec * 10) / 10.0 : Math.Ceiling(sec)) :
+            // 65.3 s becomes totalTenths = 653.
+            long totalTenths = (long)Math.Round((Countdown ? (tenths ? Math.Ceiling(sec * 10) / 10.0 : Math.Ceiling(sec)) :
                                                    (tenths ? Math.Floor(sec * 10) / 10.0 : Math.Floor(sec))) * 10);
-            // With ms = 653, total = 65 s, so tsec = 5, tmin = 1 and frac = 3, giving "01:05.3".
+            // With totalTenths = 653, total = 65 s, so tsec = 5, tmin = 1 and frac = 3, giving "01:05.3".
             // Hours appear only from 3600 s on, e.g. 3725 s gives "1:02:05".
-            long total = ms / 10;
+            long total = totalTenths / 10;
             long tsec = total % 60;
             long tmin = (total / 60) % 60;
             long thr = total / 3600;
             string baseText = thr > 0 ? $"{thr}:{tmin:00}:{tsec:00}" : $"{tmin:00}:{tsec:00}";
             if (!tenths) return baseText;
-            int frac = (int)(ms % 10);
+            int frac = (int)(totalTenths % 10);
             return baseText + "." + frac.ToString(CultureInfo.InvariantCulture);
         }
     }
