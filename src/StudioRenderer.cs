@@ -96,9 +96,9 @@ namespace SeldaNex
                 case "Scorri da sinistra": dx = -(t.L + t.W + 20); break;
                 // Distance from the element's left edge to the right of the 1920 frame, plus 20px,
                 // so it starts fully off-screen.
-                case "Scorri da destra": dx = (1920 - t.L) + 20; break;
+                case "Scorri da destra": dx = (StudioVisual.CW - t.L) + 20; break;
                 case "Scorri dall'alto": dy = -(t.T + t.H + 20); break;
-                case "Scorri dal basso": dy = (1080 - t.T) + 20; break;
+                case "Scorri dal basso": dy = (StudioVisual.CH - t.T) + 20; break;
                 // Scale 0.01 rather than 0 keeps the transform invertible.
                 case "Zoom": s = 0.01; break;
                 case "Rimbalzo": s = 0.2; break;
@@ -156,13 +156,13 @@ namespace SeldaNex
         {
             // Measured against the full frame so DesiredSize is known before layout; placement
             // uses this size.
-            el.Measure(new Size(1920, 1080));
+            el.Measure(new Size(StudioVisual.CW, StudioVisual.CH));
             w = el.DesiredSize.Width; h = el.DesiredSize.Height;
             // nx is clamped to 0..1 and scales only the free space, so 0 is flush left and 1 flush
             // right with the element never leaving the frame; e.g. w = 400, nx = 0.5 gives l =
             // 760.
-            l = Math.Max(0, Math.Min(1, nx)) * Math.Max(0, 1920 - w);
-            t = Math.Max(0, Math.Min(1, ny)) * Math.Max(0, 1080 - h);
+            l = Math.Max(0, Math.Min(1, nx)) * Math.Max(0, StudioVisual.CW - w);
+            t = Math.Max(0, Math.Min(1, ny)) * Math.Max(0, StudioVisual.CH - h);
             Canvas.SetLeft(el, l); Canvas.SetTop(el, t);
         }
 
@@ -341,23 +341,23 @@ namespace SeldaNex
                 tb.Text = (d.Text ?? "").Replace("\r", "").Replace("\n", "     ");
                 tb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 double tw = tb.DesiredSize.Width, th = tb.DesiredSize.Height;
-                var clip = new Canvas { Width = 1920, Height = th, ClipToBounds = true };
+                var clip = new Canvas { Width = StudioVisual.CW, Height = th, ClipToBounds = true };
                 clip.Children.Add(tb);
                 Canvas.SetTop(tb, 0);
-                var bar = new Border { Width = 1920, Background = bgBrush, BorderBrush = strokeB, BorderThickness = thick, Padding = new Thickness(0, pad, 0, pad) };
+                var bar = new Border { Width = StudioVisual.CW, Background = bgBrush, BorderBrush = strokeB, BorderThickness = thick, Padding = new Thickness(0, pad, 0, pad) };
                 bar.Child = clip;
                 shell = bar;
                 // Speed is in pixels per second with a 20 floor so the duration stays finite.
                 double speed = Math.Max(20, d.Speed);
                 // The text travels from the right edge until its own end passes the left edge,
                 // e.g. 1000px of text at 100px/s takes 29.2 s.
-                double dur = (1920 + tw) / speed;
-                var anim = new DoubleAnimation(1920, -tw, TimeSpan.FromSeconds(dur))
+                double dur = (StudioVisual.CW + tw) / speed;
+                var anim = new DoubleAnimation(StudioVisual.CW, -tw, TimeSpan.FromSeconds(dur))
                 {
                     RepeatBehavior = d.Loop ? RepeatBehavior.Forever : new RepeatBehavior(1),
                 };
                 // Parked off the right edge so nothing shows before the animation starts on load.
-                Canvas.SetLeft(tb, 1920);
+                Canvas.SetLeft(tb, StudioVisual.CW);
                 v.OnLoadedActions.Add(() => tb.BeginAnimation(Canvas.LeftProperty, anim));
             }
             else if (mode == "Scorrimento verticale")
@@ -365,11 +365,11 @@ namespace SeldaNex
                 tb.TextWrapping = TextWrapping.Wrap;
                 // Vertical rolls wrap at 60% of the frame width inside a view 80% of the frame
                 // height.
-                tb.MaxWidth = 1920 * 0.6;
+                tb.MaxWidth = StudioVisual.CW * 0.6;
                 tb.Text = d.Text ?? "";
                 tb.Measure(new Size(tb.MaxWidth, double.PositiveInfinity));
                 double tw = tb.DesiredSize.Width, th = tb.DesiredSize.Height;
-                double viewH = 1080 * 0.8;
+                double viewH = StudioVisual.CH * 0.8;
                 var clip = new Canvas { Width = tw, Height = viewH, ClipToBounds = true };
                 clip.Children.Add(tb);
                 // The measured width is pinned so wrapping inside the unbounded canvas matches the
@@ -392,7 +392,7 @@ namespace SeldaNex
                 tb.TextWrapping = TextWrapping.Wrap;
                 // Static text wraps at 94% of the frame minus padding, but never narrower than
                 // 200px.
-                tb.MaxWidth = Math.Max(200, 1920 * 0.94 - 2 * pad);
+                tb.MaxWidth = Math.Max(200, StudioVisual.CW * 0.94 - 2 * pad);
                 tb.Text = d.Text ?? "";
                 var box = new Border { Background = bgBrush, BorderBrush = strokeB, BorderThickness = thick, Padding = new Thickness(pad), CornerRadius = Radius(d.BackMode, pad) };
                 box.Child = tb;
@@ -401,7 +401,7 @@ namespace SeldaNex
                 {
                     // The bar spans the full frame; the text is re-parented into a grid so it can
                     // follow its alignment inside the wider bar.
-                    box.MinWidth = 1920;
+                    box.MinWidth = StudioVisual.CW;
                     // full-width bar anchored left/right via grid instead
                     box.Child = null;
                     var grid = new Grid();
@@ -478,13 +478,13 @@ namespace SeldaNex
             labelBar.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // A hidden label takes no width so the lane gets the whole 1920px.
             double labelW = string.IsNullOrWhiteSpace(d.Label) ? 0 : labelBar.DesiredSize.Width;
-            double laneW = 1920 - labelW;
+            double laneW = StudioVisual.CW - labelW;
 
             var lane = new Canvas { Width = laneW, Height = rowH, ClipToBounds = true, VerticalAlignment = VerticalAlignment.Center };
             lane.Children.Add(tb);
             Canvas.SetLeft(tb, laneW);
 
-            var bar = new Grid { Width = 1920, Background = Solid(d.BackColor, d.BackOpacity, Colors.Black) };
+            var bar = new Grid { Width = StudioVisual.CW, Background = Solid(d.BackColor, d.BackOpacity, Colors.Black) };
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             var laneBox = new Border { Padding = new Thickness(0, pad, 0, pad), Child = lane };
@@ -546,14 +546,14 @@ namespace SeldaNex
             switch (d.BackMode)
             {
                 case "Colore":
-                    bg = new Rectangle { Width = 1920, Height = 1080, Fill = Solid(d.BackColor, d.BackOpacity, Colors.Black) };
+                    bg = new Rectangle { Width = StudioVisual.CW, Height = StudioVisual.CH, Fill = Solid(d.BackColor, d.BackOpacity, Colors.Black) };
                     break;
                 case "Gradiente":
-                    bg = new Rectangle { Width = 1920, Height = 1080, Opacity = 1, Fill = new LinearGradientBrush(ParseColor(d.BackColor, Colors.Navy), ParseColor(d.BackColor2, Colors.Black), 90) };
+                    bg = new Rectangle { Width = StudioVisual.CW, Height = StudioVisual.CH, Opacity = 1, Fill = new LinearGradientBrush(ParseColor(d.BackColor, Colors.Navy), ParseColor(d.BackColor2, Colors.Black), 90) };
                     break;
                 case "Immagine":
                     var img = LoadImage(d.BackImage);
-                    if (img != null) bg = new Image { Width = 1920, Height = 1080, Source = img, Stretch = Stretch.UniformToFill };
+                    if (img != null) bg = new Image { Width = StudioVisual.CW, Height = StudioVisual.CH, Source = img, Stretch = Stretch.UniformToFill };
                     break;
             }
             if (bg != null)
@@ -562,7 +562,7 @@ namespace SeldaNex
                 Canvas.SetLeft(bg, 0); Canvas.SetTop(bg, 0);
                 // The background always fades in 400ms with no delay, independent of the layer
                 // settings.
-                AddTarget(v, bg, "Dissolvenza", "Dissolvenza", 400, 0, 0, 0, 1920, 1080, 0, d.BackMode == "Gradiente" ? 1 : 1);
+                AddTarget(v, bg, "Dissolvenza", "Dissolvenza", 400, 0, 0, 0, StudioVisual.CW, StudioVisual.CH, 0, d.BackMode == "Gradiente" ? 1 : 1);
             }
             foreach (var layer in d.Layers)
             {

@@ -421,10 +421,10 @@ public partial class StudioWindow : Window
                     form.AddNumber("Angoli arrotondati", 0, 300, l.CornerRadius, v => l.CornerRadius = v);
             }
             form.AddHeader("Posizione");
-            form.AddNumber("X", -500, 1920, l.X, v => l.X = v);
-            form.AddNumber("Y", -500, 1080, l.Y, v => l.Y = v);
-            form.AddNumber("Larghezza", 1, 1920, l.W, v => l.W = v);
-            form.AddNumber("Altezza", 1, 1080, l.H, v => l.H = v);
+            form.AddNumber("X", -500, StudioVisual.CW, l.X, v => l.X = v);
+            form.AddNumber("Y", -500, StudioVisual.CH, l.Y, v => l.Y = v);
+            form.AddNumber("Larghezza", 1, StudioVisual.CW, l.W, v => l.W = v);
+            form.AddNumber("Altezza", 1, StudioVisual.CH, l.H, v => l.H = v);
             form.AddNumber("Rotazione", -180, 180, l.Rotation, v => l.Rotation = v);
             form.AddNumber("Opacità", 0, 1, l.Opacity, v => l.Opacity = v);
             form.AddHeader("Animazione del livello");
