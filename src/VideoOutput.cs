@@ -42,7 +42,7 @@ public sealed class VlcVideoElement : Image
 
     private LibVLCSharp.Shared.MediaPlayer? _player;
     private Media? _media;
-    private Sess? _sess;
+    private Frames? _frames;
     private volatile bool _ready, _playReq;
     private long _durationMs;
     private int _vw, _vh;
@@ -155,10 +155,10 @@ public sealed class VlcVideoElement : Image
         _token++;
         var p = _player;
         var m = _media;
-        var s = _sess;
+        var s = _frames;
         _player = null;
         _media = null;
-        _sess = null;
+        _frames = null;
         _ready = false;
         _playReq = false;
         _durationMs = 0;
@@ -230,7 +230,7 @@ public sealed class VlcVideoElement : Image
             _durationMs = med.Duration;
 
             // Un buffer nativo per lettore, liberato in Teardown.
-            var s = new Sess { W = w, H = h, Pitch = w * 4 };
+            var s = new Frames { W = w, H = h, Pitch = w * 4 };
             // Pitch is 4 bytes per pixel, so 1920x1080 allocates 8,294,400 bytes.
             s.Buf = Marshal.AllocHGlobal(s.Pitch * s.H);
             s.Bmp = new WriteableBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
@@ -288,7 +288,7 @@ public sealed class VlcVideoElement : Image
 
             _player = player;
             _media = med;
-            _sess = s;
+            _frames = s;
             _ready = true;
             base.Source = s.Bmp;
             try { RegiaLogger.Event("VIDEO", $"Lettore VLC: {uri.LocalPath} | {w}x{h} | {fps:0.##} fps | durata={TimeSpan.FromMilliseconds(_durationMs):hh\\:mm\\:ss}"); } catch { }
@@ -303,7 +303,7 @@ public sealed class VlcVideoElement : Image
     /// State for one open, shared by VLC threads and the UI thread. Dead and Buf change only under
     /// Sync.
     /// </summary>
-    private sealed class Sess
+    private sealed class Frames
     {
         public IntPtr Buf;
         public int W, H, Pitch;
