@@ -376,7 +376,7 @@ public partial class OutputWindow : Window
     /// </summary>
     private sealed class TextOverlay
     {
-        private readonly OutputWindow _w;
+        private readonly OutputWindow _owner;
         private readonly Action<double, double> _moved;
         private readonly Action _completed;
         private readonly TextBlock _text = new();
@@ -386,9 +386,9 @@ public partial class OutputWindow : Window
 
         public readonly Border Box = new() { Visibility = Visibility.Collapsed, Padding = new Thickness(10, 4, 10, 4) };
 
-        public TextOverlay(OutputWindow w, Action<double, double> moved, Action completed)
+        public TextOverlay(OutputWindow owner, Action<double, double> moved, Action completed)
         {
-            _w = w;
+            _owner = owner;
             _moved = moved;
             _completed = completed;
             Box.Child = _text;
@@ -418,9 +418,9 @@ public partial class OutputWindow : Window
             Box.BorderThickness = new Thickness(borderStyle == "Nessuno" ? 0 : 3);
             Box.Background = borderStyle == "Pieno" ? new SolidColorBrush(border) : Brushes.Transparent;
             Box.Visibility = Visibility.Visible;
-            _pos = (mode == "Crawl" ? _w.CanvasW : _w.CanvasH) + 10;
+            _pos = (mode == "Crawl" ? _owner.CanvasW : _owner.CanvasH) + 10;
             Place();
-            if (Moving) _w._motion.Start();
+            if (Moving) _owner._motion.Start();
         }
 
         public void MoveTo(double x, double y)
@@ -433,7 +433,7 @@ public partial class OutputWindow : Window
         {
             if (Box.Visibility != Visibility.Visible) return;
             Box.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            double fw = Math.Max(0, _w.CanvasW - Box.DesiredSize.Width), fh = Math.Max(0, _w.CanvasH - Box.DesiredSize.Height);
+            double fw = Math.Max(0, _owner.CanvasW - Box.DesiredSize.Width), fh = Math.Max(0, _owner.CanvasH - Box.DesiredSize.Height);
             Canvas.SetLeft(Box, _mode == "Crawl" ? _pos : _x * fw);
             Canvas.SetTop(Box, _mode == "Scroll" ? _pos : _y * fh);
         }
@@ -445,7 +445,7 @@ public partial class OutputWindow : Window
             bool crawl = _mode == "Crawl";
             if (_pos < -(crawl ? Box.DesiredSize.Width : Box.DesiredSize.Height) - 10)
             {
-                if (_repeat) _pos = (crawl ? _w.CanvasW : _w.CanvasH) + 10;
+                if (_repeat) _pos = (crawl ? _owner.CanvasW : _owner.CanvasH) + 10;
                 else { Box.Visibility = Visibility.Collapsed; _completed(); return; }
             }
             Place();
