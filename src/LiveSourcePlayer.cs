@@ -119,7 +119,7 @@ public static class LiveSourcePlayer
         private readonly Dispatcher _ui = Dispatcher.CurrentDispatcher;
         private readonly DispatcherTimer _retry = new() { Interval = TimeSpan.FromSeconds(3) };
         private MediaPlayer? _player;
-        private Media? _current;
+        private Media? _currentMedia;
         private Frames? _frames;
         private int _index;
         private bool _playing, _disposed;
@@ -162,7 +162,7 @@ public static class LiveSourcePlayer
             });
             player.EncounteredError += (_, _) => _ui.BeginInvoke(() => Dropped(player, string.IsNullOrWhiteSpace(LastVlcError) ? "segnale assente" : LastVlcError));
             player.EndReached += (_, _) => _ui.BeginInvoke(() => Dropped(player, "segnale assente"));
-            _player = player; _current = media; _frames = frames;
+            _player = player; _currentMedia = media; _frames = frames;
             RegiaLogger.Event("LIVE", $"Connessione a \"{_item.Name}\" ({(IsCapture(_item) ? "scheda " + _item.CaptureVideoDevice : _item.FilePath)}, tentativo {_index + 1}/{_media.Count}).");
             player.Play();
         }
@@ -190,8 +190,8 @@ public static class LiveSourcePlayer
         // Ferma e libera il lettore in background: il thread della UI non aspetta LibVLC.
         private void Release()
         {
-            var (p, m, f) = (_player, _current, _frames);
-            _player = null; _current = null; _frames = null;
+            var (p, m, f) = (_player, _currentMedia, _frames);
+            _player = null; _currentMedia = null; _frames = null;
             if (p == null) return;
             _ = Task.Run(() =>
             {
