@@ -370,7 +370,7 @@ namespace SeldaNex
 
         private PlaylistProject CapturePlaylistProject()
         {
-            PlaylistProject project = new PlaylistProject
+            return new PlaylistProject
             {
                 Name = "LorveVex Playlist",
                 Playlist = Playlist.ToList(),
@@ -406,7 +406,6 @@ namespace SeldaNex
                 ProgramVolume = _appSettings.ProgramVolume,
                 PreviewVolume = _appSettings.PreviewVolume
             };
-            return project;
         }
 
         private void ApplyPlaylistProject(PlaylistProject project)
