@@ -218,8 +218,7 @@ namespace SeldaNex
         /// </summary>
         private void AdvanceProgram()
         {
-            const string tag = "PLAYLIST";
-            RegiaLogger.Event(tag, $"AdvanceProgram da index={_programIndex}, count={Playlist.Count}, loop={PlaylistLoopCheck.IsChecked == true}");
+            RegiaLogger.Event("PLAYLIST", $"AdvanceProgram da index={_programIndex}, count={Playlist.Count}, loop={PlaylistLoopCheck.IsChecked == true}");
             // SelectedIndex is set before StartProgram so the list selection follows the item on
             // air.
             if (_programIndex + 1 < Playlist.Count) { PlaylistView.SelectedIndex = _programIndex + 1; StartProgram(_programIndex + 1); }
@@ -251,8 +250,7 @@ namespace SeldaNex
             UpdatePreviewOnAirClock();
             if (_previewItem?.Type == MediaType.Video)
             {
-                var naturalDuration = PreviewVideo.NaturalDuration;
-                if (naturalDuration.HasTimeSpan && PreviewVideo.Visibility == Visibility.Visible)
+                if (PreviewVideo.NaturalDuration.HasTimeSpan && PreviewVideo.Visibility == Visibility.Visible)
                 {
                     if (!PreviewSeekSlider.IsMouseCaptureWithin) PreviewSeekSlider.Value = Math.Min(PreviewSeekSlider.Maximum, PreviewVideo.Position.TotalSeconds);
                     PreviewTimeText.Text = FormatTimeSpan(PreviewVideo.Position) + " / " + FormatTimeSpan(PreviewVideo.NaturalDuration.TimeSpan);
