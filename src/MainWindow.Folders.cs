@@ -140,16 +140,16 @@ public partial class MainWindow
             return;
         }
 
-        var new_ = StudioStore.Root;
+        var newRoot = StudioStore.Root;
         // No copy is offered when the root is unchanged (compared case-insensitively, as Windows
         // paths are) or the old folder no longer exists.
-        if (string.Equals(old, new_, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(old))
+        if (string.Equals(old, newRoot, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(old))
         {
             RefreshControlMachine();
             return;
         }
         if (MessageBox.Show(this,
-            "Copiare nella nuova cartella i blocchi già salvati?\n\nDa: " + old + "\nA: " + new_,
+            "Copiare nella nuova cartella i blocchi già salvati?\n\nDa: " + old + "\nA: " + newRoot,
             "Cartella STUDIO", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             try
@@ -158,7 +158,7 @@ public partial class MainWindow
                 // one, e.g. old\titoli\a.json goes to new\titoli\a.json.
                 foreach (var file in Directory.GetFiles(old, "*", SearchOption.AllDirectories))
                 {
-                    var target = Path.Combine(new_, Path.GetRelativePath(old, file));
+                    var target = Path.Combine(newRoot, Path.GetRelativePath(old, file));
                     Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     // Existing files in the new folder are kept, so choosing a folder that already
                     // holds blocks never overwrites them.
