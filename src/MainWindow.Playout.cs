@@ -34,10 +34,9 @@ public partial class MainWindow : Window
         {
             // Ids whose visual has no timer controller get no row.
             if (_output.StudioVisualOf(id)?.Timer is not { } ctl) continue;
-            var tid = id;
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
             var hide = new Button { Content = "✕", ToolTip = "Togli dall'onda", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(2, 0, 0, 0) };
-            hide.Click += (_, _) => _output?.StudioHide(tid, true);
+            hide.Click += (_, _) => _output?.StudioHide(id, true);
             var reset = new Button { Content = "↺", ToolTip = "Azzera", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(2, 0, 0, 0) };
             reset.Click += (_, _) => ctl.Reset();
             var play = new Button
