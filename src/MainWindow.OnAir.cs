@@ -259,7 +259,7 @@ public partial class MainWindow
         // The zoom window follows the panel and is closed when the panel hides. Errors on close
         // are ignored.
         if (!show && _cloneZoom is not null) { try { _cloneZoom.Close(); } catch { } _cloneZoom = null; }
-        // Frame and status handlers are removed when the panel hides. Line 250 adds them only when
+        // Frame and status handlers are removed when the panel hides. The block below adds them only when
         // none exist, so they are never attached twice.
         if (_output is not null && _webFrameHandler is not null && !show)
         {
