@@ -202,7 +202,7 @@ public partial class MainWindow : Window
         page = Math.Max(0, Math.Min(current.PdfPageCount - 1, page));
         _pdfPage = page;
         _pdfPageShownAt = DateTime.UtcNow;
-        // Same remaining-time formula as in PptAuto_Changed. It must be recomputed on every jump,
+        // Same remaining-time formula as in ApplyPptAuto. It must be recomputed on every jump,
         // or a manual page change would leave the old deadline in place.
         if (current.PptAutoSeconds > 0) _imageEnd = DateTime.Now.AddSeconds(current.PptAutoSeconds * (current.PdfPageCount - page));
         if (current.PptAutoSeconds > 0) _output.SetStillEnd(_imageEnd, current.FadeOutSeconds);
