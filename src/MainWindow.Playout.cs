@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             AssignCmSlot(tile.Slot);          // slot vuoto: assegnaci un documento
             return;
         }
-        // On-air / off-air per id blocco (TIMER:Orologio, SLIDE:Sotto_titoli, …:<nome>): una struttura per volta
+        // On-air / off-air per id blocco (Timer:Orologio, Title:Sotto_titoli, …:<nome>): una struttura per volta
         try
         {
             if (_output == null) EnsureOutput();
@@ -502,7 +502,7 @@ public partial class MainWindow : Window
         return File.Exists(alt) ? alt : null;
     }
     // STRUTTURE COLLEGATE ALLA PLAYLIST: on-air solo mentre la riga è in onda (fade).
-    // idBlocco = tipo:nome (SLIDE:titoli, TIMER:orologio, …) usato per spegnere solo il blocco deselezionato.
+    // idBlocco = tipo:nome (Title:titoli, Timer:orologio, …) usato per spegnere solo il blocco deselezionato.
     private void ApplyAutoBlocks()
     {
         try
