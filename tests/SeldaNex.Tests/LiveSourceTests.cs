@@ -24,7 +24,7 @@ public class LiveSourceTests
         Assert.Equal([":dshow-vdev=Intensity Pro 4K", ":dshow-adev=Intensity Audio", ":live-caching=300", ":dshow-size=1920x1080"], capture.Options);
     }
 
-    // The stream is found in the page (a .m3u8, or an ipcamlive player's
+    // A webcam's web page: the stream is found in it (a .m3u8, or an ipcamlive player's
     // address and stream id); a page without one gives null.
     [Fact]
     public async Task FindWebStreamAsync_finds_the_stream_in_the_page()
